@@ -1,0 +1,8 @@
+using System.ComponentModel;
+
+namespace ObsaVan.ViewModels
+{
+    public partial class NoLoginViewModel : INotifyPropertyChanged
+    {
+    }
+}

@@ -1,6 +1,6 @@
 using ObsaVan.Commands;
 using ObsaVan.Models;
-using ObsaVan.Models.DatacenterUnlimitedBandwidthModel;
+using static ObsaVan.Models.DatacenterUnlimitedBandwidthModel;
 using ObsaVan.Views;
 using System;
 using System.Collections.Generic;

@@ -12,7 +12,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using ObsaVan.Commands;
-using ObsaVan.Models.DatacenterUnlimitedBandwidthModel;
+using static ObsaVan.Models.DatacenterUnlimitedBandwidthModel;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels

@@ -14,7 +14,7 @@ using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using ObsaVan.Commands;
 using ObsaVan.Models;
-using ObsaVan.Models.ManageRoationResidentalProxyModel;
+using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels

@@ -5,10 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows;
-using ObsaVan.Core.Xray;
-using ObsaVan.Managers;
 using ObsaVan.Models;
-using ObsaVan.Stores;
 
 namespace ObsaVan.ViewModels
 {

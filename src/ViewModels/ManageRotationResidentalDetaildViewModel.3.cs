@@ -17,11 +17,10 @@ using Newtonsoft.Json;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using ObsaVan.Models;
-using ObsaVan.Models.ManageRoationResidentalProxyModel;
+using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 using System.Net.Sockets;
 using System.Web;
 using Newtonsoft.Json.Linq;
-using ObsaVan.Common;
 
 namespace ObsaVan.ViewModels
 {

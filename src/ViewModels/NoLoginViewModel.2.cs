@@ -22,7 +22,6 @@ using ObsaVan.Services;
 using ObsaVan.Views;
 using ObsaVan;
 using System.Windows.Controls;
-using ObsaVan.Data;
 using System.Net.Http;
 
 namespace ObsaVan.ViewModels

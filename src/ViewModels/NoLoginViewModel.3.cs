@@ -21,7 +21,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using ObsaVan.Enum;
 using ObsaVan.Models;
-using ObsaVan.Proxy;
 using ObsaVan.Services;
 using ObsaVan.ViewModels;
 using ObsaVan.Views;

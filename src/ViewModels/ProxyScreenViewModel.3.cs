@@ -1,8 +1,6 @@
 using ObsaVan.Models;
-using ObsaVan.Utilities;
 using ObsaVan.Properties;
 
-using MaterialDesignThemes.Wpf;
 
 using System;
 using System.Collections.Generic;

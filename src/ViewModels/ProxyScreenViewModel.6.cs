@@ -14,14 +14,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ObsaVan.Models;
-using ObsaVan.Models.DTOs;
 using ObsaVan.Services;
-using ObsaVan.ViewModels.Commands;
 using ObsaVan.Views;
-using AllProxiesRepository = ObsaVan.Repositories.AllProxiesRepository;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Media;
-using ObsaVan.Models.Message;
 
 namespace ObsaVan.ViewModels
 {

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using ObsaVan.Commands;
-using ObsaVan.HttpRequests;
 using ObsaVan.Models;
 using ObsaVan.Views;
 

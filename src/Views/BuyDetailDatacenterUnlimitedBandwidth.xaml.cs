@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
-using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json.Linq;
 
 namespace ObsaVan.Views

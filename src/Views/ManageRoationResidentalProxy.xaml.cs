@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using ObsaVan.Converter;
 using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 using ObsaVan.Services;
@@ -16,7 +15,6 @@ using Selector = System.Windows.Controls.Primitives.Selector;
 using TextBlock = System.Windows.Controls.TextBlock;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
-using MaterialDesignThemes.Wpf;
 
 namespace ObsaVan.Views
 {

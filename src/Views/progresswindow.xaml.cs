@@ -5,9 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Windows;
 using System.Windows.Controls;
-using ObsaVan.Controllers;
 using ObsaVan.Models;
-using ObsaVan.Utils;
 using System.Runtime.InteropServices;
 using System.Windows.Input;
 
@@ -84,6 +82,15 @@ namespace ObsaVan.Views
             // Thiết lập xử lý khi cửa sổ hoàn tất load
             this.Loaded += ProgressWindow_Loaded;
             this.KeyDown += ProgressWindow_KeyDown;
+        }
+
+        /// <summary>
+        /// Greys out Close on the system menu once the window has a handle; Close() still closes it.
+        /// </summary>
+        private void ProgressWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+            EnableMenuItem(GetSystemMenu(handle, false), SC_CLOSE, MF_BYCOMMAND | MF_GRAYED);
         }
 
         /// <summary>

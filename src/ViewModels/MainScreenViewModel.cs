@@ -1,0 +1,120 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using Newtonsoft.Json.Linq;
+using ObsaVan.Models;
+using ObsaVan.Services;
+using ObsaVan.Views;
+
+namespace ObsaVan.ViewModels
+{
+    /// <summary>
+    /// The logged-in session behind the main window: token, domain, the user's name and balance,
+    /// the update notice, and the menu that places each screen into ProxyPages.
+    /// </summary>
+    public class MainScreenViewModel : INotifyPropertyChanged
+    {
+        private static readonly HttpClient _httpClient = new HttpClient();
+        private MainScreen _mainScreen;
+        private string _username;
+        private long _balance;
+        private bool _isUpdateAvailable;
+
+        public MainScreenViewModel()
+        {
+            SelectedDomain = DomainManager.GetDefaultDomain();
+        }
+
+        public string AccessToken { get; set; }
+
+        public DomainProfile SelectedDomain { get; set; }
+
+        public string Username
+        {
+            get => _username;
+            set { _username = value; OnPropertyChanged(); }
+        }
+
+        public long Balance
+        {
+            get => _balance;
+            set { _balance = value; OnPropertyChanged(); }
+        }
+
+        public bool IsUpdateAvailable
+        {
+            get => _isUpdateAvailable;
+            set { _isUpdateAvailable = value; OnPropertyChanged(); }
+        }
+
+        public void SetCurrentWindow(MainScreen window)
+        {
+            _mainScreen = window;
+        }
+
+        /// <summary>
+        /// Shows the first screen; on the first load the user's data is read too.
+        /// </summary>
+        public void DashboardProxy(MainScreen window, bool loadUserData)
+        {
+            _mainScreen = window;
+            if (loadUserData)
+            {
+                _ = LoadUserDataAsync();
+            }
+        }
+
+        /// <summary>
+        /// Reads the user's name and balance; called at start and after each purchase.
+        /// </summary>
+        public async Task LoadUserDataAsync()
+        {
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Get, SelectedDomain.ApiBaseUrl + "/user/me");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
+                var response = await _httpClient.SendAsync(request);
+                if (!response.IsSuccessStatusCode)
+                {
+                    return;
+                }
+
+                var data = JObject.Parse(await response.Content.ReadAsStringAsync())["data"];
+                Username = data?["username"]?.ToString();
+                Balance = data?["balance"]?.Value<long>() ?? 0;
+            }
+            catch (HttpRequestException ex)
+            {
+                MessageBox.Show("Không thể tải thông tin tài khoản: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Opens the download address of the newest version.
+        /// </summary>
+        public async Task ExecuteUpdateVersionCommand()
+        {
+            var result = await new UpdateService(AccessToken, SelectedDomain).CheckForUpdatesAsync();
+            if (result.HasUpdate && !string.IsNullOrEmpty(result.DownloadUrl))
+            {
+                Process.Start(new ProcessStartInfo { FileName = result.DownloadUrl, UseShellExecute = true });
+            }
+        }
+
+        private void ShowPage(UIElement page)
+        {
+            _mainScreen.ProxyPages.Children.Clear();
+            _mainScreen.ProxyPages.Children.Add(page);
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -168,7 +169,7 @@ namespace ObsaVan.Services
                     // curl reports time_total in seconds. For example, "Time: 0.482" becomes 482
                     // ms. The pattern needs a decimal point.
                     var match = Regex.Match(output, @"Time: (\d+\.\d+)");
-                    if (match.Success && double.TryParse(match.Groups[1].Value, out double responseTime))
+                    if (match.Success && double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double responseTime))
                     {
                         return (true, (long)(responseTime * 1000));
                     }
@@ -214,7 +215,7 @@ namespace ObsaVan.Services
                 if (output.Contains("Response: 200") || output.Contains("Response: 301") || output.Contains("Response: 302"))
                 {
                     var match = Regex.Match(output, @"Time: (\d+\.\d+)");
-                    if (match.Success && double.TryParse(match.Groups[1].Value, out double responseTime))
+                    if (match.Success && double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double responseTime))
                     {
                         return (true, (long)(responseTime * 1000));
                     }

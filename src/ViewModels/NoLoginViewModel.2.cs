@@ -499,102 +499,7 @@ namespace ObsaVan.ViewModels
 
                     if (isUsingSocks5)
                     {
-                        // SOCKS5 proxy handshake
-                        byte[] handshake = new byte[] { 0x05, 0x01, 0x02 }; // SOCKS5, 1 method, username/password auth
-                        await proxyStream.WriteAsync(handshake, 0, handshake.Length);
-
-                        byte[] response = new byte[2];
-                        if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
-                            response[0] != 0x05 || response[1] != 0x02)
-                        {
-                            throw new Exception("SOCKS5 handshake failed");
-                        }
-
-                        // Send authentication
-                        var usernameBytes = Encoding.ASCII.GetBytes(username);
-                        var passwordBytes = Encoding.ASCII.GetBytes(password);
-
-                        byte[] auth = new byte[3 + usernameBytes.Length + passwordBytes.Length];
-                        auth[0] = 0x01; // Version
-                        auth[1] = (byte)usernameBytes.Length;
-                        Buffer.BlockCopy(usernameBytes, 0, auth, 2, usernameBytes.Length);
-                        auth[2 + usernameBytes.Length] = (byte)passwordBytes.Length;
-                        Buffer.BlockCopy(passwordBytes, 0, auth, 3 + usernameBytes.Length, passwordBytes.Length);
-
-                        await proxyStream.WriteAsync(auth, 0, auth.Length);
-
-                        response = new byte[2];
-                        if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
-                            response[0] != 0x01 || response[1] != 0x00)
-                        {
-                            throw new Exception("SOCKS5 authentication failed");
-                        }
-
-                        // Read initial request
-                        byte[] buffer = new byte[8192];
-                        int bytesRead = await localStream.ReadAsync(buffer, 0, buffer.Length);
-                        string originalRequest = Encoding.ASCII.GetString(buffer, 0, bytesRead);
-
-                        // Determine target host/port from request
-                        string targetHost = "example.com";
-                        int targetPort = 80;
-
-                        if (originalRequest.StartsWith("CONNECT"))
-                        {
-                            var hostPort = originalRequest.Split(' ')[1].Split(':');
-                            targetHost = hostPort[0];
-                            targetPort = int.Parse(hostPort[1]);
-                        }
-                        else // For HTTP requests
-                        {
-                            var hostHeader = originalRequest.Split(new[] { "\r\n" }, StringSplitOptions.None);
-                            foreach (var line in hostHeader)
-                            {
-                                if (line.StartsWith("Host:"))
-                                {
-                                    var hostPort = line.Substring(5).Trim().Split(':');
-                                    targetHost = hostPort[0];
-                                    targetPort = hostPort.Length > 1 ? int.Parse(hostPort[1]) : 80;
-                                    break;
-                                }
-                            }
-                        }
-
-                        // Send connect request to SOCKS5 proxy
-                        var hostBytes = Encoding.ASCII.GetBytes(targetHost);
-                        byte[] request = new byte[7 + hostBytes.Length]; // SOCKS5 + host + port
-                        request[0] = 0x05; // SOCKS version
-                        request[1] = 0x01; // CONNECT command
-                        request[2] = 0x00; // Reserved
-                        request[3] = 0x03; // Domain name type
-                        request[4] = (byte)hostBytes.Length;
-                        Buffer.BlockCopy(hostBytes, 0, request, 5, hostBytes.Length);
-                        request[5 + hostBytes.Length] = (byte)(targetPort >> 8);
-                        request[6 + hostBytes.Length] = (byte)(targetPort & 0xFF);
-
-                        await proxyStream.WriteAsync(request, 0, request.Length);
-
-                        // Read response
-                        response = new byte[10];
-                        int read = await proxyStream.ReadAsync(response, 0, response.Length);
-
-                        if (read < 4 || response[0] != 0x05 || response[1] != 0x00)
-                        {
-                            throw new Exception("SOCKS5 connection failed");
-                        }
-
-                        // Send response to client
-                        if (originalRequest.StartsWith("CONNECT"))
-                        {
-                            string connectResponse = "HTTP/1.1 200 Connection Established\r\nConnection: close\r\n\r\n";
-                            byte[] responseBytes = Encoding.ASCII.GetBytes(connectResponse);
-                            await localStream.WriteAsync(responseBytes, 0, responseBytes.Length);
-                        }
-                        else
-                        {
-                            // Forward original request to target
-                            await proxyStream.WriteAsync(buffer, 0, bytesRead);
-                        }
+                        await Socks5ProxyForwarder.Socks5HandshakeAsync(proxyStream, localStream, username, password);
                     }
                     else
                     {
@@ -777,7 +682,7 @@ namespace ObsaVan.ViewModels
             var host = currentParts.Length > 0 ? currentParts[0] : string.Empty;
             var currentPort = currentParts.Length > 1 ? currentParts[1] : string.Empty;
             var exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SelectedDomain.Name + ".exe");
-            var client = new TelneDorClient(exePath);
+            var client = new ZingFakePcClient(exePath);
             bool stopped = false;
 
             await ShowProgressAsync("Đang tắt Fake All PC (TUN)...", async () =>

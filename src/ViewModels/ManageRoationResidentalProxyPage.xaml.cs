@@ -35,7 +35,7 @@ namespace ObsaVan.ViewModels
 public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChanged, IProxyViewModel 
     {   
 
-    private void ResetFirefoxProxy()
+    internal static void ResetFirefoxProxy()
         {
             try
             {
@@ -111,7 +111,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
             {
             }
         }
-         private void ResetChromeProxy()
+         internal static void ResetChromeProxy()
         {
             try
             {

@@ -760,7 +760,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     /// The blocking wait runs on a pool thread so the UI thread stays responsive; after 3 seconds
     /// the process is killed and all errors are ignored.
     /// </summary>
-    private async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
+    internal static async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
     {
         try
         {

@@ -485,7 +485,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password)
+        internal static async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password, bool isUsingSocks5 = false)
         {
             using (localClient)
             using (TcpClient proxyClient = new TcpClient())
@@ -517,8 +517,7 @@ namespace ObsaVan.ViewModels
 
                         for (int i = 0; i < lines.Length; i++)
                         {
-                            if (lines[i].StartsWith("Proxy-Authorization:") ||
-                                lines[i].StartsWith("Authorization:"))
+                            if (lines[i].StartsWith("Proxy-Authorization:"))
                             {
                                 lines[i] = $"Proxy-Authorization: Basic {base64Auth}";
                                 authHeaderExists = true;
@@ -580,7 +579,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private async Task ForwardDataAsync(NetworkStream input, NetworkStream output)
+        private static async Task ForwardDataAsync(NetworkStream input, NetworkStream output)
         {
             byte[] buffer = new byte[8192];
             try
@@ -713,7 +712,7 @@ namespace ObsaVan.ViewModels
             }
 
             OnPropertyChanged("Proxies");
-            WeakReferenceMessenger.Default.Send(new ProxyUpdatedMessage());
+            WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
             SaveProxyListToSession();
             return stopped;
         }

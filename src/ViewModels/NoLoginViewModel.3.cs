@@ -255,7 +255,7 @@ namespace ObsaVan.ViewModels
                 }
 
                 OnPropertyChanged("Proxies");
-                WeakReferenceMessenger.Default.Send(new ProxyUpdatedMessage());
+                WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
 
                 SaveProxyListToSession();
 
@@ -648,7 +648,7 @@ namespace ObsaVan.ViewModels
                 File.WriteAllLines(tempBatchFile, commands);
 
                 // Waits for the batch to finish before deleting it.
-                await ExecuteProcessSafelyAsync(tempBatchFile, "");
+                await ManageRotationResidentalDetaildViewModel.ExecuteProcessSafelyAsync(tempBatchFile, "");
 
                 if (File.Exists(tempBatchFile))
                 {
@@ -680,10 +680,10 @@ namespace ObsaVan.ViewModels
                     }
 
                     // Reset Firefox settings
-                    ResetFirefoxProxy();
+                    ManageRoationResidentalProxyViewModel.ResetFirefoxProxy();
 
                     // Reset Chrome settings
-                    ResetChromeProxy();
+                    ManageRoationResidentalProxyViewModel.ResetChromeProxy();
                 });
 
                 // Sets the backing field directly, so no property change is raised here.
@@ -729,7 +729,7 @@ namespace ObsaVan.ViewModels
                 string tempBatchFile = Path.Combine(Path.GetTempPath(), "ResetNetworkCommands.bat");
                 File.WriteAllLines(tempBatchFile, networkCommands);
 
-                await ExecuteProcessSafelyAsync(tempBatchFile, "");
+                await ManageRotationResidentalDetaildViewModel.ExecuteProcessSafelyAsync(tempBatchFile, "");
 
                 if (File.Exists(tempBatchFile))
                 {
@@ -761,8 +761,8 @@ namespace ObsaVan.ViewModels
                     }
 
                     // Reset browsers
-                    ResetFirefoxProxy();
-                    ResetChromeProxy();
+                    ManageRoationResidentalProxyViewModel.ResetFirefoxProxy();
+                    ManageRoationResidentalProxyViewModel.ResetChromeProxy();
                 });
 
                 _isSystemProxyEnabled = false;

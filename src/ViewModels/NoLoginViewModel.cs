@@ -40,7 +40,7 @@ namespace ObsaVan.ViewModels
             }
 
             // Kiểm tra số lượng proxy
-            string[] proxyLines = ProxyListText.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string[] proxyLines = ProxyListText.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             // The 100-proxy limit is checked on the raw line count before format validation. Any
             // line that fails the regex below rejects the whole import.
             if (proxyLines.Length > 100)
@@ -82,6 +82,7 @@ namespace ObsaVan.ViewModels
                 {
                     await AutoCheckPingForNewProxies(addedProxies);
                 }
+                SaveProxyListToSession();
 
 
                 // Thêm phần gửi dữ liệu analytics sau khi import thành công
@@ -412,8 +413,7 @@ namespace ObsaVan.ViewModels
                 // Called by hand because the handlers were detached while the items were removed.
                 UpdateSelectAllState(); // Chỉ cập nhật một lần sau khi hoàn tất xóa
 
-                // The session is saved after removal so deleted proxies do not come back. The
-                // single-proxy DeleteProxy path does not make this call.
+                // The session is saved after removal so deleted proxies do not come back.
                 SaveProxyListToSession();
 
                 MessageBox.Show($"Đã xóa thành công {selectedProxies.Count} proxy.",
@@ -470,8 +470,8 @@ namespace ObsaVan.ViewModels
                 // Ngắt kết nối tất cả ứng dụng đang sử dụng proxy này
                 if (!string.IsNullOrEmpty(proxy.ForwardPort))
                 {
-                    // Forwarders and listeners are keyed by IP and PortProtocol, not by Port.
-                    string proxyKey = $"{proxy.Proxy}:{proxy.PortProtocol}";
+                    // Forwarders and listeners are keyed by IP and Port, as StartProxyForwardingAsync stores them.
+                    string proxyKey = $"{proxy.Proxy}:{proxy.Port}";
 
                     // Dừng và xóa proxy forwarder
                     if (_activeForwarders.ContainsKey(proxyKey))
@@ -509,7 +509,7 @@ namespace ObsaVan.ViewModels
                 if (proxy.State == "ALL PC" && IsSystemProxyEnabled)
                 {
                     // Tắt chế độ system proxy
-                    DisableForwardSystem(typee);
+                    DisableForwardSystem("delete");
                 }
 
                 // Xóa bất kỳ tham chiếu nào đến proxy này trong các dictionary map
@@ -524,7 +524,7 @@ namespace ObsaVan.ViewModels
                 }
 
                 // Xóa cấu hình proxy đã lưu
-                foreach (var configKey in _savedProxyConfigurations.Where(kv => kv.Value.ProxyId == proxy.UId).Select(kv => kv.Key).ToList())
+                foreach (var configKey in _savedProxyConfigurations.Where(kv => kv.Value.ProxyUID == proxy.UId).Select(kv => kv.Key).ToList())
                 {
                     _savedProxyConfigurations.Remove(configKey);
                 }
@@ -558,6 +558,7 @@ namespace ObsaVan.ViewModels
 
                 // Xóa proxy khỏi danh sách
                 ProxyItems.Remove(proxy);
+                SaveProxyListToSession();
 
                 try
                 {

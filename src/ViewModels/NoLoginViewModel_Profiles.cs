@@ -68,7 +68,7 @@ namespace ObsaVan.ViewModels
                                 // already computed.
                                 if (hasProfileName | hasAccountName)
                                 {
-                                    string displayName = GetProfileDisplayName(data, "Default");
+                                    string displayName = ManageRoationResidentalProxyViewModel.GetProfileDisplayName(data, "Default");
                                     // Each entry pairs the display name (Key, shown and searched)
                                     // with the profile folder name (Value, returned to the
                                     // caller).
@@ -97,7 +97,7 @@ namespace ObsaVan.ViewModels
                                     bool hasAccountName = data != null && data.account_info != null && data.account_info.Count > 0 && data.account_info[0].full_name != null;
                                     if (hasProfileName | hasAccountName)
                                     {
-                                        string displayName = GetProfileDisplayName(data, folderName);
+                                        string displayName = ManageRoationResidentalProxyViewModel.GetProfileDisplayName(data, folderName);
                                         profiles.Add(new KeyValuePair<string, string>(displayName, folderName));
                                     }
                                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -48,18 +49,23 @@ namespace ObsaVan.Views
                 e.Handled = true;
             }
         }
-        public void Cleanup()
+        public async Task Cleanup()
         {
             // The system forward is disabled only when one is active, so closing without a forward
             // does nothing.
             if (ProxyManager.CurrentSystemProxyItem != null && _viewModel != null)
             {
-                _viewModel.DisableForwardSystem("");
+                await _viewModel.DisableForwardSystem_NoLoginAsync("");
             }
         }
         public void OnApplicationExit()
         {
             _viewModel?.OnApplicationExit();
+        }
+
+        private void Login_Click(object sender, RoutedEventArgs e)
+        {
+            TriggerNavigateToLogin();
         }
 
         public void TriggerNavigateToLogin()

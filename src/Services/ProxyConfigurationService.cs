@@ -16,8 +16,8 @@ namespace ObsaVan.Services
     public class ProxyConfigurationService : INotifyPropertyChanged
     {
         private static ProxyConfigurationService _instance;
-        private Dictionary<string, ProxyForwardConfigg> _savedProxyConfigurations;
-        private Dictionary<string, string> _temporaryForwardPorts;
+        internal Dictionary<string, ProxyForwardConfigg> _savedProxyConfigurations;
+        internal Dictionary<string, string> _temporaryForwardPorts;
 
         /// <summary>
         /// Created on first access.

@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 using ObsaVan.Commands;
 using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
+using CountryInfo = ObsaVan.Models.ManageRoationResidentalProxyModel.CountryInfo;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels
@@ -30,6 +31,7 @@ namespace ObsaVan.ViewModels
         private DomainProfile _selectedDomain;
         private ProxyItem _proxy;
         private List<CityOption> _filteredCities;
+        private CityOption _selectedCity;
         private string _selectedProtocol = "HTTP";
         private int _quantity = 1;
         private int _rotationTypeIndex = 0;
@@ -54,9 +56,33 @@ namespace ObsaVan.ViewModels
                     // FlagUrl depends on the selected country, so its binding is refreshed here as
                     // well.
                     OnPropertyChanged("FlagUrl");
+                    FilteredCities = value?.Cities?.Options;
+                    SelectedCity = null;
                 }
             }
         }
+
+        public string FlagUrl => SelectedCountry?.FlagUrl;
+
+        /// <summary>
+        /// The countries of the package, as the detail page read them.
+        /// </summary>
+        public List<CountryInfo> AvailableCountries => ManageRotationResidentalDetaildViewModel.LastViewModel?.FilteredCountries;
+
+        public CityOption SelectedCity
+        {
+            get => _selectedCity;
+            set
+            {
+                _selectedCity = value;
+                OnPropertyChanged("SelectedCity");
+            }
+        }
+
+        /// <summary>
+        /// 0 up to 115000 VND, 1 up to 159000, 2 above: which stick-time choice the page shows.
+        /// </summary>
+        public int PriceTier => Proxy == null || Proxy.Price <= 115000 ? 0 : Proxy.Price <= 159000 ? 1 : 2;
 
         public ObservableCollection<DomainProfile> AvailableDomains { get; }
 
@@ -324,9 +350,8 @@ namespace ObsaVan.ViewModels
             }
 
             string countryCode = SelectedCountry.Code;
-            // Only the first entry of FilteredCities is sent; with no cities an empty code goes
-            // out.
-            string cityCode = FilteredCities?.FirstOrDefault()?.Code ?? "";
+            // The chosen city; with none an empty code goes out.
+            string cityCode = SelectedCity?.Code ?? "";
             string protocol = SelectedProtocol.ToUpper();
 
             string url = $"{SelectedDomain.ApiBaseUrl}/proxy/dan-cu-xoay-ip/actions";

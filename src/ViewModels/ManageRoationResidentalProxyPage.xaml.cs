@@ -35,7 +35,7 @@ namespace ObsaVan.ViewModels
 public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChanged, IProxyViewModel 
     {   
 
-    private void ResetFirefoxProxy()
+    internal static void ResetFirefoxProxy()
         {
             try
             {
@@ -111,7 +111,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
             {
             }
         }
-         private void ResetChromeProxy()
+         internal static void ResetChromeProxy()
         {
             try
             {
@@ -957,9 +957,9 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                             @"Mozilla\Firefox");
                         
-                        // Assume default profile is profileName.default
+                        // An existing profile folder of that name, else profileName.default as the launch made it
                         string firefoxProfileDir = profileName.Replace(" ", "").Replace(".", "");
-                        string firefoxProfilePath = Path.Combine(firefoxDir, "Profiles", firefoxProfileDir + ".default");
+                        string firefoxProfilePath = Directory.Exists(Path.Combine(firefoxDir, "Profiles", profileName)) ? Path.Combine(firefoxDir, "Profiles", profileName) : Path.Combine(firefoxDir, "Profiles", firefoxProfileDir + ".default");
                             
                         string prefsFile = Path.Combine(firefoxProfilePath, "user.js");
                         

@@ -349,10 +349,10 @@ namespace ObsaVan.ViewModels
         }
 
         /// <summary>
-        /// This method is async void, so the exception rethrown by the outer catch is raised on the
-        /// calling synchronization context and cannot be awaited or caught by the caller.
+        /// Runs synchronously, so the exception rethrown by the outer catch reaches the caller's
+        /// catch.
         /// </summary>
-        public async void LaunchChromeWithProxy(string browser, string profile, string proxyType, string proxyAddress)
+        public void LaunchChromeWithProxy(string browser, string profile, string proxyType, string proxyAddress)
         {
             try
             {
@@ -441,7 +441,8 @@ namespace ObsaVan.ViewModels
                     // The folder name drops spaces and dots before adding the suffix: "Work 1.2"
                     // becomes "Work12.default". Two profile names that differ only in spaces or
                     // dots therefore share one folder.
-                    string profileFolderName = profile.Replace(" ", "").Replace(".", "") + ".default";
+                    // An existing profile folder, as "List Profiles" offers, is used as it is.
+                    string profileFolderName = Directory.Exists(Path.Combine(firefoxDataPath, "Profiles", profile)) ? profile : profile.Replace(" ", "").Replace(".", "") + ".default";
                     string profileFolderPath = Path.Combine(firefoxDataPath, "Profiles", profileFolderName);
 
                     if (File.Exists(profilesIniPath))
@@ -538,10 +539,10 @@ namespace ObsaVan.ViewModels
                     // debug_log.txt is a relative path, so it lands in the process's current
                     // working directory and is overwritten on every Firefox launch.
                     File.WriteAllText("debug_log.txt", "user.js path: " + userJsPath + "\nContent:\n" + File.ReadAllText(userJsPath));
-                    // -no-remote and -new-instance start a separate Firefox process for the named
-                    // profile, instead of handing the request to a Firefox window that is already
-                    // running.
-                    browserArgs = $"-P \"{profile}\" -no-remote -new-instance";
+                    // -no-remote and -new-instance start a separate Firefox process for that
+                    // profile folder, instead of handing the request to a Firefox window that is
+                    // already running.
+                    browserArgs = $"-profile \"{profileFolderPath}\" -no-remote -new-instance";
                 }
 
                 // The install path is checked only after the profile files have been written, so a

@@ -13,6 +13,7 @@ using ObsaVan.Models;
 using System.Windows;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using static ObsaVan.ViewModels.ManageRotationResidentalDetaildViewModel;
 
 namespace ObsaVan.ViewModels
 {

@@ -395,7 +395,7 @@ namespace ObsaVan.ViewModels
                                 var client = await listener.AcceptTcpClientAsync();
                                 _ = HandleClientAsync(client, ipAddress, proxyPortNum, username, password);
                             }
-                            catch (ObjectDisposedException)
+                            catch (Exception) when (!listener.Server.IsBound)
                             {
                                 break; // Socket đã bị đóng, thoát vòng lặp
                             }
@@ -474,8 +474,8 @@ namespace ObsaVan.ViewModels
                     proxy.ForwardPort = localPort.ToString();
 
                     // Lưu cấu hình cho proxy tạm thời
-                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
-                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
+                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
+                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
 
                     // Cập nhật CredentialsList
                     var existingProxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
@@ -493,8 +493,8 @@ namespace ObsaVan.ViewModels
                     proxy.ForwardPort = localPort.ToString();
 
                     // Lưu cấu hình cho proxy tạm thời
-                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
-                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
+                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
+                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
 
                     // Cập nhật CredentialsList
                     var existingProxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
@@ -515,8 +515,8 @@ namespace ObsaVan.ViewModels
                     proxy.ForwardPort = localPort.ToString();
 
                     // Lưu cấu hình cho proxy tạm thời
-                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
-                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, profileKey: browserProfileKey, permanent: false);
+                    await ProxyConfigurationService.Instance.SaveProxyConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
+                    await ProxyConfigurationService.Instance.SaveProxyTemporaryConfiguration(proxy, localPort, browserProfileKey: browserProfileKey, isSystemWide: false);
 
                     // Cập nhật CredentialsList
                     var existingProxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
@@ -543,9 +543,9 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                // Every exception in this method is shown with this message, not only bind
-                // conflicts.
-                MessageBox.Show("Port để foward đã tồn tại : "+ex.Message);
+                // Every exception in this method is rethrown with this message, not only bind
+                // conflicts, so callers leave the proxy unmarked and show it.
+                throw new Exception("Port để foward đã tồn tại : "+ex.Message);
             }
         }
         /// <summary>
@@ -588,7 +588,7 @@ namespace ObsaVan.ViewModels
         /// clients are disposed when this method ends, whether relaying finishes or an exception is
         /// caught.
         /// </summary>
-        private async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password)
+        internal async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password)
         {
             using (localClient)
             using (var proxyClient = new TcpClient())
@@ -789,7 +789,7 @@ namespace ObsaVan.ViewModels
         /// can bind it right now; the probe listener is always stopped, so another process can
         /// still take the port before it is used.
         /// </summary>
-        private List<int> FindAvailablePorts()
+        internal List<int> FindAvailablePorts()
         {
             List<int> availablePorts = new List<int>();
             var usedPorts = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Select(endpoint => endpoint.Port).ToList();
@@ -843,14 +843,14 @@ namespace ObsaVan.ViewModels
 
             // Update the current proxy's state if needed
             var proxyInfo = currentProxy?.FullCredential;
-            var proxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxyInfo);
+            var proxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxyInfo) ?? currentProxy;
             if (proxy != null)
             {
                 // A proxy with a real forward port keeps "Only Port"; one with none or "N/A"
                 // becomes "Free".
                 proxy.State = !string.IsNullOrEmpty(proxy.ForwardPort) && proxy.ForwardPort != "N/A"
                     ? "Only Port" : "Free";
-                proxy.IsUsed = false;
+                proxy.IsUsed = proxy.State == "Only Port";
             }
 
             // Clear reference to current proxy
@@ -866,7 +866,7 @@ namespace ObsaVan.ViewModels
         /// <summary>
         /// True only when the current Windows identity is in the built-in Administrators role.
         /// </summary>
-        private bool IsRunningAsAdmin()
+        internal static bool IsRunningAsAdmin()
         {
             using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent())
             {

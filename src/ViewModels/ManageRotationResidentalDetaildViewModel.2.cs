@@ -14,6 +14,7 @@ using ObsaVan.Models;
 using Microsoft.AppCenter.Analytics;
 using CommunityToolkit.Mvvm.Messaging;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
+using static ObsaVan.ViewModels.ManageRoationResidentalProxyViewModel;
 
 namespace ObsaVan.ViewModels
 {
@@ -175,7 +176,7 @@ namespace ObsaVan.ViewModels
                     {
                          // The forwarding runs off the UI thread; if it throws, the state changes
                          // below are skipped and the error is shown in the catch at the end.
-                         await StartProxyForwardingAsync(proxy, selectedPort, status);
+                         await GetSharedViewModel().StartProxyForwardingAsync(proxy, selectedPort, status);
                         // ✅ CRITICAL FIX: Update all proxy sources on background thread
                         proxy.ForwardPort = selectedPort.ToString();
                         proxy.State = "Only Port";
@@ -272,7 +273,7 @@ namespace ObsaVan.ViewModels
                 TcpClient client = await listener.AcceptTcpClientAsync();
                 // HandleClientAsync is not awaited, so each client is served concurrently while
                 // the loop goes straight back to accepting.
-                HandleClientAsync(client, ipAddress, proxyPort, username, password);
+                GetSharedViewModel().HandleClientAsync(client, ipAddress, proxyPort, username, password);
             }
         }
     }

@@ -47,18 +47,16 @@ namespace ObsaVan.ViewModels
                     _proxyForwardMapping[newProxy.FullCredential] = forwardPort;
                 }
 
-                if (_appProxyMappings.ContainsKey(oldFullCredential))
+                // App and browser mappings are keyed by application path and "Browser|profile";
+                // the credential is the last part of their value.
+                foreach (var appPath in _appProxyMappings.Keys.Where(k => _appProxyMappings[k].EndsWith("|" + oldFullCredential)).ToList())
                 {
-                    string appName = _appProxyMappings[oldFullCredential];
-                    _appProxyMappings.Remove(oldFullCredential);
-                    _appProxyMappings[newProxy.FullCredential] = appName;
+                    _appProxyMappings[appPath] = _appProxyMappings[appPath].Replace("|" + oldFullCredential, "|" + newProxy.FullCredential);
                 }
 
-                if (_browserProfileProxyMappings.ContainsKey(oldFullCredential))
+                foreach (var profileKey in _browserProfileProxyMappings.Keys.Where(k => _browserProfileProxyMappings[k].EndsWith("|" + oldFullCredential)).ToList())
                 {
-                    string profileName = _browserProfileProxyMappings[oldFullCredential];
-                    _browserProfileProxyMappings.Remove(oldFullCredential);
-                    _browserProfileProxyMappings[newProxy.FullCredential] = profileName;
+                    _browserProfileProxyMappings[profileKey] = _browserProfileProxyMappings[profileKey].Replace("|" + oldFullCredential, "|" + newProxy.FullCredential);
                 }
 
                 // Di chuyển cấu hình proxy app profile
@@ -69,7 +67,7 @@ namespace ObsaVan.ViewModels
                     _proxyProfileForwardMapping[newProxy.FullCredential] = profileForwarding;
                 }
 
-                // Di chuyển port tạm thời (static)
+                // Di chuyển port tạm thời
                 if (_temporaryForwardPorts.ContainsKey(oldFullCredential))
                 {
                     string port = _temporaryForwardPorts[oldFullCredential];
@@ -97,7 +95,7 @@ namespace ObsaVan.ViewModels
         /// <summary>
         /// Chuyển port forwarding từ proxy cũ sang mới.
         /// </summary>
-        private async Task TransferProxyForwarding(ProxyCredential oldProxy, ProxyCredential newProxy, string forwardPort)
+        private async Task TransferProxyForwarding(string oldFullCredential, ProxyCredential newProxy, string forwardPort)
         {
             try
             {
@@ -106,7 +104,7 @@ namespace ObsaVan.ViewModels
                 newProxy.ForwardPort = forwardPort;
 
                 // Di chuyển ánh xạ port forwarding
-                if (_proxyForwardMapping.ContainsKey(oldProxy.FullCredential))
+                if (_proxyForwardMapping.ContainsKey(oldFullCredential))
                 {
                     // Unlike AddNewProxyMappings, entries under the old key are copied and not
                     // removed here.
@@ -114,16 +112,19 @@ namespace ObsaVan.ViewModels
                 }
 
                 // Di chuyển ánh xạ ứng dụng
-                if (_appProxyMappings.ContainsKey(oldProxy.FullCredential))
+                if (_appProxyMappings.ContainsKey(oldFullCredential))
                 {
-                    _appProxyMappings[newProxy.FullCredential] = _appProxyMappings[oldProxy.FullCredential];
+                    _appProxyMappings[newProxy.FullCredential] = _appProxyMappings[oldFullCredential];
                 }
 
                 // Di chuyển ánh xạ browser profile
-                if (_browserProfileProxyMappings.ContainsKey(oldProxy.FullCredential))
+                if (_browserProfileProxyMappings.ContainsKey(oldFullCredential))
                 {
-                    _browserProfileProxyMappings[newProxy.FullCredential] = _browserProfileProxyMappings[oldProxy.FullCredential];
+                    _browserProfileProxyMappings[newProxy.FullCredential] = _browserProfileProxyMappings[oldFullCredential];
                 }
+
+                // The port forwards again, now to the new credential.
+                await GetSharedViewModel().StartProxyForwardingAsync(newProxy, int.Parse(forwardPort), "Reconnect");
 
                 // Lưu cập nhật ánh xạ
                 SaveMappingsToFile();

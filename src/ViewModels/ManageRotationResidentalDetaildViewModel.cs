@@ -20,6 +20,7 @@ using ObsaVan.Models;
 using ObsaVan.Services;
 using ObsaVan.Views;
 using CommunityToolkit.Mvvm.Messaging;
+using static ObsaVan.ViewModels.ManageRoationResidentalProxyViewModel;
 
 namespace ObsaVan.ViewModels;
 
@@ -48,7 +49,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
 
             if (oldProxy != null)
             {
-                var viewModel = new ManageRoationResidentalProxyViewModel();
+                var viewModel = GetSharedViewModel();
                 await viewModel.DisableForwardSystemAsyncc();
                 // The pause gives the previous reset time to settle before the next disable or
                 // start runs.
@@ -334,7 +335,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
                 // fully free.
                 currentProxy.State = !string.IsNullOrEmpty(currentProxy.ForwardPort) && currentProxy.ForwardPort != "N/A"
                     ? "Only Port" : "Free";
-                currentProxy.IsUsed = false;
+                currentProxy.IsUsed = currentProxy.State == "Only Port";
             }
             ProxyManager.CurrentSystemProxyy = null;
 
@@ -432,7 +433,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     /// Waits at most 3 seconds, then kills the process; start and kill errors are ignored, so
     /// callers get no signal of failure.
     /// </summary>
-    private void ExecuteProcessSafely(string fileName, string arguments)
+    internal static void ExecuteProcessSafely(string fileName, string arguments)
     {
         try
         {
@@ -470,7 +471,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     /// Only an existing Default profile Preferences file is edited; other keys are kept, and
     /// nothing is written if the file is missing.
     /// </summary>
-    private void SetupChromeProxy(string proxyServer)
+    internal static void SetupChromeProxy(string proxyServer)
     {
         try
         {
@@ -523,7 +524,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     /// Every profile folder gets its own user.js, which is rewritten completely each time, not
     /// merged.
     /// </summary>
-    private void SetupFirefoxProxy(string proxyAddress, string proxyPort, string username, string password)
+    internal static void SetupFirefoxProxy(string proxyAddress, string proxyPort, string username, string password)
     {
         try
         {
@@ -760,7 +761,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     /// The blocking wait runs on a pool thread so the UI thread stays responsive; after 3 seconds
     /// the process is killed and all errors are ignored.
     /// </summary>
-    private async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
+    internal static async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
     {
         try
         {

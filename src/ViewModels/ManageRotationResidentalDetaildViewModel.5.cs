@@ -66,24 +66,9 @@ namespace ObsaVan.ViewModels
             set { _isChangingIp = value; OnPropertyChanged(); }
         }
 
-        // The page's view of the process-wide slots of ProxyManager.
-        public Proxy CurrentSystemProxy
-        {
-            get => ProxyManager.CurrentSystemProxy;
-            set => ProxyManager.CurrentSystemProxy = value;
-        }
-
-        public ProxyCredential CurrentSystemProxyy
-        {
-            get => ProxyManager.CurrentSystemProxyy;
-            set => ProxyManager.CurrentSystemProxyy = value;
-        }
-
-        public ProxyNoLogin CurrentSystemProxyItem
-        {
-            get => ProxyManager.CurrentSystemProxyItem;
-            set => ProxyManager.CurrentSystemProxyItem = value;
-        }
+        public Proxy CurrentSystemProxy { get; set; }
+        public ProxyCredential CurrentSystemProxyy { get; set; }
+        public ProxyNoLogin CurrentSystemProxyItem { get; set; }
 
         /// <summary>
         /// host:port of the credential that fakes the whole PC, if it is one of this package's.

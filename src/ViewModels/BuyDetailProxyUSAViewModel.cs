@@ -1,6 +1,8 @@
 using ObsaVan.Commands;
 using ObsaVan.Models;
 using static ObsaVan.Models.DatacenterUnlimitedBandwidthModel;
+using Prices = ObsaVan.Models.DatacenterUnlimitedBandwidthModel.Prices;
+using BuyProxyResponse = ObsaVan.Models.ManageRoationResidentalProxyModel.ProxyResponse;
 using ObsaVan.Views;
 using System;
 using System.Collections.Generic;
@@ -193,12 +195,25 @@ namespace ObsaVan.ViewModels
         /// Returns null when no MainScreen window is open or its DataContext is not a
         /// MainScreenViewModel. Callers treat null or empty as not signed in.
         /// </summary>
-        private string GetAuthToken()
+        internal static string GetAuthToken()
         {
             var mainWindow = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault();
             var vm = mainWindow?.DataContext as MainScreenViewModel;
             return vm?.AccessToken;
         }
+        /// <summary>
+        /// The API of the domain chosen in the main window, or the default domain.
+        /// </summary>
+        internal static string GetApiBaseUrl()
+        {
+            var mainWindow = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault();
+            var vm = mainWindow?.DataContext as MainScreenViewModel;
+            return (vm?.SelectedDomain ?? DomainManager.GetDefaultDomain()).ApiBaseUrl;
+        }
+        /// <summary>
+        /// The product segment of the order URLs; the other order screens derive from this one.
+        /// </summary>
+        protected virtual string ProductSegment => "backconnect-residential";
         public ObservableCollection<string> PricesList { get; set; } = new ObservableCollection<string>();
         public string SelectedProtocol { get; set; } = "http";
         public List<string> Protocols { get; } = new List<string>();
@@ -224,10 +239,10 @@ namespace ObsaVan.ViewModels
             if (protocols != null)
                 Protocols.AddRange(protocols);
 
-            // With no cities, one placeholder City is shown whose Location is that text. An order
-            // placed in this state sends the placeholder as the network value.
+            // With no cities, one placeholder City is shown whose Name is that text. An order
+            // placed in this state sends "random" as the network value.
             Locations = (cities == null || !cities.Any())
-                ? new ObservableCollection<City> { new City { Location = "Không có dữ liệu" } }
+                ? new ObservableCollection<City> { new City { Name = "Không có dữ liệu" } }
                 : new ObservableCollection<City>(cities);
             SelectedCity = Locations.FirstOrDefault();
 
@@ -235,8 +250,7 @@ namespace ObsaVan.ViewModels
             OnPropertyChanged(nameof(SelectedCity));
         }
         /// <summary>
-        /// Always builds a fresh BuyProxyUSAViewModel for the list page instead of going back to an
-        /// earlier instance.
+        /// Goes back to the list page that CreateListView builds.
         /// </summary>
         private void NavigateBack()
         {
@@ -247,11 +261,19 @@ namespace ObsaVan.ViewModels
                 return;
             }
             mainWindow.ProxyPages.Children.Clear();
+            mainWindow.ProxyPages.Children.Add(CreateListView());
+        }
+        /// <summary>
+        /// Always builds a fresh BuyProxyUSAViewModel for the list page instead of going back to an
+        /// earlier instance.
+        /// </summary>
+        protected virtual UIElement CreateListView()
+        {
             var buyProxyUSAView = new BuyProxyUSAView
             {
                 DataContext = new BuyProxyUSAViewModel()
             };
-            mainWindow.ProxyPages.Children.Add(buyProxyUSAView);
+            return buyProxyUSAView;
         }
         /// <summary>
         /// Adds entries in daily, weekly, monthly order, and only those with a value. The first one
@@ -294,7 +316,7 @@ namespace ObsaVan.ViewModels
                      MessageBoxImage.Warning);
                     return;
                 }
-                string url = "https://api.fenmezo.com/proxy/backconnect-residential/create";
+                string url = GetApiBaseUrl() + "/proxy/" + ProductSegment + "/create";
                 using (var client = new HttpClient())
                 {
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -362,7 +384,7 @@ namespace ObsaVan.ViewModels
         {
             try
             {
-                string url = "https://api.fenmezo.com/proxy/backconnect-residential/actions";
+                string url = GetApiBaseUrl() + "/proxy/" + ProductSegment + "/actions";
 
                 using (var client = new HttpClient())
                 {

@@ -219,7 +219,7 @@ namespace ObsaVan.ViewModels
                         MessageBoxImage.Warning);
                     return;
                 }
-                string url = "https://api.fenmezo.com/proxy/dan-cu-viet-nam/plans";
+                string url = BuyDetailProxyUSAViewModel.GetApiBaseUrl() + "/proxy/dan-cu-viet-nam/plans";
                 // The shared client gains one more Accept header on each call, because
                 // DefaultRequestHeaders.Add appends rather than replaces.
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);

@@ -11,8 +11,7 @@ namespace ObsaVan.Views
         }
 
         /// <summary>
-        /// Only RS2 reloads its list. Choosing RS1 changes SelectedPlanCode without calling
-        /// LoadDataByPlanCode.
+        /// Each radio button reloads the list of its own plan code.
         /// </summary>
         private void RS1RadioButton_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
@@ -21,6 +20,7 @@ namespace ObsaVan.Views
                 viewModel.SelectedPlanCode = "RS1";
                 // Radio buttons that are not in the same group are unchecked by hand.
                 RS2RadioButton.IsChecked = false; // Unselect RS2
+                viewModel.LoadDataByPlanCode(viewModel.SelectedPlanCode); // Refresh the list
             }
         }
 

@@ -4,7 +4,10 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Input;
 using Newtonsoft.Json.Linq;
+using ObsaVan.Commands;
+using ObsaVan.Enum;
 using ObsaVan.Models;
 using ObsaVan.Services;
 using ObsaVan.Views;
@@ -26,7 +29,21 @@ namespace ObsaVan.ViewModels
         public MainScreenViewModel()
         {
             SelectedDomain = DomainManager.GetDefaultDomain();
+            BuyDatacenterProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxy(new BuyProxyViewModel())));
+            BuyStaticResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyIPstatic()));
+            BuyVietNamResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyDanCuVietNam()));
+            BuyUSAProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyUSAView()));
+            BuyRotatingDatacenterProxyCommand = new RelayCommand<object>(_ =>
+                ShowPage(new ProxyxoayDatacenterUnlimitedBandwidth(BuyProxyType.DatacenterProxyXoay)));
+            BuyRotationResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyRotationResidentialProxy()));
         }
+
+        public ICommand BuyDatacenterProxyCommand { get; }
+        public ICommand BuyStaticResidentialProxyCommand { get; }
+        public ICommand BuyVietNamResidentialProxyCommand { get; }
+        public ICommand BuyUSAProxyCommand { get; }
+        public ICommand BuyRotatingDatacenterProxyCommand { get; }
+        public ICommand BuyRotationResidentialProxyCommand { get; }
 
         public string AccessToken { get; set; }
 

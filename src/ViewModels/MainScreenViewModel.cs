@@ -29,6 +29,8 @@ namespace ObsaVan.ViewModels
         public MainScreenViewModel()
         {
             SelectedDomain = DomainManager.GetDefaultDomain();
+            ManageRotationResidentialProxyCommand = new RelayCommand<object>(_ =>
+                ShowPage(new ManageRoationResidentalProxy(new ManageRoationResidentalProxyViewModel())));
             BuyDatacenterProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxy(new BuyProxyViewModel())));
             BuyStaticResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyIPstatic()));
             BuyVietNamResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyDanCuVietNam()));
@@ -38,6 +40,7 @@ namespace ObsaVan.ViewModels
             BuyRotationResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyRotationResidentialProxy()));
         }
 
+        public ICommand ManageRotationResidentialProxyCommand { get; }
         public ICommand BuyDatacenterProxyCommand { get; }
         public ICommand BuyStaticResidentialProxyCommand { get; }
         public ICommand BuyVietNamResidentialProxyCommand { get; }

@@ -62,8 +62,8 @@ namespace ObsaVan.Views
 
         private void ConfirmRenew(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("Gia hạn thành công!");
-            this.Close();
+            // The view model renews and closes the window once the server confirms.
+            (DataContext as RenewProxyViewModel)?.RenewCommand.Execute(null);
         }
 
         private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -11,7 +11,7 @@ namespace ObsaVan.ViewModels
 {
     public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChanged, IProxyViewModel
     {
-        string GetProfileDisplayName(dynamic jsonObject, string dirName)
+        internal static string GetProfileDisplayName(dynamic jsonObject, string dirName)
         {
             // The folder name stays the result when both names are empty.
             string profileDisplayName = dirName;

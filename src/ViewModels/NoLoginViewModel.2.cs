@@ -485,7 +485,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password)
+        internal async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password)
         {
             using (localClient)
             using (TcpClient proxyClient = new TcpClient())
@@ -614,7 +614,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private List<int> FindAvailablePorts()
+        internal List<int> FindAvailablePorts()
         {
             var availablePorts = new List<int>();
             var usedPorts = IPGlobalProperties.GetIPGlobalProperties()

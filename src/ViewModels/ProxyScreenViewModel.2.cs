@@ -334,9 +334,8 @@ namespace ObsaVan.ViewModels
             foreach (var mapping in _appProxyMappings)
             {
                 var parts = mapping.Value.Split('|');
-                // The guard only checks for at least 2 fields, but indexes 2 and 3 are read below.
-                // A value must therefore carry all four fields.
-                if (parts.Length >= 2)
+                // Indexes 2 and 3 are read below, so a value without all four fields is skipped.
+                if (parts.Length >= 4)
                 {
                     AppProxyMappingsDisplay.Add(new AppProxyMapping
                     {
@@ -362,9 +361,8 @@ namespace ObsaVan.ViewModels
             {
                 var keyParts = mapping.Key.Split('|');
                 var valueParts = mapping.Value.Split('|');
-                // Only 2 fields are guaranteed by this check. Index 2 has a fallback to "", but
-                // indexes 3 to 5 are read unconditionally, so stored values need all six fields.
-                if (keyParts.Length >= 2 && valueParts.Length >= 2)
+                // Indexes 3 to 5 are read below, so a value without all six fields is skipped.
+                if (keyParts.Length >= 2 && valueParts.Length >= 6)
                 {
                     BrowserProfileMappingsDisplay.Add(new BrowserProfileMapping
                     {
@@ -541,7 +539,9 @@ namespace ObsaVan.ViewModels
                             "Mozilla\\Firefox");
 
                         string profileFolder = profileName.Replace(" ", "").Replace(".", "");
-                        string profilePath = Path.Combine(Path.Combine(profilesIniPath, "Profiles", $"{profileFolder}.default"), "user.js");
+                        // A profile picked from the list is the real folder name; a typed name got a "<name>.default" folder.
+                        string profileDirectory = Path.Combine(profilesIniPath, "Profiles", profileName);
+                        string profilePath = Path.Combine(Directory.Exists(profileDirectory) ? profileDirectory : Path.Combine(profilesIniPath, "Profiles", $"{profileFolder}.default"), "user.js");
 
                         if (File.Exists(profilePath))
                         {
@@ -672,7 +672,7 @@ namespace ObsaVan.ViewModels
                             // The mapping is saved in memory before launch. If the launch throws,
                             // the entry stays in memory but is not saved to file, and the window
                             // stays open.
-                            LaunchApplicationWithProxy(appPath, proxyAddress, proxyType);
+                            await LaunchApplicationAsync(appPath, proxyType, proxyAddress);
 
                             // Lưu file và cập nhật UI
                             SaveMappingsToFile();

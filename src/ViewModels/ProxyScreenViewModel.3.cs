@@ -165,8 +165,8 @@ namespace ObsaVan.ViewModels
                     }
                     
                     // Launch the browser with the proxy
-                    LaunchBrowserWithProxy(browser, profile, "127.0.0.1:" + proxy.ForwardPort, proxyType);
-                    // Marked as used only after LaunchBrowserWithProxy returns without throwing.
+                    await LaunchBrowserWithProxyAsync(browser, profile, proxyType, "127.0.0.1:" + proxy.ForwardPort);
+                    // Marked as used only after LaunchBrowserWithProxyAsync returns without throwing.
                     proxy.IsUsed = true;
 
                     // Raises the change notification so views bound to Proxies pick up the new

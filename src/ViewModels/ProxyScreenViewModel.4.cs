@@ -77,7 +77,7 @@ namespace ObsaVan.ViewModels
 
                                 if (hasDefName || hasDefAccount)
                                 {
-                                    string displayNameDef = GetProfileDisplayName(pref, "Default");
+                                    string displayNameDef = ManageRoationResidentalProxyViewModel.GetProfileDisplayName(pref, "Default");
                                     profiles.Add(new KeyValuePair<string, string>(displayNameDef, "Default"));
                                 }
                             }
@@ -106,7 +106,7 @@ namespace ObsaVan.ViewModels
 
                                     if (hasName || hasAccount)
                                     {
-                                        string displayName = GetProfileDisplayName(pref, dirName);
+                                        string displayName = ManageRoationResidentalProxyViewModel.GetProfileDisplayName(pref, dirName);
                                         profiles.Add(new KeyValuePair<string, string>(displayName, dirName));
                                     }
                                 }

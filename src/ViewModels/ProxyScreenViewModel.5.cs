@@ -626,6 +626,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                     else
                     {
                         proxy.IsUsed = true;
+                        proxy.State = _forwardedProxyStates.TryGetValue(proxy.UId, out var states) ? states.Item1 : proxy.State;
                         OnPropertyChanged(nameof(Proxies));
                     }
                 }

@@ -23,14 +23,14 @@ namespace ObsaVan.ViewModels
 {
     public partial class ProxyScreenViewModel : BaseChangeIpProxy,  INotifyPropertyChanged, IProxyViewModel
     {
-        public async Task ForwardPortProxyAsync()
+        public async Task ForwardPortProxyAsync(Proxy proxy)
         {
             try
             {
                 // Tạo cửa sổ cho người dùng chọn cổng cụ thể
                 Window portSelectionWindow = new Window
                 {
-                    Title = $"Chọn cổng cho {proxy.Login}@{proxy.IpAddress}",
+                    Title = $"Chọn cổng cho {proxy.Username}@{proxy.Ip}",
                     Width = 350,
                     Height = 450,
                     WindowStartupLocation = WindowStartupLocation.CenterScreen,
@@ -80,7 +80,7 @@ namespace ObsaVan.ViewModels
 
                 TextBlock infoText = new TextBlock
                 {
-                    Text = $"IP: {proxy.Login}@{proxy.IpAddress} -> {proxy.State} -> {(string.IsNullOrEmpty(proxy.ForwardPort) ? "Chưa có port" : proxy.ForwardPort)}",
+                    Text = $"IP: {proxy.Username}@{proxy.Ip} -> {proxy.State} -> {(string.IsNullOrEmpty(proxy.ForwardPort) ? "Chưa có port" : proxy.ForwardPort)}",
                     Margin = new Thickness(10, 5, 10, 5),
                     TextWrapping = TextWrapping.Wrap,
                     FontWeight = FontWeights.Bold
@@ -268,7 +268,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        public async void LaunchBrowserWithProxyAsync(string browser, string profile, string proxyType, string proxyAddress)
+        public async Task LaunchBrowserWithProxyAsync(string browser, string profile, string proxyType, string proxyAddress)
         {
             try
             {
@@ -391,8 +391,8 @@ namespace ObsaVan.ViewModels
                             File.WriteAllText(firefoxIniPath, "[General]\nStartWithLastProfile=1\n\n");
                         }
 
-                        // Create a unique profile directory for the selected profile name
-                        string profileDirectoryName = profile.Replace(" ", "").Replace(".", "") + ".default";
+                        // A profile picked from the list is its real folder; a typed name gets its own "<name>.default" folder
+                        string profileDirectoryName = Directory.Exists(Path.Combine(firefoxProfilesPath, "Profiles", profile)) ? profile : profile.Replace(" ", "").Replace(".", "") + ".default";
                         string profileDirectory = Path.Combine(firefoxProfilesPath, "Profiles", profileDirectoryName);
 
                         // Update profiles.ini to include the new profile
@@ -490,9 +490,9 @@ namespace ObsaVan.ViewModels
 
                         // -no-remote and -new-instance start a separate Firefox process. Without
                         // them, the launch could be handed to an already running instance and open
-                        // with that instance's proxy settings. -P picks the profile by the Name
-                        // written to profiles.ini.
-                        arguments = $"-P \"{profile}\" -no-remote -new-instance";
+                        // with that instance's proxy settings. -profile opens the folder just
+                        // configured.
+                        arguments = $"-profile \"{profileDirectory}\" -no-remote -new-instance";
                         break;
                 }
 
@@ -524,7 +524,7 @@ namespace ObsaVan.ViewModels
                 {
                     string[] keyParts = browserProfileKey.Split('|');
                     string[] mappingParts = _browserProfileProxyMappings[browserProfileKey].Split('|');
-                    if (keyParts.Length >= 2 && mappingParts.Length >= 2)
+                    if (keyParts.Length >= 2 && mappingParts.Length >= 6)
                     {
                         string browser = keyParts[0];
                         string profile = keyParts[1];
@@ -533,9 +533,7 @@ namespace ObsaVan.ViewModels
                         string proxyId = mappingParts.Length > 2 ? mappingParts[2] : "";
                         // The key is "browser|profile" and the mapping value is
                         // "address|type|id|ip|…|screen name", with the address itself in
-                        // "host:port" form. Only the first two parts of each are length-checked
-                        // here, so a mapping with fewer than six parts ends in the catch below and
-                        // is shown as a message box.
+                        // "host:port" form. A mapping with fewer than six parts is not launched.
                         string proxyIP = mappingParts[3];
                         string managementScreenName = mappingParts[5];
                         string[] addressParts = proxyAddress.Split(':');
@@ -559,7 +557,7 @@ namespace ObsaVan.ViewModels
                         // The address stored in the mapping is passed straight through. The port
                         // in _temporaryForwardPorts is used only to check that forwarding is still
                         // active.
-                        LaunchBrowserWithProxy(browser, profile, proxyAddress, proxyType);
+                        await LaunchBrowserWithProxyAsync(browser, profile, proxyType, proxyAddress);
                         UpdateBrowserMappingsDisplay();
                     }
                 }

@@ -1,10 +1,15 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using ObsaVan.Commands;
 using ObsaVan.Enum;
 using ObsaVan.Models;
@@ -49,6 +54,14 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     private static readonly Dictionary<string, string> _browserProfileProxyMappings = new();
     private static readonly ObservableCollection<AppProxyMapping> _appProxyMappingsDisplay = new();
     private static readonly ObservableCollection<BrowserProfileMapping> _browserProfileMappingsDisplay = new();
+    private static readonly string MappingsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ObsaVan", "proxy_mappings.json");
+
+    // The running forwards, one per upstream proxy (ip:port); forwarding it again replaces it.
+    private readonly Dictionary<string, TcpListener> _activeListeners = new();
+    private readonly Dictionary<string, Socks5ProxyForwarder> _activeForwarders = new();
+    // The HTTP relay and the port scan of the no-login screen serve this screen too.
+    private NoLoginViewModel _relayViewModel;
 
     private Proxy _selectedProxy;
     private string _switchProtocolButtonText = "Switch Protocol";
@@ -86,14 +99,16 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
         RefreshCommand = new RelayCommand<object>(_ => LoadProxies());
         UsingForwardingCommand = new RelayCommand<object>(ExecuteUsingForwarding);
         AutoChangeProxyCommand = new RelayCommand<object>(_ => ShowAutoChangeProxyWindow());
-        CheckProxyCommand = new RelayCommand<Proxy>(async proxy => await CheckProxy(proxy));
-        RandomPortCommand = new RelayCommand<Proxy>(RandomPort);
-        ChoicePortCommand = new RelayCommand<Proxy>(ChoicePort);
-        ForwardPortCommand = new RelayCommand<Proxy>(async proxy => await ForwardPortProxyAsync(proxy));
-        AssignToApplicationCommand = new RelayCommand<Proxy>(AssignToApplication);
-        AssignToBrowserProfileCommand = new RelayCommand<Proxy>(AssignToBrowserProfile);
-        ForwardToLDPlayerCommand = new RelayCommand<Proxy>(ForwardProxyToLDPlayer);
-        SetupProxyForwardingCommand = new RelayCommand<Proxy>(SetupProxyForwarding);
+        // Row commands run on the row they are given (the context menu gives the selected one).
+        Predicate<Proxy> isRow = proxy => proxy != null;
+        CheckProxyCommand = new RelayCommand<Proxy>(async proxy => await CheckProxy(proxy), isRow);
+        RandomPortCommand = new RelayCommand<Proxy>(RandomPort, isRow);
+        ChoicePortCommand = new RelayCommand<Proxy>(ChoicePort, isRow);
+        ForwardPortCommand = new RelayCommand<Proxy>(async proxy => await ForwardPortProxyAsync(proxy), isRow);
+        AssignToApplicationCommand = new RelayCommand<Proxy>(AssignToApplication, isRow);
+        AssignToBrowserProfileCommand = new RelayCommand<Proxy>(AssignToBrowserProfile, isRow);
+        ForwardToLDPlayerCommand = new RelayCommand<Proxy>(ForwardProxyToLDPlayer, isRow);
+        SetupProxyForwardingCommand = new RelayCommand<Proxy>(SetupProxyForwarding, isRow);
         RemoveAppMappingCommand = new RelayCommand<string>(RemoveAppMapping);
         RemoveBrowserMappingCommand = new RelayCommand<string>(RemoveBrowserMapping);
         LaunchSavedBrowserCommand = new RelayCommand<string>(LaunchBrowserWithSavedProxyAsync);
@@ -102,7 +117,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
         if (proxyType == ProxyType.AllProxy)
             return;
         LoadMappingsFromFile();
-        WeakReferenceMessenger.Default.Register<ProxyUpdatedMessage>(this, (recipient, message) => LoadProxies());
+        WeakReferenceMessenger.Default.Register<ProxyUpdatedMessage>(this, (recipient, message) => ((ProxyScreenViewModel)recipient).LoadProxies());
         LoadProxies();
     }
 
@@ -261,6 +276,189 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     {
         isIPv6 = found.Contains(ProxyType.DatacenterIPv6);
         OnPropertyChanged(nameof(ProxyType));
+    }
+
+    private List<int> FindAvailablePorts()
+    {
+        return (_relayViewModel ??= new NoLoginViewModel()).FindAvailablePorts();
+    }
+
+    /// <summary>
+    /// IPv6 proxies are reached through their internal address, as the checks do.
+    /// </summary>
+    private string GetAppropriateIpAddress(Proxy proxy)
+    {
+        return proxy.IpVersion == "6" ? proxy.InternalIp : proxy.Ip;
+    }
+
+    /// <summary>
+    /// Serves 127.0.0.1:localPort as an HTTP proxy that relays to the proxy with its credentials:
+    /// an HTTP proxy through the no-login screen's relay, a SOCKS5-only proxy through
+    /// Socks5ProxyForwarder. The port is then kept for the session and saved.
+    /// </summary>
+    public async Task StartProxyForwardingAsync(Proxy proxy, int localPort, string status, string? browserProfileKey = null)
+    {
+        if (proxy == null) return;
+
+        try
+        {
+            string ipAddress = GetAppropriateIpAddress(proxy);
+            bool isSocks5 = string.IsNullOrEmpty(proxy.PortHttp);
+            int proxyPort = int.Parse(isSocks5 ? proxy.PortSocks5 : proxy.PortHttp);
+            string proxyKey = $"{ipAddress}:{proxyPort}";
+
+            if (isSocks5)
+            {
+                var forwarder = new Socks5ProxyForwarder(ipAddress, proxyPort, proxy.Username, proxy.Password);
+                await forwarder.StartAsync(localPort);
+                if (_activeForwarders.TryGetValue(proxyKey, out var oldForwarder))
+                    oldForwarder.Stop();
+                _activeForwarders[proxyKey] = forwarder;
+            }
+            else
+            {
+                var listener = new TcpListener(IPAddress.Loopback, localPort);
+                listener.Start();
+                if (_activeListeners.TryGetValue(proxyKey, out var oldListener))
+                    oldListener.Stop();
+                _activeListeners[proxyKey] = listener;
+                var relay = _relayViewModel ??= new NoLoginViewModel();
+                string username = proxy.Username, password = proxy.Password;
+                _ = Task.Run(async () =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var client = await listener.AcceptTcpClientAsync();
+                            _ = relay.HandleClientAsync(client, ipAddress, proxyPort, username, password);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine("Error in listener loop: " + ex.Message);
+                    }
+                });
+            }
+
+            proxy.ForwardPort = localPort.ToString();
+            proxy.IsUsed = true;
+            await SaveProxyTemporaryConfiguration(proxy, localPort, browserProfileKey);
+            await SaveProxyConfiguration(proxy, localPort, browserProfileKey);
+
+            if (status != "AssignTo")
+                MessageBox.Show($"Thành công forwarded tới 127.0.0.1:{localPort}");
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("Port để foward đã tồn tại : " + ex.Message);
+        }
+    }
+
+    private void SaveMappingsToFile()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(MappingsPath));
+        File.WriteAllText(MappingsPath, JsonConvert.SerializeObject(new
+        {
+            AppMappings = _appProxyMappings,
+            BrowserMappings = _browserProfileProxyMappings
+        }));
+    }
+
+    private void LoadMappingsFromFile()
+    {
+        try
+        {
+            if (File.Exists(MappingsPath))
+            {
+                var saved = JObject.Parse(File.ReadAllText(MappingsPath));
+                _appProxyMappings.Clear();
+                foreach (var mapping in saved["AppMappings"]?.ToObject<Dictionary<string, string>>() ?? new())
+                    _appProxyMappings[mapping.Key] = mapping.Value;
+                _browserProfileProxyMappings.Clear();
+                foreach (var mapping in saved["BrowserMappings"]?.ToObject<Dictionary<string, string>>() ?? new())
+                    _browserProfileProxyMappings[mapping.Key] = mapping.Value;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("Error loading proxy mappings: " + ex.Message);
+        }
+        UpdateAppMappingsDisplay();
+        UpdateBrowserMappingsDisplay();
+    }
+
+    /// <summary>
+    /// WebRTC of a Chromium profile only over the proxy; RemoveBrowserMapping takes these back out.
+    /// </summary>
+    internal static void ConfigureProfileSpecificChromeWebRTC(JObject preferences)
+    {
+        preferences["webrtc"] = new JObject
+        {
+            ["ip_handling_policy"] = "disable_non_proxied_udp",
+            ["multiple_routes_enabled"] = false
+        };
+        if (preferences["browser"] is not JObject browser)
+            preferences["browser"] = browser = new JObject();
+        if (browser["enabled_labs_experiments"] is not JArray experiments)
+            browser["enabled_labs_experiments"] = experiments = new JArray();
+        if (!experiments.Any(e => e.ToString().Contains("enable-webrtc-hide-local-ips-with-mdns")))
+            experiments.Add("enable-webrtc-hide-local-ips-with-mdns@1");
+    }
+
+    // Edge is Chromium: the same preferences.
+    internal static void ConfigureProfileSpecificEdgeWebRTC(JObject preferences)
+    {
+        ConfigureProfileSpecificChromeWebRTC(preferences);
+    }
+
+    /// <summary>
+    /// Turns WebRTC off in the Firefox profile. The launch rewrites user.js afterwards, so these
+    /// go into prefs.js, which Firefox reads at start as well.
+    /// </summary>
+    internal static void ConfigureProfileSpecificFirefoxWebRTC(string profileDirectory)
+    {
+        File.AppendAllLines(Path.Combine(profileDirectory, "prefs.js"), new[]
+        {
+            "user_pref(\"media.peerconnection.enabled\", false);",
+            "user_pref(\"media.navigator.enabled\", false);",
+            "user_pref(\"media.peerconnection.ice.default_address_only\", true);",
+            "user_pref(\"media.peerconnection.ice.no_host\", true);"
+        });
+    }
+
+    /// <summary>
+    /// Stops the whole-PC (TUN) mode through the helper named after the selected domain, and puts
+    /// the proxy it carried back to its port-only or free state.
+    /// </summary>
+    public async Task<bool> DisableForwardSystemAsync()
+    {
+        var currentProxy = ProxyManager.CurrentSystemProxy;
+
+        var fakePcClient = new ZingFakePcClient(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SelectedDomain.Name + ".exe"));
+        var progressWindow = new ProgressWindow("Đang tắt Fake All PC (TUN)...");
+        progressWindow.Show();
+        bool success = false;
+        try
+        {
+            success = await fakePcClient.StopAsync(true);
+        }
+        finally
+        {
+            progressWindow.Close();
+        }
+
+        if (currentProxy != null)
+        {
+            currentProxy.State = !string.IsNullOrEmpty(currentProxy.ForwardPort) && currentProxy.ForwardPort != "N/A"
+                ? "Only Port" : "Free";
+            currentProxy.IsUsed = false;
+        }
+        ProxyManager.CurrentSystemProxy = null;
+
+        OnPropertyChanged(nameof(Proxies));
+        WeakReferenceMessenger.Default.Send(new ProxyUpdatedMessage());
+        return success;
     }
 
     public event PropertyChangedEventHandler PropertyChanged;

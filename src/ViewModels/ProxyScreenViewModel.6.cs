@@ -323,7 +323,7 @@ namespace ObsaVan.ViewModels
 
                         // The WebRTC settings are applied to the same JObject before the single
                         // write below, so the proxy and WebRTC changes land together.
-                        ConfigureProfileSpecificChromeWebRTC(chromePreferences);
+                        ManageRoationResidentalProxyViewModel.ConfigureProfileSpecificChromeWebRTC(chromePreferences);
                         File.WriteAllText(chromePreferencesPath, chromePreferences.ToString(Formatting.None));
                         // The profile argument must match the directory name used in
                         // chromeProfilePath. Otherwise Chrome opens a different profile than the
@@ -368,7 +368,7 @@ namespace ObsaVan.ViewModels
                         else
                             edgePreferences["proxy"] = edgeProxyObject;
 
-                        ConfigureProfileSpecificEdgeWebRTC(edgePreferences);
+                        ManageRoationResidentalProxyViewModel.ConfigureProfileSpecificEdgeWebRTC(edgePreferences);
                         File.WriteAllText(edgePreferencesPath, edgePreferences.ToString(Formatting.None));
                         arguments = $"--profile-directory=\"{profile}\"";
                         break;
@@ -428,7 +428,7 @@ namespace ObsaVan.ViewModels
                         if (!Directory.Exists(profileDirectory))
                             Directory.CreateDirectory(profileDirectory);
 
-                        ConfigureProfileSpecificFirefoxWebRTC(profileDirectory);
+                        ManageRoationResidentalProxyViewModel.ConfigureProfileSpecificFirefoxWebRTC(profileDirectory);
 
                         string userJsPath = Path.Combine(profileDirectory, "user.js");
                         // The list first resets every HTTP, SSL and SOCKS host and port. The

@@ -389,45 +389,6 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     }
 
     /// <summary>
-    /// WebRTC of a Chromium profile only over the proxy; RemoveBrowserMapping takes these back out.
-    /// </summary>
-    internal static void ConfigureProfileSpecificChromeWebRTC(JObject preferences)
-    {
-        preferences["webrtc"] = new JObject
-        {
-            ["ip_handling_policy"] = "disable_non_proxied_udp",
-            ["multiple_routes_enabled"] = false
-        };
-        if (preferences["browser"] is not JObject browser)
-            preferences["browser"] = browser = new JObject();
-        if (browser["enabled_labs_experiments"] is not JArray experiments)
-            browser["enabled_labs_experiments"] = experiments = new JArray();
-        if (!experiments.Any(e => e.ToString().Contains("enable-webrtc-hide-local-ips-with-mdns")))
-            experiments.Add("enable-webrtc-hide-local-ips-with-mdns@1");
-    }
-
-    // Edge is Chromium: the same preferences.
-    internal static void ConfigureProfileSpecificEdgeWebRTC(JObject preferences)
-    {
-        ConfigureProfileSpecificChromeWebRTC(preferences);
-    }
-
-    /// <summary>
-    /// Turns WebRTC off in the Firefox profile. The launch rewrites user.js afterwards, so these
-    /// go into prefs.js, which Firefox reads at start as well.
-    /// </summary>
-    internal static void ConfigureProfileSpecificFirefoxWebRTC(string profileDirectory)
-    {
-        File.AppendAllLines(Path.Combine(profileDirectory, "prefs.js"), new[]
-        {
-            "user_pref(\"media.peerconnection.enabled\", false);",
-            "user_pref(\"media.navigator.enabled\", false);",
-            "user_pref(\"media.peerconnection.ice.default_address_only\", true);",
-            "user_pref(\"media.peerconnection.ice.no_host\", true);"
-        });
-    }
-
-    /// <summary>
     /// Stops the whole-PC (TUN) mode through the helper named after the selected domain, and puts
     /// the proxy it carried back to its port-only or free state.
     /// </summary>

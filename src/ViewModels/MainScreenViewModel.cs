@@ -29,6 +29,12 @@ namespace ObsaVan.ViewModels
         public MainScreenViewModel()
         {
             SelectedDomain = DomainManager.GetDefaultDomain();
+            ProxyIPv4Command = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterIPv4));
+            ProxyIPv6Command = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterIPv6));
+            ProxyVietNamResidentialCommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterVietNam));
+            ProxyStaticResidentialCommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterDanCuTinh));
+            ProxyRotatingDatacenterCommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterProxyXoay));
+            ProxyUSACommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.USA));
             ManageRotationResidentialProxyCommand = new RelayCommand<object>(_ =>
                 ShowPage(new ManageRoationResidentalProxy(new ManageRoationResidentalProxyViewModel())));
             BuyDatacenterProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxy(new BuyProxyViewModel())));
@@ -40,6 +46,12 @@ namespace ObsaVan.ViewModels
             BuyRotationResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyRotationResidentialProxy()));
         }
 
+        public ICommand ProxyIPv4Command { get; }
+        public ICommand ProxyIPv6Command { get; }
+        public ICommand ProxyVietNamResidentialCommand { get; }
+        public ICommand ProxyStaticResidentialCommand { get; }
+        public ICommand ProxyRotatingDatacenterCommand { get; }
+        public ICommand ProxyUSACommand { get; }
         public ICommand ManageRotationResidentialProxyCommand { get; }
         public ICommand BuyDatacenterProxyCommand { get; }
         public ICommand BuyStaticResidentialProxyCommand { get; }
@@ -81,6 +93,7 @@ namespace ObsaVan.ViewModels
         public void DashboardProxy(MainScreen window, bool loadUserData)
         {
             _mainScreen = window;
+            ShowProxyScreen(ProxyType.DatacenterIPv4);
             if (loadUserData)
             {
                 _ = LoadUserDataAsync();
@@ -122,6 +135,20 @@ namespace ObsaVan.ViewModels
             {
                 Process.Start(new ProcessStartInfo { FileName = result.DownloadUrl, UseShellExecute = true });
             }
+        }
+
+        /// <summary>
+        /// Shows a product's proxy list, reusing its cached view model as the screen's GoBack does.
+        /// </summary>
+        private void ShowProxyScreen(ProxyType proxyType)
+        {
+            string key = proxyType.ToString();
+            if (!ProxyScreenViewModel._cachedViewModels.TryGetValue(key, out var viewModel))
+            {
+                viewModel = new ProxyScreenViewModel(proxyType);
+                ProxyScreenViewModel._cachedViewModels[key] = viewModel;
+            }
+            ShowPage(new ProxyScreen(viewModel));
         }
 
         private void ShowPage(UIElement page)

@@ -485,7 +485,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        internal static async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password, bool isUsingSocks5 = false)
+        internal async Task HandleClientAsync(TcpClient localClient, string proxyHost, int proxyPort, string username, string password, bool isUsingSocks5 = false)
         {
             using (localClient)
             using (TcpClient proxyClient = new TcpClient())
@@ -579,7 +579,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private static async Task ForwardDataAsync(NetworkStream input, NetworkStream output)
+        private async Task ForwardDataAsync(NetworkStream input, NetworkStream output)
         {
             byte[] buffer = new byte[8192];
             try
@@ -613,7 +613,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        private List<int> FindAvailablePorts()
+        internal List<int> FindAvailablePorts()
         {
             var availablePorts = new List<int>();
             var usedPorts = IPGlobalProperties.GetIPGlobalProperties()

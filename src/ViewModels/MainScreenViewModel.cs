@@ -22,6 +22,7 @@ namespace ObsaVan.ViewModels
     {
         private static readonly HttpClient _httpClient = new HttpClient();
         private MainScreen _mainScreen;
+        private NoLogin _noLogin;
         private string _username;
         private long _balance;
         private bool _isUpdateAvailable;
@@ -37,6 +38,7 @@ namespace ObsaVan.ViewModels
             ProxyUSACommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.USA));
             ManageRotationResidentialProxyCommand = new RelayCommand<object>(_ =>
                 ShowPage(new ManageRoationResidentalProxy(new ManageRoationResidentalProxyViewModel())));
+            NoLoginCommand = new RelayCommand<object>(_ => ShowPage(GetNoLogin()));
             BuyDatacenterProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxy(new BuyProxyViewModel())));
             BuyStaticResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyIPstatic()));
             BuyVietNamResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyDanCuVietNam()));
@@ -53,6 +55,7 @@ namespace ObsaVan.ViewModels
         public ICommand ProxyRotatingDatacenterCommand { get; }
         public ICommand ProxyUSACommand { get; }
         public ICommand ManageRotationResidentialProxyCommand { get; }
+        public ICommand NoLoginCommand { get; }
         public ICommand BuyDatacenterProxyCommand { get; }
         public ICommand BuyStaticResidentialProxyCommand { get; }
         public ICommand BuyVietNamResidentialProxyCommand { get; }
@@ -149,6 +152,21 @@ namespace ObsaVan.ViewModels
                 ProxyScreenViewModel._cachedViewModels[key] = viewModel;
             }
             ShowPage(new ProxyScreen(viewModel));
+        }
+
+        /// <summary>
+        /// One imported-proxy screen for the session, so its forwards survive switching screens; on
+        /// exit it stops them and saves the list.
+        /// </summary>
+        private NoLogin GetNoLogin()
+        {
+            if (_noLogin == null)
+            {
+                _noLogin = new NoLogin();
+                _noLogin.SetLoginStatus(true);
+                Application.Current.Exit += (s, e) => _noLogin.OnApplicationExit();
+            }
+            return _noLogin;
         }
 
         private void ShowPage(UIElement page)

@@ -69,5 +69,13 @@ namespace ObsaVan.Views
                 LoginButton.IsEnabled = true;
             }
         }
+
+        private void NoLogin_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new NoLoginWindow();
+            Application.Current.MainWindow = window;
+            window.Show();
+            Close();
+        }
     }
 }

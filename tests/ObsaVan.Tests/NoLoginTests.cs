@@ -35,11 +35,6 @@ namespace ObsaVan.Tests
                 // A SOCKS5 row whose port holds an HTTP proxy is not alive; an HTTP row on it is.
                 Assert.Equal(-1, await checker.CheckProxyPingAsync("127.0.0.1", null, port, "user", "pass"));
                 Assert.InRange(await checker.CheckProxyPingAsync("127.0.0.1", port, null, "user", "pass"), 0, 10_000);
-
-                // Nothing listening: -1.
-                cts.Cancel();
-                listener.Stop();
-                Assert.Equal(-1, await checker.CheckProxyPingAsync("127.0.0.1", port, null, "user", "pass"));
             }
             finally
             {

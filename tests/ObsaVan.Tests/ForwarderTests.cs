@@ -155,7 +155,7 @@ public sealed class ForwarderTests : IDisposable
     [Fact]
     public async Task Client_starts_and_stops_the_helper_and_reports_refusals()
     {
-        var helper = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "FakePcHelper.exe" : "FakePcHelper");
+        var helper = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "ObsaVanLocal.exe" : "ObsaVanLocal");
         var state = Path.Combine(AppContext.BaseDirectory, "FakePcHelper.state");
         File.Delete(state);
         var client = new ZingFakePcClient(helper);

@@ -15,45 +15,21 @@ namespace ObsaVan.Models
             public List<Plan> Plans { get; set; }
         }
 
-        public class Plan : System.ComponentModel.INotifyPropertyChanged
+        // The plan code, selection and change notification of the datacenter PlanInfo; the prices
+        // are read as this model's Prices, which the order screens take.
+        public class Plan : PlanInfo
         {
-            private bool _isSelected;
-
-            [JsonProperty("planCode")]
-            public string PlanCode { get; set; }
-
             [JsonProperty("minTimeChangeBySecond")]
             public int MinTimeChangeBySecond { get; set; }
 
             [JsonProperty("prices")]
-            public Prices Prices { get; set; }
+            public new Prices Prices { get; set; }
 
             [JsonProperty("protocols")]
             public List<string> Protocols { get; set; }
 
             [JsonProperty("cities")]
             public List<City> Cities { get; set; }
-
-            [Newtonsoft.Json.JsonIgnore]
-            public bool IsSelected
-            {
-                get => _isSelected;
-                set
-                {
-                    if (_isSelected != value)
-                    {
-                        _isSelected = value;
-                        OnPropertyChanged(nameof(IsSelected));
-                    }
-                }
-            }
-
-            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
-
-            protected void OnPropertyChanged(string propertyName)
-            {
-                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
-            }
         }
 
         // The same daily/weekly/monthly prices and location/name city as the datacenter models.

@@ -211,6 +211,49 @@ namespace ObsaVan.ViewModels
             return (vm?.SelectedDomain ?? DomainManager.GetDefaultDomain()).ApiBaseUrl;
         }
         /// <summary>
+        /// GETs a plans reply from the selected domain with the user's token, read as T. Shows the
+        /// message and gives null when not signed in, on an HTTP error, or when isValid refuses it.
+        /// </summary>
+        internal static async Task<T> GetPlansReplyAsync<T>(string path, Func<T, bool> isValid) where T : class
+        {
+            try
+            {
+                var token = GetAuthToken();
+                if (string.IsNullOrEmpty(token))
+                {
+                    MessageBox.Show("Bạn chưa đăng nhập. Vui lòng đăng nhập trước.",
+                        "Thông báo",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Warning);
+                    return null;
+                }
+                using (var client = new HttpClient())
+                {
+                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+                    client.DefaultRequestHeaders.Add("Accept", "application/json");
+                    var response = await client.GetAsync(GetApiBaseUrl() + path);
+                    var jsonResponse = await response.Content.ReadAsStringAsync();
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        MessageBox.Show($"Lỗi tải dữ liệu: {response.StatusCode} - {response.ReasonPhrase}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return null;
+                    }
+                    var reply = JsonConvert.DeserializeObject<T>(jsonResponse);
+                    if (reply == null || !isValid(reply))
+                    {
+                        MessageBox.Show("Dữ liệu không hợp lệ!", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return null;
+                    }
+                    return reply;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Lỗi khi tải dữ liệu: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                return null;
+            }
+        }
+        /// <summary>
         /// The product segment of the order URLs; the other order screens derive from this one.
         /// </summary>
         protected virtual string ProductSegment => "backconnect-residential";

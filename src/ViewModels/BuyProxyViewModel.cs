@@ -124,46 +124,15 @@ namespace ObsaVan.ViewModels
         /// </summary>
         protected async Task LoadPlansAsync(string query)
         {
-            try
-            {
-                var token = BuyDetailProxyUSAViewModel.GetAuthToken();
-                if (string.IsNullOrEmpty(token))
-                {
-                    MessageBox.Show("Bạn chưa đăng nhập. Vui lòng đăng nhập trước.",
-                        "Thông báo",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                    return;
-                }
-                string url = BuyDetailProxyUSAViewModel.GetApiBaseUrl() + "/proxy/" + _productSegment + "/plans" + query;
-                using (var client = new HttpClient())
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    client.DefaultRequestHeaders.Add("Accept", "application/json");
-                    var response = await client.GetAsync(url);
-                    var jsonResponse = await response.Content.ReadAsStringAsync();
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        MessageBox.Show($"Lỗi tải dữ liệu: {response.StatusCode} - {response.ReasonPhrase}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse);
-                    if (apiResponse?.Plans == null)
-                    {
-                        MessageBox.Show("Dữ liệu không hợp lệ!", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    Plans.Clear();
-                    foreach (var plan in apiResponse.Plans)
-                        Plans.Add(plan);
-                    SelectedPlan = Plans.FirstOrDefault();
-                    UpdateCountries();
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Lỗi khi tải dữ liệu: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
+            var apiResponse = await BuyDetailProxyUSAViewModel.GetPlansReplyAsync<ApiResponse>(
+                "/proxy/" + _productSegment + "/plans" + query, reply => reply.Plans != null);
+            if (apiResponse == null)
+                return;
+            Plans.Clear();
+            foreach (var plan in apiResponse.Plans)
+                Plans.Add(plan);
+            SelectedPlan = Plans.FirstOrDefault();
+            UpdateCountries();
         }
 
         public async Task BuyProxy()

@@ -1,14 +1,10 @@
-using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 using ObsaVan.Commands;
-using ObsaVan.Models;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels
@@ -36,43 +32,15 @@ namespace ObsaVan.ViewModels
 
         public async Task LoadPlanAsync()
         {
-            try
-            {
-                var token = CreateRoationResidentalProxyViewModel.GetAuthToken();
-                if (string.IsNullOrEmpty(token))
-                {
-                    MessageBox.Show("Bạn chưa đăng nhập. Vui lòng đăng nhập trước.", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-
-                using (var httpClient = new HttpClient())
-                {
-                    httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    var response = await httpClient.GetAsync(DomainManager.GetDefaultDomain().ApiBaseUrl + "/proxy/dan-cu-xoay-ip/plans");
-                    var responseBody = await response.Content.ReadAsStringAsync();
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        MessageBox.Show($"Lỗi tải dữ liệu: {response.StatusCode} - {response.ReasonPhrase}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-
-                    var jsonResponse = JObject.Parse(responseBody);
-                    var countries = jsonResponse["countries"]?.ToObject<ObservableCollection<ObsaVan.Models.RoationResidentalModels.Country>>();
-                    if (countries == null)
-                    {
-                        MessageBox.Show("Dữ liệu không hợp lệ!", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    PlanCode = jsonResponse["planCode"]?.ToString();
-                    Price = $"{(decimal?)jsonResponse["price"]:N0} VNĐ";
-                    AvailableCountries = countries;
-                    CountryList = new ObservableCollection<string>(countries.Select(c => c.Name));
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Lỗi khi tải dữ liệu: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
+            var jsonResponse = await BuyDetailProxyUSAViewModel.GetPlansReplyAsync<JObject>("/proxy/dan-cu-xoay-ip/plans",
+                reply => reply["countries"] is JArray);
+            if (jsonResponse == null)
+                return;
+            var countries = jsonResponse["countries"].ToObject<ObservableCollection<ObsaVan.Models.RoationResidentalModels.Country>>();
+            PlanCode = jsonResponse["planCode"]?.ToString();
+            Price = $"{(decimal?)jsonResponse["price"]:N0} VNĐ";
+            AvailableCountries = countries;
+            CountryList = new ObservableCollection<string>(countries.Select(c => c.Name));
         }
 
         private void OpenCreateProxy()

@@ -1,10 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Input;
-using Newtonsoft.Json;
 using ObsaVan.Commands;
 using ObsaVan.Enum;
 using ObsaVan.ViewModels;
@@ -78,51 +75,17 @@ namespace ObsaVan
 
         public async Task LoadPlansAsync()
         {
-            try
-            {
-                var token = BuyDetailProxyUSAViewModel.GetAuthToken();
-                if (string.IsNullOrEmpty(token))
-                {
-                    MessageBox.Show("Bạn chưa đăng nhập. Vui lòng đăng nhập trước.",
-                        "Thông báo",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Warning);
-                    return;
-                }
-                IsLoading = true;
-                string url = BuyDetailProxyUSAViewModel.GetApiBaseUrl() + "/proxy/" + ProductSegment + "/plans";
-                if (ProxyType != BuyProxyType.USA)
-                    url += "?country=" + SelectedCountry;
-                using (var client = new HttpClient())
-                {
-                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-                    client.DefaultRequestHeaders.Add("Accept", "application/json");
-                    var response = await client.GetAsync(url);
-                    var jsonResponse = await response.Content.ReadAsStringAsync();
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        MessageBox.Show($"Lỗi tải dữ liệu: {response.StatusCode} - {response.ReasonPhrase}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    var apiResponse = JsonConvert.DeserializeObject<ApiResponse>(jsonResponse);
-                    if (apiResponse?.Plans == null)
-                    {
-                        MessageBox.Show("Dữ liệu không hợp lệ!", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                        return;
-                    }
-                    Plans.Clear();
-                    foreach (var plan in apiResponse.Plans)
-                        Plans.Add(plan);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Lỗi khi tải dữ liệu: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            finally
-            {
-                IsLoading = false;
-            }
+            string path = "/proxy/" + ProductSegment + "/plans";
+            if (ProxyType != BuyProxyType.USA)
+                path += "?country=" + SelectedCountry;
+            IsLoading = true;
+            var apiResponse = await BuyDetailProxyUSAViewModel.GetPlansReplyAsync<ApiResponse>(path, reply => reply.Plans != null);
+            IsLoading = false;
+            if (apiResponse == null)
+                return;
+            Plans.Clear();
+            foreach (var plan in apiResponse.Plans)
+                Plans.Add(plan);
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -26,7 +26,7 @@ namespace ObsaVan.ViewModels
                     await LoadCitiesByCountryAsync(SelectedCountry);
             };
 
-            // Not awaited; errors are shown inside LoadPlanAsync.
+            // Not awaited; the plans loader shows any error.
             LoadPlanAsync();
         }
 

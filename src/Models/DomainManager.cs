@@ -4,7 +4,8 @@ using Newtonsoft.Json;
 namespace ObsaVan.Models
 {
     /// <summary>
-    /// The domains listed in domains.json beside the program; the first is the default.
+    /// The domains listed in domains.json beside the program; the first is the default until the
+    /// user signs in on another.
     /// </summary>
     public static class DomainManager
     {
@@ -12,6 +13,10 @@ namespace ObsaVan.Models
             JsonConvert.DeserializeObject<List<DomainProfile>>(
                 File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "domains.json")));
 
-        public static DomainProfile GetDefaultDomain() => Domains[0];
+        private static DomainProfile _chosenDomain;
+
+        public static DomainProfile GetDefaultDomain() => _chosenDomain ?? Domains[0];
+
+        public static void SetDefaultDomain(DomainProfile domain) => _chosenDomain = domain;
     }
 }

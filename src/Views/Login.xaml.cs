@@ -48,6 +48,7 @@ namespace ObsaVan.Views
                     return;
                 }
 
+                DomainManager.SetDefaultDomain(domain);
                 var mainScreen = new MainScreen();
                 var viewModel = (MainScreenViewModel)mainScreen.DataContext;
                 viewModel.AccessToken = result["accessToken"]?.ToString();

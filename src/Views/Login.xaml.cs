@@ -52,7 +52,6 @@ namespace ObsaVan.Views
                 var mainScreen = new MainScreen();
                 var viewModel = (MainScreenViewModel)mainScreen.DataContext;
                 viewModel.AccessToken = result["accessToken"]?.ToString();
-                viewModel.SelectedDomain = domain;
                 viewModel.Username = result["user"]?["username"]?.ToString();
                 AnalyticsService.SetUserId(viewModel.Username);
                 _ = new AnalyticsService().SendEventAsync(AnalyticsService.GetClientId(), "login_success", null);

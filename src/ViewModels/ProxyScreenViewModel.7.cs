@@ -413,7 +413,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
         {
             currentProxy.State = !string.IsNullOrEmpty(currentProxy.ForwardPort) && currentProxy.ForwardPort != "N/A"
                 ? "Only Port" : "Free";
-            currentProxy.IsUsed = false;
+            currentProxy.IsUsed = currentProxy.State == "Only Port";
         }
         ProxyManager.CurrentSystemProxy = null;
 

@@ -20,7 +20,6 @@ namespace ObsaVan.ViewModels
     public class AutoChangeProxyViewModel : INotifyPropertyChanged
     {
         private readonly ProxyScreenViewModel _parentViewModel;
-        private readonly NoLoginViewModel _noLoginViewModel;
         private readonly bool _isNoLogin;
         private AutoChangeProxyConfig _currentConfig;
         private string _rotationInterval = "5";
@@ -29,7 +28,6 @@ namespace ObsaVan.ViewModels
             List<IProxy> proxies, bool isNoLogin)
         {
             _parentViewModel = parentViewModel;
-            _noLoginViewModel = noLoginViewModel;
             _isNoLogin = isNoLogin;
             Configurations = new ObservableCollection<AutoChangeProxyConfig>(proxies.Select(p => new AutoChangeProxyConfig(p)));
             CurrentConfig = Configurations.FirstOrDefault();

@@ -28,15 +28,12 @@ namespace ObsaVan.ViewModels
         public RenewProxyViewModel(Proxy proxy, ProxyType proxyType)
         {
             Proxy = proxy;
-            ProxyType = proxyType;
             RenewCommand = new RelayCommand<object>(async _ => await RenewAsync());
         }
 
         public event Action RequestClose;
 
         public Proxy Proxy { get; }
-
-        public ProxyType ProxyType { get; }
 
         public Dictionary<string, string> Periods { get; } = new()
         {

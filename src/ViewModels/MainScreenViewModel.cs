@@ -96,6 +96,11 @@ namespace ObsaVan.ViewModels
         public void DashboardProxy(MainScreen window, bool loadUserData)
         {
             _mainScreen = window;
+            if (loadUserData)
+            {
+                // A new login starts with fresh lists, not the ones cached under the last login.
+                ProxyScreenViewModel._cachedViewModels.Clear();
+            }
             ShowProxyScreen(ProxyType.DatacenterIPv4);
             if (loadUserData)
             {

@@ -91,21 +91,18 @@ namespace ObsaVan.ViewModels
         }
 
         /// <summary>
-        /// Shows the first screen; on the first load the user's data is read too.
+        /// Shows the first screen. On the first load after a login the lists cached under the last
+        /// login are dropped and the user's data is read.
         /// </summary>
-        public void DashboardProxy(MainScreen window, bool loadUserData)
+        public void DashboardProxy(MainScreen window, bool isFirstLoad)
         {
             _mainScreen = window;
-            if (loadUserData)
+            if (isFirstLoad)
             {
-                // A new login starts with fresh lists, not the ones cached under the last login.
                 ProxyScreenViewModel._cachedViewModels.Clear();
-            }
-            ShowProxyScreen(ProxyType.DatacenterIPv4);
-            if (loadUserData)
-            {
                 _ = LoadUserDataAsync();
             }
+            ShowProxyScreen(ProxyType.DatacenterIPv4);
         }
 
         /// <summary>

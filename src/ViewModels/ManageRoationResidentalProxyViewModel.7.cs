@@ -159,7 +159,10 @@ namespace ObsaVan.ViewModels
 
             SharedViewModel = this;
             mainWindow.ProxyPages.Children.Clear();
-            mainWindow.ProxyPages.Children.Add(new ManageRoationResidentalDetaild(item));
+            var detail = new ManageRoationResidentalDetaild(item);
+            // The detail page calls the API of the domain this list was loaded from.
+            ((ManageRotationResidentalDetaildViewModel)detail.DataContext).SelectedDomain = SelectedDomain;
+            mainWindow.ProxyPages.Children.Add(detail);
         }
 
         private static (string host, string port, string user, string pass) SplitCredential(ProxyCredential proxy)

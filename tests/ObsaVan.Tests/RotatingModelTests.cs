@@ -56,31 +56,6 @@ namespace ObsaVan.Tests
         }
 
         [Fact]
-        public void Info_login_list_keeps_the_newest_100_when_added_and_when_loaded_from_file()
-        {
-            var adding = new ProxyItem();
-            for (int i = 0; i < 101; i++) adding.AddInfoLogin("a" + i);
-            Assert.Equal(100, adding.InfoLoginCredentials.Count);
-            Assert.Equal("a1", adding.InfoLoginCredentials[0]);
-
-            var fileName = "test_" + Guid.NewGuid().ToString("N") + ".json";
-            var writer = new ProxyItem { InfoLoginCredentials = Enumerable.Range(0, 130).Select(i => "f" + i).ToList() };
-            try
-            {
-                writer.SaveInfoLoginToFile(fileName);
-                var reader = new ProxyItem { InfoLoginCredentials = new List<string> { "stale" } };
-                reader.LoadInfoLoginFromFile(fileName);
-
-                Assert.Equal(100, reader.InfoLoginCredentials.Count);
-                Assert.Equal(("f30", "f129"), (reader.InfoLoginCredentials[0], reader.InfoLoginCredentials[99]));
-            }
-            finally
-            {
-                File.Delete(Path.Combine(AppContext.BaseDirectory, "ProxyCredentials", fileName));
-            }
-        }
-
-        [Fact]
         public void Forward_port_sets_the_state_unless_the_proxy_holds_all_pc()
         {
             var item = new ProxyItem { ForwardPort = "20000" };

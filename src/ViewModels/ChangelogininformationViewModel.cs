@@ -225,7 +225,7 @@ namespace ObsaVan.ViewModels
             AvailableDomains = new ObservableCollection<DomainProfile>(DomainManager.Domains);
             // Must run before any request is sent; ChangeProxyConfigAsync reads
             // SelectedDomain.ApiBaseUrl without a null check.
-            SelectedDomain = ManageRotationResidentalDetaildViewModel.LastViewModel?.SelectedDomain ?? DomainManager.GetDefaultDomain();
+            SelectedDomain = DomainManager.GetDefaultDomain();
 
             ChangeCommand = new RelayCommand<object>(_ => NavigateBackToManageRotationDetail(), null);
             // The command does not await the task, so exceptions are handled only inside

@@ -159,10 +159,7 @@ namespace ObsaVan.ViewModels
 
             SharedViewModel = this;
             mainWindow.ProxyPages.Children.Clear();
-            var detail = new ManageRoationResidentalDetaild(item);
-            // The detail page calls the API of the domain this list was loaded from.
-            ((ManageRotationResidentalDetaildViewModel)detail.DataContext).SelectedDomain = SelectedDomain;
-            mainWindow.ProxyPages.Children.Add(detail);
+            mainWindow.ProxyPages.Children.Add(new ManageRoationResidentalDetaild(item));
         }
 
         private static (string host, string port, string user, string pass) SplitCredential(ProxyCredential proxy)

@@ -36,8 +36,7 @@ namespace ObsaVan.ViewModels
             ProxyStaticResidentialCommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterDanCuTinh));
             ProxyRotatingDatacenterCommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.DatacenterProxyXoay));
             ProxyUSACommand = new RelayCommand<object>(_ => ShowProxyScreen(ProxyType.USA));
-            ManageRotationResidentialProxyCommand = new RelayCommand<object>(_ =>
-                ShowPage(new ManageRoationResidentalProxy(new ManageRoationResidentalProxyViewModel())));
+            ManageRotationResidentialProxyCommand = new RelayCommand<object>(_ => ShowRotationResidentialList());
             NoLoginCommand = new RelayCommand<object>(_ => ShowPage(GetNoLogin()));
             BuyDatacenterProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxy(new BuyProxyViewModel())));
             BuyStaticResidentialProxyCommand = new RelayCommand<object>(_ => ShowPage(new BuyProxyIPstatic()));
@@ -100,6 +99,7 @@ namespace ObsaVan.ViewModels
             if (isFirstLoad)
             {
                 ProxyScreenViewModel._cachedViewModels.Clear();
+                ManageRoationResidentalProxyViewModel.SharedViewModel = null;
                 _ = LoadUserDataAsync();
             }
             ShowProxyScreen(ProxyType.DatacenterIPv4);
@@ -154,6 +154,24 @@ namespace ObsaVan.ViewModels
                 ProxyScreenViewModel._cachedViewModels[key] = viewModel;
             }
             ShowPage(new ProxyScreen(viewModel));
+        }
+
+        /// <summary>
+        /// One rotating residential list for the session, which the detail page shares, so its
+        /// forwards stay known; showing it again reloads the packages.
+        /// </summary>
+        private void ShowRotationResidentialList()
+        {
+            var viewModel = ManageRoationResidentalProxyViewModel.SharedViewModel;
+            if (viewModel == null)
+            {
+                viewModel = ManageRoationResidentalProxyViewModel.SharedViewModel = new ManageRoationResidentalProxyViewModel();
+            }
+            else
+            {
+                _ = viewModel.LoadProxyListAsync();
+            }
+            ShowPage(new ManageRoationResidentalProxy(viewModel));
         }
 
         /// <summary>

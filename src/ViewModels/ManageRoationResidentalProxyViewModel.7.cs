@@ -110,7 +110,7 @@ namespace ObsaVan.ViewModels
         /// Reads the rotating residential packages of the logged-in user; without a login nothing
         /// is read.
         /// </summary>
-        private async Task LoadProxyListAsync()
+        internal async Task LoadProxyListAsync()
         {
             string accessToken = GetMainViewModel()?.AccessToken;
             if (string.IsNullOrEmpty(accessToken))

@@ -202,14 +202,9 @@ namespace ObsaVan.ViewModels
             return vm?.AccessToken;
         }
         /// <summary>
-        /// The API of the domain chosen in the main window, or the default domain.
+        /// The API of the domain chosen at login.
         /// </summary>
-        internal static string GetApiBaseUrl()
-        {
-            var mainWindow = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault();
-            var vm = mainWindow?.DataContext as MainScreenViewModel;
-            return (vm?.SelectedDomain ?? DomainManager.GetDefaultDomain()).ApiBaseUrl;
-        }
+        internal static string GetApiBaseUrl() => DomainManager.GetDefaultDomain().ApiBaseUrl;
         /// <summary>
         /// GETs a plans reply from the selected domain with the user's token, read as T. Shows the
         /// message and gives null when not signed in, on an HTTP error, or when isValid refuses it.

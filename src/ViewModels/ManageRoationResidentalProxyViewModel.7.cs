@@ -50,7 +50,7 @@ namespace ObsaVan.ViewModels
 
         public ManageRoationResidentalProxyViewModel()
         {
-            SelectedDomain = GetMainViewModel()?.SelectedDomain ?? DomainManager.GetDefaultDomain();
+            SelectedDomain = DomainManager.GetDefaultDomain();
 
             RandomPortCommand = new RelayCommand<ProxyCredential>(async proxy => await RandomPortAsync(proxy, ""));
             ChoicePortCommand = new RelayCommand<ProxyCredential>(async proxy => await ChoicePortForward(proxy));

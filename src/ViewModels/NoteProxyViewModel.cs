@@ -79,10 +79,9 @@ namespace ObsaVan.ViewModels
 
             // Khởi tạo danh sách tên miền
             AvailableDomains = new ObservableCollection<DomainProfile>(DomainManager.Domains);
-            // The domain of this login decides the API base URL, since the token is that login's,
-            // unless another domain is chosen before saving.
-            SelectedDomain = (Application.Current.Windows.OfType<MainScreen>().FirstOrDefault()?.DataContext as MainScreenViewModel)?.SelectedDomain
-                             ?? DomainManager.GetDefaultDomain();
+            // The default domain decides the API base URL unless another domain is chosen before
+            // saving.
+            SelectedDomain = DomainManager.GetDefaultDomain();
 
             // Khởi tạo commands
             SaveNoteCommand = new RelayCommand<object>(async _ => await SaveNoteAsync());

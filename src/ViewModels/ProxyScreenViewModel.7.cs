@@ -81,8 +81,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
         _proxyType = proxyType;
         isIPv6 = proxyType == ProxyType.DatacenterIPv6;
         typee = proxyType.ToString();
-        SelectedDomain = (Application.Current?.Windows.OfType<MainScreen>().FirstOrDefault()?.DataContext as MainScreenViewModel)?.SelectedDomain
-                         ?? DomainManager.GetDefaultDomain();
+        SelectedDomain = DomainManager.GetDefaultDomain();
         SecondGridData = new ObservableCollection<Proxy>();
         SecondGridData.CollectionChanged += SecondGridData_CollectionChanged;
         LocationOptions = new ObservableCollection<string>();

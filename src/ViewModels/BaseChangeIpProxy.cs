@@ -8,7 +8,6 @@ using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObsaVan.Models;
-using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels
 {
@@ -24,7 +23,7 @@ namespace ObsaVan.ViewModels
         {
             if (proxy == null || string.IsNullOrEmpty(proxy.UId))
                 return false;
-            var reply = await PostActionAsync(proxy.UId,
+            var reply = await PostActionAsync(ActionsUrl(proxy.UId),
                 new { uId = proxy.UId, actionType = "changeIP", data = new { location = location ?? "" } }, showMessage);
             if (reply?["proxy"] is JObject newProxy)
             {
@@ -36,7 +35,7 @@ namespace ObsaVan.ViewModels
 
         public async Task<bool> SetAutoChangeIP(string uId, int seconds, Proxy proxy)
         {
-            var reply = await PostActionAsync(uId,
+            var reply = await PostActionAsync(ActionsUrl(uId),
                 new { uId, actionType = "settings", changeIP = new { autoChangeIP = seconds > 0, setTimeAutoChangeIP = seconds } }, true);
             if (reply != null && proxy != null)
             {
@@ -47,21 +46,20 @@ namespace ObsaVan.ViewModels
 
         public async Task<bool> ToggleAutoRenewAsync(string uId, bool autoRenew, bool showMessage)
         {
-            var reply = await PostActionAsync(uId, new { action = "setAutoRenew", uId, auto_renew = autoRenew }, showMessage);
+            var reply = await PostActionAsync(ActionsUrl(uId), new { action = "setAutoRenew", uId, auto_renew = autoRenew }, showMessage);
             return reply != null;
         }
 
         /// <summary>
-        /// Returns the reply when its status is "success", otherwise null; the server's message is
-        /// shown when showMessage is set.
+        /// Posts a proxy action with this login's token. Returns the reply when its status is
+        /// "success", otherwise null; the server's message is shown when showMessage is set.
         /// </summary>
-        private async Task<JObject> PostActionAsync(string uId, object body, bool showMessage)
+        internal static async Task<JObject> PostActionAsync(string url, object body, bool showMessage)
         {
             string message;
             try
             {
-                var mainWindow = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault();
-                string token = (mainWindow?.DataContext as MainScreenViewModel)?.AccessToken;
+                string token = BuyDetailProxyUSAViewModel.GetAuthToken();
                 if (string.IsNullOrEmpty(token))
                 {
                     message = "Không tìm thấy token xác thực.";
@@ -71,7 +69,7 @@ namespace ObsaVan.ViewModels
                     using var client = new HttpClient();
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-                    var response = await client.PostAsync(ActionsUrl(uId), content);
+                    var response = await client.PostAsync(url, content);
                     var reply = JObject.Parse(await response.Content.ReadAsStringAsync());
                     message = reply["message"]?.ToString();
                     if (reply["status"]?.ToString() == "success")

@@ -207,7 +207,7 @@ namespace ObsaVan.ViewModels
             }
         }
         
-        internal static string GetAuthToken()
+        private string GetAuthToken()
         {
             // The token is read from the first open MainScreen window. If that window is missing
             // or its DataContext is not a MainScreenViewModel, the result is null and Submit

@@ -101,18 +101,13 @@ namespace ObsaVan.ViewModels
         public ICommand RemoveBrowserMappingCommand { get; }
         public ICommand OpenDetailCommand { get; }
 
-        private static MainScreenViewModel GetMainViewModel()
-        {
-            return Application.Current?.Windows.OfType<MainScreen>().FirstOrDefault()?.DataContext as MainScreenViewModel;
-        }
-
         /// <summary>
         /// Reads the rotating residential packages of the logged-in user; without a login nothing
         /// is read.
         /// </summary>
         internal async Task LoadProxyListAsync()
         {
-            string accessToken = GetMainViewModel()?.AccessToken;
+            string accessToken = BuyDetailProxyUSAViewModel.GetAuthToken();
             if (string.IsNullOrEmpty(accessToken))
             {
                 return;

@@ -56,16 +56,12 @@ namespace ObsaVan.ViewModels
             return ManageRoationResidentalProxyViewModel.SharedViewModel ??= new ManageRoationResidentalProxyViewModel();
         }
 
+        private string GetAuthToken() => BuyDetailProxyUSAViewModel.GetAuthToken();
+
         private void SaveMappingsToFile()
         {
             GetSharedViewModel().SaveMappingsToFile();
             _ = ProxyConfigurationService.Instance.SaveProxyConfigurationsToFile();
-        }
-
-        private string GetAuthToken()
-        {
-            var mainScreen = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault();
-            return (mainScreen?.DataContext as MainScreenViewModel)?.AccessToken;
         }
 
         /// <summary>

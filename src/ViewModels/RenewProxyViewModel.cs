@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using ObsaVan.Commands;
 using ObsaVan.Enum;
 using ObsaVan.Models;
@@ -52,35 +47,14 @@ namespace ObsaVan.ViewModels
 
         private async Task RenewAsync()
         {
-            var mainViewModel = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault()?.DataContext as MainScreenViewModel;
-            if (string.IsNullOrEmpty(mainViewModel?.AccessToken))
+            var body = new { action = "renew", uId = Proxy.UId, period = SelectedPeriod };
+            var reply = await BaseChangeIpProxy.PostActionAsync(
+                $"{DomainManager.GetDefaultDomain().ApiBaseUrl}/proxy/{Proxy.Type}/actions", body, true);
+            if (reply != null)
             {
-                MessageBox.Show("Không tìm thấy token xác thực.", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-
-            try
-            {
-                using var client = new HttpClient();
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", mainViewModel.AccessToken);
-                var body = new { action = "renew", uId = Proxy.UId, period = SelectedPeriod };
-                var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
-                var response = await client.PostAsync($"{mainViewModel.SelectedDomain.ApiBaseUrl}/proxy/{Proxy.Type}/actions", content);
-                var reply = JObject.Parse(await response.Content.ReadAsStringAsync());
-                if (reply["status"]?.ToString() == "success")
-                {
-                    MessageBox.Show(reply["message"]?.ToString() ?? "Gia hạn thành công!", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Information);
-                    await mainViewModel.LoadUserDataAsync();
-                    RequestClose?.Invoke();
-                }
-                else
-                {
-                    MessageBox.Show(reply["message"]?.ToString() ?? "Gia hạn thất bại!", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Lỗi khi gia hạn: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                var mainViewModel = Application.Current.Windows.OfType<MainScreen>().FirstOrDefault()?.DataContext as MainScreenViewModel;
+                await mainViewModel.LoadUserDataAsync();
+                RequestClose?.Invoke();
             }
         }
 

@@ -28,6 +28,19 @@ namespace ObsaVan.Views
             InitializeComponent();
             _viewModel = new NoLoginViewModel();
             DataContext = _viewModel;
+            _ = RestoreForwardsAsync();
+        }
+
+        // The saved list keeps each row's forward port; serve it again, since the last exit stopped them all.
+        private async Task RestoreForwardsAsync()
+        {
+            foreach (var proxy in _viewModel.ProxyItems.ToList())
+            {
+                if (int.TryParse(proxy.ForwardPort, out int port))
+                {
+                    await _viewModel.StartProxyForwardingAsync(proxy, port, "Reconnect");
+                }
+            }
         }
 
         // Method public để Parent Window có thể gọi

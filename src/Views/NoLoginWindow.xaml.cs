@@ -33,7 +33,8 @@ namespace ObsaVan.Views
             await NoLoginView.Cleanup();
             NoLoginView.OnApplicationExit();
             _cleanedUp = true;
-            Close();
+            // Not inside this Closing event, where WPF refuses a Close.
+            Dispatcher.BeginInvoke(new Action(Close));
         }
     }
 }

@@ -7,9 +7,10 @@ using System.Threading.Tasks;
 namespace ObsaVan.Services
 {
     /// <summary>
-    /// Local HTTP proxy on 127.0.0.1 that relays every request (CONNECT or absolute URI) through an
-    /// upstream SOCKS5 proxy with username/password authentication. The callers advertise the
-    /// local port as an HTTP proxy (HTTP_PROXY, _curlrc).
+    /// Local proxy on every address that relays every request through an upstream SOCKS5 proxy with
+    /// username/password authentication. It answers HTTP proxy requests (CONNECT or absolute URI;
+    /// NoLogin advertises the port through HTTP_PROXY and _curlrc) and SOCKS5 clients without
+    /// authentication (the proxy list hands the port to apps and browsers as socks5://).
     /// </summary>
     public class Socks5ProxyForwarder
     {
@@ -29,12 +30,12 @@ namespace ObsaVan.Services
         }
 
         /// <summary>
-        /// Binds 127.0.0.1:localPort (throws if the port is taken) and serves clients in the
+        /// Binds localPort on every address (throws if the port is taken) and serves clients in the
         /// background until Stop.
         /// </summary>
         public Task StartAsync(int localPort)
         {
-            var listener = new TcpListener(IPAddress.Loopback, localPort);
+            var listener = new TcpListener(IPAddress.Any, localPort);
             listener.Start();
             _listener = listener;
             _ = Task.Run(async () =>
@@ -72,7 +73,23 @@ namespace ObsaVan.Services
                     var proxyStream = proxyClient.GetStream();
                     var localStream = localClient.GetStream();
 
-                    await Socks5HandshakeAsync(proxyStream, localStream, _username, _password);
+                    // A SOCKS5 client opens with its version, 5; an HTTP request with a letter.
+                    var first = new byte[1];
+                    if (await localClient.Client.ReceiveAsync(first, SocketFlags.Peek) == 0) return;
+                    if (first[0] == 0x05)
+                    {
+                        // Its greeting is answered with "no authentication"; its CONNECT request and
+                        // the upstream's reply then pass through the relay below.
+                        byte[] greeting = new byte[255];
+                        await localStream.ReadExactlyAsync(greeting, 0, 2);
+                        await localStream.ReadExactlyAsync(greeting, 0, greeting[1]);
+                        await Socks5AuthenticateAsync(proxyStream, _username, _password);
+                        await localStream.WriteAsync(new byte[] { 0x05, 0x00 }, 0, 2);
+                    }
+                    else
+                    {
+                        await Socks5HandshakeAsync(proxyStream, localStream, _username, _password);
+                    }
 
                     // Forward data in both directions
                     await Task.WhenAll(localStream.CopyToAsync(proxyStream), proxyStream.CopyToAsync(localStream));
@@ -91,36 +108,7 @@ namespace ObsaVan.Services
         /// </summary>
         internal static async Task Socks5HandshakeAsync(NetworkStream proxyStream, NetworkStream localStream, string username, string password)
         {
-            // SOCKS5 proxy handshake
-            byte[] handshake = new byte[] { 0x05, 0x01, 0x02 }; // SOCKS5, 1 method, username/password auth
-            await proxyStream.WriteAsync(handshake, 0, handshake.Length);
-
-            byte[] response = new byte[2];
-            if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
-                response[0] != 0x05 || response[1] != 0x02)
-            {
-                throw new Exception("SOCKS5 handshake failed");
-            }
-
-            // Send authentication
-            var usernameBytes = Encoding.ASCII.GetBytes(username);
-            var passwordBytes = Encoding.ASCII.GetBytes(password);
-
-            byte[] auth = new byte[3 + usernameBytes.Length + passwordBytes.Length];
-            auth[0] = 0x01; // Version
-            auth[1] = (byte)usernameBytes.Length;
-            Buffer.BlockCopy(usernameBytes, 0, auth, 2, usernameBytes.Length);
-            auth[2 + usernameBytes.Length] = (byte)passwordBytes.Length;
-            Buffer.BlockCopy(passwordBytes, 0, auth, 3 + usernameBytes.Length, passwordBytes.Length);
-
-            await proxyStream.WriteAsync(auth, 0, auth.Length);
-
-            response = new byte[2];
-            if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
-                response[0] != 0x01 || response[1] != 0x00)
-            {
-                throw new Exception("SOCKS5 authentication failed");
-            }
+            await Socks5AuthenticateAsync(proxyStream, username, password);
 
             // Read initial request
             byte[] buffer = new byte[8192];
@@ -167,7 +155,7 @@ namespace ObsaVan.Services
             await proxyStream.WriteAsync(request, 0, request.Length);
 
             // Read response
-            response = new byte[10];
+            byte[] response = new byte[10];
             int read = await proxyStream.ReadAsync(response, 0, response.Length);
 
             if (read < 4 || response[0] != 0x05 || response[1] != 0x00)
@@ -186,6 +174,41 @@ namespace ObsaVan.Services
             {
                 // Forward original request to target
                 await proxyStream.WriteAsync(buffer, 0, bytesRead);
+            }
+        }
+
+        // The upstream's method choice (username/password only) and that step.
+        private static async Task Socks5AuthenticateAsync(NetworkStream proxyStream, string username, string password)
+        {
+            // SOCKS5 proxy handshake
+            byte[] handshake = new byte[] { 0x05, 0x01, 0x02 }; // SOCKS5, 1 method, username/password auth
+            await proxyStream.WriteAsync(handshake, 0, handshake.Length);
+
+            byte[] response = new byte[2];
+            if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
+                response[0] != 0x05 || response[1] != 0x02)
+            {
+                throw new Exception("SOCKS5 handshake failed");
+            }
+
+            // Send authentication
+            var usernameBytes = Encoding.ASCII.GetBytes(username);
+            var passwordBytes = Encoding.ASCII.GetBytes(password);
+
+            byte[] auth = new byte[3 + usernameBytes.Length + passwordBytes.Length];
+            auth[0] = 0x01; // Version
+            auth[1] = (byte)usernameBytes.Length;
+            Buffer.BlockCopy(usernameBytes, 0, auth, 2, usernameBytes.Length);
+            auth[2 + usernameBytes.Length] = (byte)passwordBytes.Length;
+            Buffer.BlockCopy(passwordBytes, 0, auth, 3 + usernameBytes.Length, passwordBytes.Length);
+
+            await proxyStream.WriteAsync(auth, 0, auth.Length);
+
+            response = new byte[2];
+            if (await proxyStream.ReadAsync(response, 0, 2) != 2 ||
+                response[0] != 0x01 || response[1] != 0x00)
+            {
+                throw new Exception("SOCKS5 authentication failed");
             }
         }
     }

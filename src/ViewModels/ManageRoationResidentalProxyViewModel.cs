@@ -297,7 +297,7 @@ namespace ObsaVan.ViewModels
         }
         /// <summary>
         /// Records the port mapping, starts a SOCKS5 forwarder or a local HTTP listener on
-        /// loopback, updates process environment, then saves the configuration. Status "Reconnect"
+        /// every address (LDPlayer reaches it at the PC's LAN address), updates process environment, then saves the configuration. Status "Reconnect"
         /// and "AssignTo" return without the success message; any other status also copies the
         /// local address to the clipboard.
         /// </summary>
@@ -366,7 +366,7 @@ namespace ObsaVan.ViewModels
                 }
                 else
                 {
-                    var listener = new TcpListener(IPAddress.Loopback, localPort);
+                    var listener = new TcpListener(IPAddress.Any, localPort);
                     // Start throws if the local port is already bound, which is what the error
                     // message in the catch refers to.
                     listener.Start();

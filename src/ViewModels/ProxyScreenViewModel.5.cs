@@ -695,6 +695,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                 FileName = "cmd.exe",
                 Arguments = "/C " + command,
                 Verb = "runas",
+                UseShellExecute = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             });
 

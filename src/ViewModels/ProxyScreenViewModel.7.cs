@@ -291,9 +291,9 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     }
 
     /// <summary>
-    /// Serves 127.0.0.1:localPort as an HTTP proxy that relays to the proxy with its credentials:
-    /// an HTTP proxy through the no-login screen's relay, a SOCKS5-only proxy through
-    /// Socks5ProxyForwarder. The port is then kept for the session and saved.
+    /// Serves localPort on every address (LDPlayer reaches it at the PC's LAN address) as a proxy
+    /// that relays to the proxy with its credentials: an HTTP proxy through the no-login screen's
+    /// relay, a SOCKS5-only proxy through Socks5ProxyForwarder, which answers HTTP and SOCKS5. The port is then kept for the session and saved.
     /// </summary>
     public async Task StartProxyForwardingAsync(Proxy proxy, int localPort, string status, string? browserProfileKey = null)
     {
@@ -316,7 +316,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             }
             else
             {
-                var listener = new TcpListener(IPAddress.Loopback, localPort);
+                var listener = new TcpListener(IPAddress.Any, localPort);
                 listener.Start();
                 if (_activeListeners.TryGetValue(proxyKey, out var oldListener))
                     oldListener.Stop();

@@ -140,6 +140,31 @@ public sealed class ForwarderTests : IDisposable
         finally { forwarder.Stop(); }
     }
 
+    // Issue 16: the proxy list hands the same port to apps and browsers as socks5://.
+    [Fact]
+    public async Task Forwarder_serves_a_socks5_client_without_authentication()
+    {
+        var (forwarder, localPort) = await StartForwarderAsync(Pass);
+        try
+        {
+            var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, localPort);
+            using var stream = client.GetStream();
+            var reply = new byte[10];
+            await stream.WriteAsync(new byte[] { 5, 1, 0 });
+            await stream.ReadExactlyAsync(reply, 0, 2);
+            Assert.Equal(new byte[] { 5, 0 }, reply[..2]);
+
+            await stream.WriteAsync(new byte[] { 5, 1, 0, 1, 127, 0, 0, 1, (byte)(OriginPort >> 8), (byte)OriginPort });
+            await stream.ReadExactlyAsync(reply, 0, 10);
+            Assert.Equal(new byte[] { 5, 0 }, reply[..2]);
+
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("PING\r\n"));
+            Assert.Contains("origin got: PING", await ReadUntilAsync(stream, "origin got:"));
+        }
+        finally { forwarder.Stop(); }
+    }
+
     [Fact]
     public async Task Forwarder_with_a_wrong_password_closes_the_request_unanswered()
     {

@@ -22,7 +22,7 @@ namespace ObsaVan.Commands
             remove => CommandManager.RequerySuggested -= value;
         }
 
-        public bool CanExecute(object parameter) => _canExecute == null || _canExecute((T)parameter);
+        public bool CanExecute(object parameter) => _canExecute == null || (parameter == null ? _canExecute(default) : parameter is T value && _canExecute(value));
 
         public void Execute(object parameter) => _execute((T)parameter);
     }

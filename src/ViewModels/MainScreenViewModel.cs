@@ -153,6 +153,10 @@ namespace ObsaVan.ViewModels
                 viewModel = new ProxyScreenViewModel(proxyType);
                 ProxyScreenViewModel._cachedViewModels[key] = viewModel;
             }
+            else
+            {
+                viewModel.LoadProxies();
+            }
             ShowPage(new ProxyScreen(viewModel));
         }
 

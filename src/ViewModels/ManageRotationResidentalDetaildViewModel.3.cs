@@ -405,6 +405,10 @@ function FindProxyForURL(url, host) {{
                 }
 
                 ProxyCredential newProxy = CreateProxyCredential(newCredential);
+                // The new row shows what was asked for it, and the next edit starts from that.
+                newProxy.Country = payload.country;
+                newProxy.City = city?.Name;
+                newProxy.Lifetime = stickIp.ToString();
 
                 // Chuyển port forwarding sang proxy mới
                 if (hasForwarding)

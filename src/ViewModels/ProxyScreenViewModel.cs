@@ -786,7 +786,7 @@ namespace ObsaVan.ViewModels
                 OnPropertyChanged(nameof(SelectedLocation));
             }
         }
-        private async void LoadProxies()
+        internal async void LoadProxies()
         {
             IsLoading = true;
             var tempProxies = new Dictionary<string, Proxy>();

@@ -112,7 +112,10 @@ app.MapGet("/proxy/{type}/plans", (string type, string? planCode) =>
     }
 });
 
-app.MapPost("/proxy/{type}/create", async (string type, HttpContext ctx) =>
+// A POST whose body must be a JSON object: 400 without one, else `act` under the store's lock.
+// A handler that takes only the HttpContext names its return type, so that it is not taken for a
+// RequestDelegate whose result is dropped.
+async Task<IResult> WithBody(HttpContext ctx, Func<User, JsonElement, IResult> act)
 {
     var body = await Api.ReadBody(ctx.Request);
     if (body == null)
@@ -121,50 +124,21 @@ app.MapPost("/proxy/{type}/create", async (string type, HttpContext ctx) =>
     }
     lock (store.Gate)
     {
-        return type == "dan-cu-xoay-ip"
-            ? store.CreateRotating(Api.UserOf(ctx), body.Value)
-            : store.Create(Api.UserOf(ctx), type, body.Value);
+        return act(Api.UserOf(ctx), body.Value);
     }
-});
+}
 
-app.MapPost("/proxy/{type}/actions", async (string type, HttpContext ctx) =>
-{
-    var body = await Api.ReadBody(ctx.Request);
-    if (body == null)
-    {
-        return Api.Fail(400, "Dữ liệu gửi lên không hợp lệ.");
-    }
-    lock (store.Gate)
-    {
-        return store.Action(Api.UserOf(ctx), type, body.Value);
-    }
-});
+app.MapPost("/proxy/{type}/create", (string type, HttpContext ctx) => WithBody(ctx, (user, body) =>
+    type == "dan-cu-xoay-ip" ? store.CreateRotating(user, body) : store.Create(user, type, body)));
 
-app.MapPost("/proxy/write-note", async (HttpContext ctx) =>
-{
-    var body = await Api.ReadBody(ctx.Request);
-    if (body == null)
-    {
-        return Api.Fail(400, "Dữ liệu gửi lên không hợp lệ.");
-    }
-    lock (store.Gate)
-    {
-        return store.Action(Api.UserOf(ctx), null, body.Value);
-    }
-});
+app.MapPost("/proxy/{type}/actions", (string type, HttpContext ctx) =>
+    WithBody(ctx, (user, body) => store.Action(user, type, body)));
 
-app.MapPost("/proxy/change-protocol", async (HttpContext ctx) =>
-{
-    var body = await Api.ReadBody(ctx.Request);
-    if (body == null)
-    {
-        return Api.Fail(400, "Dữ liệu gửi lên không hợp lệ.");
-    }
-    lock (store.Gate)
-    {
-        return store.ChangeProtocol(Api.UserOf(ctx), body.Value);
-    }
-});
+app.MapPost("/proxy/write-note", Task<IResult> (HttpContext ctx) =>
+    WithBody(ctx, (user, body) => store.Action(user, null, body)));
+
+app.MapPost("/proxy/change-protocol", Task<IResult> (HttpContext ctx) =>
+    WithBody(ctx, (user, body) => store.ChangeProtocol(user, body)));
 
 app.MapFallback(() => Api.Fail(404, "Không có đường dẫn này."));
 

@@ -181,9 +181,8 @@ namespace ObsaVan.ViewModels
             var digitsOnly = new string(SelectedPrice.Where(char.IsDigit).ToArray());
             if (int.TryParse(digitsOnly, out int basePrice))
             {
-                // Integer multiplication with no overflow check, so a large price times a large
-                // quantity can wrap around.
-                int total = basePrice * Quantity;
+                // Multiplied as long, so a large price times a large quantity does not wrap around.
+                long total = (long)basePrice * Quantity;
                 TotalPrice = $"{total:N0} đ";
             }
             else
@@ -352,6 +351,11 @@ namespace ObsaVan.ViewModels
                      "Thông báo",
                      MessageBoxButton.OK,
                      MessageBoxImage.Warning);
+                    return;
+                }
+                if (SelectedPrice == null)
+                {
+                    MessageBox.Show("Vui lòng chọn thời hạn trước!", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
                 string url = GetApiBaseUrl() + "/proxy/" + ProductSegment + "/create";

@@ -231,8 +231,7 @@ namespace ObsaVan.ViewModels
                     stopped = await client.StopAsync(killTun: true);
                 });
 
-                // Row and manager state are reset only when a grid row matches. When none matches,
-                // CurrentSystemProxyItem and IsSystemProxyEnabled keep their values.
+                // The row is reset only when a grid row matches; the manager state always is.
                 var realProxyingItem = ProxyItems.FirstOrDefault(p => p.Proxy == currentProxy.Proxy);
                 if (realProxyingItem != null)
                 {
@@ -247,12 +246,12 @@ namespace ObsaVan.ViewModels
                     }
                     currentProxy.IsSystemProxyEnabled = false;
                     currentProxy.State = newState;
-                    ProxyManager.CurrentSystemProxyItem = null;
-                    IsSystemProxyEnabled = false;
                     // The entry is first removed and then written back with the neutral state as
                     // both values, so the dictionary ends up holding exactly this pair.
                     _forwardedProxyStates[realProxyingItem.Proxy] = (newState, newState);
                 }
+                ProxyManager.CurrentSystemProxyItem = null;
+                IsSystemProxyEnabled = false;
 
                 OnPropertyChanged("Proxies");
                 WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());

@@ -390,7 +390,7 @@ namespace ObsaVan.ViewModels
         {
             try
             {
-                var process = new Process();
+                using var process = new Process();
                 process.StartInfo.FileName = fileName;
                 process.StartInfo.Arguments = arguments;
                 process.StartInfo.UseShellExecute = true;  // Sử dụng shell execute
@@ -685,8 +685,7 @@ namespace ObsaVan.ViewModels
                     ManageRoationResidentalProxyViewModel.ResetChromeProxy();
                 });
 
-                // Sets the backing field directly, so no property change is raised here.
-                _isSystemProxyEnabled = false;
+                IsSystemProxyEnabled = false;
                 ProxyManager.CurrentSystemProxy = null;
             }
             catch (Exception ex)

@@ -263,12 +263,11 @@ namespace ObsaVan.ViewModels
                     var response = await httpClient.PostAsync(SelectedDomain.ApiBaseUrl + "/proxy/dan-cu-xoay-ip/create", content);
                     var responseBody = await response.Content.ReadAsStringAsync();
                     try {
-                        // A response counts as successful unless it has "status" equal to "error".
-                        // That includes a non-success HTTP code whose body is JSON without that
-                        // field.
+                        // A response counts as successful only with a success HTTP code and no
+                        // "status" equal to "error".
                         var jsonResponse = JObject.Parse(responseBody);
-                        if (jsonResponse["status"]?.ToString() == "error") {
-                            string errorMsg = jsonResponse["error"]?.ToString();
+                        if (!response.IsSuccessStatusCode || jsonResponse["status"]?.ToString() == "error") {
+                            string errorMsg = jsonResponse["error"]?.ToString() ?? responseBody;
                             MessageBox.Show($"Lỗi API: {errorMsg}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
                         } else {
                             MessageBox.Show("Tạo proxy thành công!", "Thông báo", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -863,13 +863,9 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                                             foreach (var exp in experiments)
                                             {
                                                 string expStr = exp.ToString();
-                                                // Any experiment whose text contains "rtc" is
-                                                // dropped. That test already covers "webrtc", so the
-                                                // first check never changes the outcome on its own.
-                                                // Other flags that merely contain those letters are
-                                                // removed too.
-                                                if (!expStr.Contains("webrtc") && 
-                                                    !expStr.Contains("rtc"))
+                                                // Only experiments whose text contains "webrtc" are
+                                                // dropped, such as the one the launch adds.
+                                                if (!expStr.Contains("webrtc"))
                                                 {
                                                     cleanedExperiments.Add(exp);
                                                 }
@@ -886,6 +882,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                             }
                             catch (Exception ex)
                             {
+                                throw;
                             }
                         }
                         break;
@@ -932,8 +929,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                                             foreach (var exp in experiments)
                                             {
                                                 string expStr = exp.ToString();
-                                                if (!expStr.Contains("webrtc") && 
-                                                    !expStr.Contains("rtc"))
+                                                if (!expStr.Contains("webrtc"))
                                                 {
                                                     cleanedExperiments.Add(exp);
                                                 }
@@ -948,6 +944,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                             }
                             catch (Exception ex)
                             {
+                                throw;
                             }
                         }
                         break;
@@ -996,6 +993,7 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
                             }
                             catch (Exception ex)
                             {
+                                throw;
                             }
                         }
                         break;

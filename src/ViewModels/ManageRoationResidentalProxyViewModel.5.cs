@@ -537,8 +537,9 @@ namespace ObsaVan.ViewModels
 
                     File.WriteAllLines(userJsPath, userPrefs);
                     // debug_log.txt is a relative path, so it lands in the process's current
-                    // working directory and is overwritten on every Firefox launch.
-                    File.WriteAllText("debug_log.txt", "user.js path: " + userJsPath + "\nContent:\n" + File.ReadAllText(userJsPath));
+                    // working directory and is overwritten on every Firefox launch; a folder that
+                    // cannot be written only skips the log.
+                    try { File.WriteAllText("debug_log.txt", "user.js path: " + userJsPath + "\nContent:\n" + File.ReadAllText(userJsPath)); } catch (Exception) { }
                     // -no-remote and -new-instance start a separate Firefox process for that
                     // profile folder, instead of handing the request to a Firefox window that is
                     // already running.

@@ -123,7 +123,7 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                throw new Exception($"Không thể thiết lập proxy hệ thống: {ex.Message}", ex);
+                MessageBox.Show($"Không thể thiết lập proxy hệ thống: {ex.Message}");
             }
         }
 

@@ -119,7 +119,7 @@ namespace ObsaVan.ViewModels
         }
         /// <summary>
         /// async void so it can be bound as a command; exceptions before the dialog opens are
-        /// caught here, but those thrown inside the button handler are not.
+        /// caught here, and a forwarding failure inside the button handler is shown there.
         /// </summary>
         private async void ChoicePort(ManageRoationResidentalProxyModel.ProxyCredential proxy)
         {
@@ -245,15 +245,23 @@ namespace ObsaVan.ViewModels
                     // is not held.
                     portSelectionWindow.Close();
 
-                    await Task.Run(async () =>
+                    try
                     {
-                        await StartProxyForwardingAsync(proxy, selectedPort, null);
+                        await Task.Run(async () =>
+                        {
+                            await StartProxyForwardingAsync(proxy, selectedPort, null);
 
-                        proxy.ForwardPort = selectedPort.ToString();
-                        proxy.State = "Only Port";
-                        proxy.IsUsed = true;
-                        _forwardedProxyStates[proxy.FullCredential] = ("Only Port", "Free");
-                    });
+                            proxy.ForwardPort = selectedPort.ToString();
+                            proxy.State = "Only Port";
+                            proxy.IsUsed = true;
+                            _forwardedProxyStates[proxy.FullCredential] = ("Only Port", "Free");
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Lỗi khi chọn port: " + ex.Message);
+                        return;
+                    }
 
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
@@ -729,19 +737,18 @@ namespace ObsaVan.ViewModels
                         var lines = requestStr.Split(new[] { "\r\n" }, StringSplitOptions.None);
                         bool headerFound = false;
 
-                        // Only the first matching auth header is rewritten; an existing
-                        // Authorization header is also replaced by Proxy-Authorization carrying
-                        // the upstream credentials.
+                        // Only the first Proxy-Authorization header is rewritten with the upstream
+                        // credentials; the target site's Authorization header is passed on as it is.
                         for (int i = 0; i < lines.Length; i++)
                         {
-                            if (lines[i].StartsWith("Proxy-Authorization:") || lines[i].StartsWith("Authorization:"))
+                            if (lines[i].StartsWith("Proxy-Authorization:"))
                             {
                                 lines[i] = "Proxy-Authorization: Basic " + base64Auth;
                                 headerFound = true;
                                 break;
                             }
                         }
-                        // When no auth header exists, the credentials header is placed right after
+                        // When no Proxy-Authorization header exists, the credentials header is placed right after
                         // the request line so it stays inside the header block.
                         if (!headerFound)
                         {
@@ -772,13 +779,14 @@ namespace ObsaVan.ViewModels
             try
             {
                 int bytesRead;
-                // A read returning zero means the peer closed its side; flushing after every write
-                // keeps interactive traffic from stalling.
+                // A read returning zero means the peer closed its side, which is passed on to the
+                // other peer; flushing after every write keeps interactive traffic from stalling.
                 while ((bytesRead = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
                 {
                     await output.WriteAsync(buffer, 0, bytesRead);
                     await output.FlushAsync();
                 }
+                output.Socket.Shutdown(SocketShutdown.Send);
             }
             catch (Exception ex)
             {

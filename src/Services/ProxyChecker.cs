@@ -139,8 +139,8 @@ namespace ObsaVan.Services
         {
             try
             {
-                // Credentials are embedded in the proxy URL passed to curl.
-                string proxyUrl = $"http://{username}:{password}@{proxyIp}:{port}";
+                // Credentials are percent-escaped and embedded in the proxy URL passed to curl.
+                string proxyUrl = $"http://{Uri.EscapeDataString(username ?? "")}:{Uri.EscapeDataString(password ?? "")}@{proxyIp}:{port}";
 
                 var psi = new ProcessStartInfo
                 {
@@ -190,8 +190,8 @@ namespace ObsaVan.Services
             try
             {
                 // Without a username no auth part is added. With one, the password follows even if
-                // it is empty.
-                string auth = string.IsNullOrEmpty(username) ? "" : $"{username}:{password}@";
+                // it is empty. Both are percent-escaped, as in the HTTP check.
+                string auth = string.IsNullOrEmpty(username) ? "" : $"{Uri.EscapeDataString(username)}:{Uri.EscapeDataString(password ?? "")}@";
                 string proxyUrl = $"socks5://{auth}{proxyIp}:{port}";
 
                 var psi = new ProcessStartInfo

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -54,17 +55,19 @@ namespace ObsaVan.Tests
             return port;
         }
 
-        [Fact]
-        public async Task Http_check_succeeds_through_a_loopback_proxy_and_passes_the_credentials()
+        [Theory]
+        [InlineData("pass")]
+        [InlineData("p@ss:w/rd")]
+        public async Task Http_check_succeeds_through_a_loopback_proxy_and_passes_the_credentials(string password)
         {
             var (port, request) = OneShotProxy("HTTP/1.1 200 OK");
 
-            var (success, ping) = await new ProxyChecker().CheckHttpProxyWithCmdAsync("127.0.0.1", port, "user", "pass");
+            var (success, ping) = await new ProxyChecker().CheckHttpProxyWithCmdAsync("127.0.0.1", port, "user", password);
 
             Assert.True(success);
             Assert.InRange(ping, 0, 10_000);
             var head = await request.WaitAsync(TimeSpan.FromSeconds(10));
-            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:pass")), head);
+            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("user:" + password)), head);
         }
 
         [Fact]
@@ -96,6 +99,44 @@ namespace ObsaVan.Tests
             finally
             {
                 CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Theory]
+        [InlineData("s3cret")]
+        [InlineData("p@ss:w/rd")]
+        public async Task Socks5_check_passes_the_credentials_and_reads_curl_time_whatever_the_user_culture(string password)
+        {
+            // microsocks (as in ForwarderTests) with a user and password; a .curlrc sends curl's www.google.com:80 to a
+            // loopback origin, since nothing resolves that name here.
+            int socksPort = ClosedPort();
+            var psi = new ProcessStartInfo("microsocks") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            foreach (var a in new[] { "-i", "127.0.0.1", "-p", socksPort.ToString(), "-u", "obsa", "-P", password }) psi.ArgumentList.Add(a);
+            using var socks = Process.Start(psi);
+            var (originPort, request) = OneShotProxy("HTTP/1.1 200 OK");
+            var curlHome = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(curlHome, ".curlrc"), $"connect-to = www.google.com:80:127.0.0.1:{originPort}\n");
+            var culture = CultureInfo.CurrentCulture;
+            Environment.SetEnvironmentVariable("CURL_HOME", curlHome);
+            CultureInfo.CurrentCulture = new CultureInfo("vi-VN");
+            try
+            {
+                for (var until = DateTime.UtcNow.AddSeconds(10); ; Thread.Sleep(50))
+                    try { using var probe = new TcpClient(); probe.Connect(IPAddress.Loopback, socksPort); break; }
+                    catch (SocketException) when (DateTime.UtcNow < until) { }
+
+                var (success, ping) = await new ProxyChecker().CheckSocks5ProxyWithCmdAsync("127.0.0.1", socksPort, "obsa", password);
+
+                Assert.True(success);
+                Assert.InRange(ping, 0, 10_000);
+                Assert.StartsWith("GET / HTTP/1.1", await request.WaitAsync(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                Environment.SetEnvironmentVariable("CURL_HOME", null);
+                socks.Kill();
+                Directory.Delete(curlHome, true);
             }
         }
     }

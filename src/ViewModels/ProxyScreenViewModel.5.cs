@@ -226,15 +226,15 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             // for the non-empty list. For example, 15001 free ports give an index from 0 to 15000.
             int selectedPort = availablePorts[random.Next(availablePorts.Count)];
 
+            await StartProxyForwardingAsync(proxy, selectedPort, status);
+
             proxy.ForwardPort = selectedPort.ToString();
             proxy.State = "Only Port";
             proxy.IsUsed = true;
 
-            // The forwarding state is recorded under the UId before forwarding starts, so it is
-            // already set even if StartProxyForwardingAsync throws.
+            // The forwarding state is recorded under the UId only after forwarding started, so a
+            // failure leaves the proxy as it was.
             _forwardedProxyStates[proxy.UId] = ("Only Port", "Free");
-
-            await StartProxyForwardingAsync(proxy, selectedPort, status);
 
             // When the proxy is already present in SecondGridData, its row is updated in place.
             // Only when no row has that UId is the proxy appended, which keeps UIds from being
@@ -311,7 +311,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                 Text = "Search ports..."
             };
             // The placeholder text is cleared on focus and restored when the box is left blank.
-            // While the placeholder is showing, the list filter matches it as literal text.
+            // While the placeholder is showing, the list filter shows every port.
             searchBox.GotFocus += (s, e) =>
             {
                 if (searchBox.Text == "Search ports...")
@@ -355,7 +355,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                 // matches 50055 and 55123.
                 foreach (var port in availablePorts)
                 {
-                    if (port.ToString().Contains(searchText))
+                    if (port.ToString().Contains(searchText) || searchText == "Search ports...".ToLower())
                     {
                         listBox.Items.Add(port);
                     }
@@ -369,13 +369,21 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                     // The list holds only boxed ints that come from availablePorts, so this
                     // unboxing cast matches the stored type.
                     int selectedPort = (int)listBox.SelectedItem;
+                    string status = "";
+
+                    try
+                    {
+                        await StartProxyForwardingAsync(proxy, selectedPort, status);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show($"Error in port selection: {ex.Message}");
+                        portSelectionWindow.Close();
+                        return;
+                    }
                     proxy.ForwardPort = selectedPort.ToString();
                     proxy.State = "Only Port";
                     proxy.IsUsed = true;
-
-                    string status = "";
-
-                    await StartProxyForwardingAsync(proxy, selectedPort, status);
 
                     var analytics = new AnalyticsService();
                     var clientId = AnalyticsService.GetClientId();
@@ -480,12 +488,13 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             Directory.CreateDirectory(Path.GetDirectoryName(configPath));
 
             var json = JsonConvert.SerializeObject(_savedProxyConfigurations);
-            // The whole dictionary is rewritten on each save. Write errors are swallowed, so the
-            // in-memory state can end up ahead of the file.
+            // The whole dictionary is rewritten on each save. A write error is shown, since the
+            // in-memory state is then ahead of the file.
             await File.WriteAllTextAsync(configPath, json);
         }
         catch (Exception ex)
         {
+            MessageBox.Show("Lỗi khi lưu cấu hình proxy: " + ex.Message);
         }
     }
 

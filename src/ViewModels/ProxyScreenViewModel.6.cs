@@ -129,17 +129,17 @@ namespace ObsaVan.ViewModels
                         {
                             string cmd = "";
 
-                            // The proxy's fields and _forwardedProxyStates are updated before
-                            // forwarding starts. If StartProxyForwardingAsync throws, they keep
-                            // the new values anyway.
+                            await StartProxyForwardingAsync(proxy, selectedPort, cmd, null);
+
+                            // The proxy's fields and _forwardedProxyStates are updated only after
+                            // forwarding started. If StartProxyForwardingAsync throws, they keep
+                            // their old values.
                             proxy.ForwardPort = selectedPort.ToString();
                             proxy.State = "Only Port";
                             proxy.IsUsed = true;
 
                             // Thêm cập nhật vào _forwardedProxyStates
                             _forwardedProxyStates[proxy.UId] = ("Only Port", "Free");
-
-                            await StartProxyForwardingAsync(proxy, selectedPort, cmd, null);
 
                             // SecondGridData holds at most one entry per UId. An existing entry is
                             // updated in place, and the proxy is added only when absent.
@@ -398,9 +398,9 @@ namespace ObsaVan.ViewModels
                         // Update profiles.ini to include the new profile
                         if (File.Exists(firefoxIniPath))
                         {
-                            string iniContent = File.ReadAllText(firefoxIniPath);
+                            string[] iniContent = File.ReadAllLines(firefoxIniPath);
                             // A profile entry is appended only when neither its name nor its
-                            // directory path already appears in profiles.ini. This keeps repeated
+                            // directory path already stands as a line in profiles.ini. This keeps repeated
                             // launches with the same profile from adding duplicate [ProfileN]
                             // sections.
                             if (!iniContent.Contains($"Name={profile}") && !iniContent.Contains($"Path=Profiles/{profileDirectoryName}"))
@@ -486,7 +486,14 @@ namespace ObsaVan.ViewModels
                         File.WriteAllLines(userJsPath, proxyPrefs);
 
                         // Debug log
-                        File.WriteAllText("debug_log.txt", $"user.js path: {userJsPath}\nContent:\n{File.ReadAllText(userJsPath)}");
+                        try
+                        {
+                            File.WriteAllText("debug_log.txt", $"user.js path: {userJsPath}\nContent:\n{File.ReadAllText(userJsPath)}");
+                        }
+                        catch (Exception)
+                        {
+                            // A working folder that cannot be written does not stop the launch
+                        }
 
                         // -no-remote and -new-instance start a separate Firefox process. Without
                         // them, the launch could be handed to an already running instance and open

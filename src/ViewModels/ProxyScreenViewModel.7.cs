@@ -350,7 +350,8 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
         }
         catch (Exception ex)
         {
-            MessageBox.Show("Port để foward đã tồn tại : " + ex.Message);
+            // Rethrown, so callers leave the proxy unmarked and show the error.
+            throw new Exception("Port để foward đã tồn tại : " + ex.Message);
         }
     }
 

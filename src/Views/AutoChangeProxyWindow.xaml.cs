@@ -114,15 +114,16 @@ namespace ObsaVan.Views
         }
 
         /// <summary>
-        /// A paste is accepted only when it parses as an integer from 1 to 60 on its own. The
-        /// existing text is not combined with it, so pasting "5" after "9" still gives 95.
+        /// A paste is accepted only when the text the box would then hold, the paste replacing any
+        /// selection, parses as an integer from 1 to 60. So pasting "5" after "9" (95) is blocked.
         /// </summary>
         private void OnPasteHandler(object sender, DataObjectPastingEventArgs e)
         {
             // Non-string clipboard data is not cancelled here.
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
-                var s = (string)e.DataObject.GetData(typeof(string));
+                var box = (TextBox)sender;
+                var s = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, (string)e.DataObject.GetData(typeof(string)));
                 if (int.TryParse(s, out int v))
                 {
                     if (v < 1 || v > 60)

@@ -274,6 +274,8 @@ namespace ObsaVan.ViewModels
             {
                 string type = "AssignTo";
                 await RandomPortAsync(proxy, type);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             var type1 = "Check";
@@ -606,6 +608,8 @@ namespace ObsaVan.ViewModels
             {
                 string type = "AssignTo";
                 await RandomPortAsync(proxy, type);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             var dialog = new Microsoft.Win32.OpenFileDialog

@@ -39,6 +39,8 @@ namespace ObsaVan.ViewModels
                 // launch address all use the newly assigned ForwardPort rather than an empty or
                 // "N/A" value.
                 await RandomPortAsync(proxy, source);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             // Create a window to select browser and profile

@@ -485,15 +485,8 @@ namespace ObsaVan.ViewModels
                         // that file in the profile are replaced.
                         File.WriteAllLines(userJsPath, proxyPrefs);
 
-                        // Debug log
-                        try
-                        {
-                            File.WriteAllText("debug_log.txt", $"user.js path: {userJsPath}\nContent:\n{File.ReadAllText(userJsPath)}");
-                        }
-                        catch (Exception)
-                        {
-                            // A working folder that cannot be written does not stop the launch
-                        }
+                        // Debug log; a working folder that cannot be written only skips it
+                        try { File.WriteAllText("debug_log.txt", $"user.js path: {userJsPath}\nContent:\n{File.ReadAllText(userJsPath)}"); } catch (Exception) { }
 
                         // -no-remote and -new-instance start a separate Firefox process. Without
                         // them, the launch could be handed to an already running instance and open

@@ -11,6 +11,8 @@ namespace ObsaVan.Tests
     // CheckHttpProxyWithCmdAsync runs curl (it must be on PATH) against http://www.google.com through
     // the proxy; the proxy here is a one-shot loopback listener that answers itself, so nothing leaves
     // the machine.
+    // One collection with NoLoginTests: the SOCKS5 case points every curl of the process at a .curlrc while it runs.
+    [Collection("curl")]
     public class ProxyCheckerTests
     {
         /// <summary>Answers one proxied request with the given status line and hands back the request head.</summary>

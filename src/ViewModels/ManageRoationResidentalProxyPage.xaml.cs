@@ -679,6 +679,8 @@ public partial class ManageRoationResidentalProxyViewModel : INotifyPropertyChan
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
                 await RandomPortAsync(proxy, TaskType.AssignTo);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             // Ensure the proxy is checked

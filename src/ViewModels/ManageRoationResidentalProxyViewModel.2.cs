@@ -41,6 +41,8 @@ namespace ObsaVan.ViewModels
             {
                 string caller = "AssignTo";
                 await RandomPortAsync(proxy, caller);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             // Show dialog to select application
@@ -262,6 +264,8 @@ namespace ObsaVan.ViewModels
             {
                 string caller = "AssignTo";
                 await RandomPortAsync(proxy, caller);
+                // RandomPortAsync has already told the user why no port was assigned.
+                if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
             // Show dialog to select browser and profile

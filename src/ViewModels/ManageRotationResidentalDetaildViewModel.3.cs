@@ -172,8 +172,9 @@ namespace ObsaVan.ViewModels
                 if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 {
                     commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyUser /t REG_SZ /d \"{username}\" /f");
-                    commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyPass /t REG_SZ /d \"{password}\" /f");
-                    commands.Add($"cmdkey /add:{host} /user:{username} /pass:{password}");
+                    // The password goes only to the Windows credential store, passed to cmdkey as an
+                    // argument list, so neither the registry nor the batch file below holds it.
+                    using var cmdkey = Process.Start(new ProcessStartInfo("cmdkey") { ArgumentList = { $"/add:{host}", $"/user:{username}", $"/pass:{password}" }, CreateNoWindow = true });
                 }
 
                 // Cấu hình Môi trường (Môi trường variables) cho Node.js, Python và các ứng dụng dựa trên dòng lệnh khác
@@ -183,11 +184,12 @@ namespace ObsaVan.ViewModels
                     proxyUrl = $"{username}:{password}@{proxyServer}";
                 }
 
-                commands.Add($"setx HTTP_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx HTTPS_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx http_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx https_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx ALL_PROXY \"http://{proxyUrl}\"");
+                // Written as setx would (user environment), but not through the batch file.
+                Environment.SetEnvironmentVariable("HTTP_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("http_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("https_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("ALL_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
 
                 // Flush DNS để đảm bảo không bỏ qua các nỗ lực phân giải
                 commands.Add("ipconfig /flushdns");
@@ -210,8 +212,8 @@ namespace ObsaVan.ViewModels
                 // are written.
                 File.WriteAllLines(batchFile, commands);
 
-                // Thực thi tập lệnh batch
-                ExecuteProcessSafely(batchFile, "");
+                // Thực thi tập lệnh batch (đến hết, kể cả release/renew)
+                await ExecuteProcessSafelyAsync(batchFile, "");
 
                 // Xóa tệp batch tạm thời
                 File.Delete(batchFile);
@@ -276,9 +278,8 @@ function FindProxyForURL(url, host) {{
             }
             catch (Exception ex)
             {
-                // The original exception stays as InnerException. This method is async void, so
-                // the exception cannot be awaited by a caller.
-                throw new Exception($"Không thể thiết lập proxy hệ thống: {ex.Message}", ex);
+                // This method is async void, so the error is shown here; a caller could not catch it.
+                MessageBox.Show($"Không thể thiết lập proxy hệ thống: {ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

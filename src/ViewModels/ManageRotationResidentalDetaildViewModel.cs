@@ -437,7 +437,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     {
         try
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = fileName;
             process.StartInfo.Arguments = arguments;
             process.StartInfo.UseShellExecute = true;
@@ -625,8 +625,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             string tempBatchFile = Path.Combine(Path.GetTempPath(), "ClearProxyCommands.bat");
             File.WriteAllLines(tempBatchFile, batchCommands);
             
-            // The batch run is cut off after 3 seconds, so later commands in the list may not run
-            // if earlier ones are slow.
+            // The batch runs to its end before it is deleted.
             await ExecuteProcessSafelyAsync(tempBatchFile, "");
             
             if (File.Exists(tempBatchFile))
@@ -758,14 +757,14 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     }
 
     /// <summary>
-    /// The blocking wait runs on a pool thread so the UI thread stays responsive; after 3 seconds
-    /// the process is killed and all errors are ignored.
+    /// The blocking wait runs on a pool thread so the UI thread stays responsive; it lasts until
+    /// the process ends (a batch is never cut off half-way), and all errors are ignored.
     /// </summary>
     internal static async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
     {
         try
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = fileName;
             process.StartInfo.Arguments = arguments;
             process.StartInfo.UseShellExecute = true;
@@ -776,21 +775,8 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             
             process.Start();
             
-            // Wait asynchronously với timeout
-            await Task.Run(() =>
-            {
-                if (!process.WaitForExit(3000))
-                {
-                    try
-                    {
-                        process.Kill();
-                    }
-                    catch
-                    {
-                        // Ignore if process is already ended
-                    }
-                }
-            });
+            // Wait asynchronously đến khi xong
+            await Task.Run(() => process.WaitForExit());
         }
         catch (Exception)
         {

@@ -116,8 +116,9 @@ namespace ObsaVan.ViewModels
                    });
                 });
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Lỗi khi tải danh sách proxy: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -187,7 +188,7 @@ namespace ObsaVan.ViewModels
                         GetSharedViewModel()._forwardedProxyStates[proxy.FullCredential] = ("Only Port", "Free");
                     });
 
-                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                    await UIAsync(async () =>
                     {
                         // Matching is done by FullCredential because the passed proxy may not be
                         // the same instance held in CredentialsList or in the shared ProxyList.

@@ -88,7 +88,7 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                // Silent error - không ảnh hưởng đến flow chính
+                MessageBox.Show("Lỗi khi chuyển ánh xạ sang proxy mới: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -131,7 +131,7 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                // Silent error - không ảnh hưởng đến flow chính
+                MessageBox.Show("Lỗi khi chuyển port forwarding sang proxy mới: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -259,9 +259,9 @@ function FindProxyForURL(url, host) {{
                 File.WriteAllText(pacFilePath, pacContent);
 
                 // 9. Đăng ký tệp PAC trong cài đặt hệ thống
-                string pacUrl = $"file://{pacFilePath.Replace("\\", "/")}";
+                string pacUrl = $"file:///{pacFilePath.Replace("\\", "/")}";
                 // The PAC path becomes a file URL by turning backslashes into forward slashes, for
-                // example "C:/ProgramData/proxy.pac".
+                // example "file:///C:/ProgramData/proxy.pac".
                 ExecuteProcessSafely("reg", $"add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v AutoConfigURL /t REG_SZ /d \"{pacUrl}\" /f");
 
                 // Thiết lập proxy cho Firefox (hỗ trợ xác thực)
@@ -367,6 +367,17 @@ function FindProxyForURL(url, host) {{
                     return;
                 }
 
+                // InfoLogin is preferred. Credentials is used only when InfoLogin is null or
+                // empty.
+                string newCredential = result.InfoLogin?.LastOrDefault() ?? result.Credentials?.LastOrDefault();
+                // Checked before anything is removed, so the old credential stays stored when no
+                // new one came.
+                if (string.IsNullOrEmpty(newCredential))
+                {
+                    MessageBox.Show("Không có credential mới.", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+
                 // Stored files are cleared of the old credential before the new credentials are
                 // saved.
                 await RemoveOldProxyFromStorageFiles(oldFullCredential);
@@ -392,17 +403,6 @@ function FindProxyForURL(url, host) {{
                         _proxy.Credentials = new List<string>();
                     }
                     _proxy.Credentials.AddRange(result.Credentials);
-                }
-
-                // InfoLogin is preferred. Credentials is used only when InfoLogin is null or
-                // empty.
-                string newCredential = result.InfoLogin?.LastOrDefault() ?? result.Credentials?.LastOrDefault();
-                // By this point the old credential has already been removed from storage, so
-                // returning here leaves the row pointing at a credential that is no longer stored.
-                if (string.IsNullOrEmpty(newCredential))
-                {
-                    MessageBox.Show("Không có credential mới.", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
                 }
 
                 ProxyCredential newProxy = CreateProxyCredential(newCredential);

@@ -576,8 +576,9 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
                     {
                         // Credentials are written only when both user name and password are
                         // non-empty.
-                        userJsBuilder.AppendLine("user_pref(\"network.proxy.socks_username\", \"" + username + "\");");
-                        userJsBuilder.AppendLine("user_pref(\"network.proxy.socks_password\", \"" + password + "\");");
+                        // Quoted and escaped as string literals, so a quote or backslash keeps the line valid.
+                        userJsBuilder.AppendLine("user_pref(\"network.proxy.socks_username\", " + Newtonsoft.Json.JsonConvert.ToString(username) + ");");
+                        userJsBuilder.AppendLine("user_pref(\"network.proxy.socks_password\", " + Newtonsoft.Json.JsonConvert.ToString(password) + ");");
                         userJsBuilder.AppendLine("user_pref(\"signon.autologin.proxy\", true);");
                     }
 

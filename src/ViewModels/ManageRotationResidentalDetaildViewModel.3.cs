@@ -88,7 +88,7 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                // Silent error - không ảnh hưởng đến flow chính
+                MessageBox.Show("Lỗi khi chuyển ánh xạ sang proxy mới: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -131,7 +131,7 @@ namespace ObsaVan.ViewModels
             }
             catch (Exception ex)
             {
-                // Silent error - không ảnh hưởng đến flow chính
+                MessageBox.Show("Lỗi khi chuyển port forwarding sang proxy mới: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
         #endregion
@@ -172,8 +172,9 @@ namespace ObsaVan.ViewModels
                 if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 {
                     commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyUser /t REG_SZ /d \"{username}\" /f");
-                    commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyPass /t REG_SZ /d \"{password}\" /f");
-                    commands.Add($"cmdkey /add:{host} /user:{username} /pass:{password}");
+                    // The password goes only to the Windows credential store, passed to cmdkey as an
+                    // argument list, so neither the registry nor the batch file below holds it.
+                    using var cmdkey = Process.Start(new ProcessStartInfo("cmdkey") { ArgumentList = { $"/add:{host}", $"/user:{username}", $"/pass:{password}" }, CreateNoWindow = true });
                 }
 
                 // Cấu hình Môi trường (Môi trường variables) cho Node.js, Python và các ứng dụng dựa trên dòng lệnh khác
@@ -183,11 +184,12 @@ namespace ObsaVan.ViewModels
                     proxyUrl = $"{username}:{password}@{proxyServer}";
                 }
 
-                commands.Add($"setx HTTP_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx HTTPS_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx http_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx https_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx ALL_PROXY \"http://{proxyUrl}\"");
+                // Written as setx would (user environment), but not through the batch file.
+                Environment.SetEnvironmentVariable("HTTP_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("http_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("https_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("ALL_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
 
                 // Flush DNS để đảm bảo không bỏ qua các nỗ lực phân giải
                 commands.Add("ipconfig /flushdns");
@@ -210,8 +212,8 @@ namespace ObsaVan.ViewModels
                 // are written.
                 File.WriteAllLines(batchFile, commands);
 
-                // Thực thi tập lệnh batch
-                ExecuteProcessSafely(batchFile, "");
+                // Thực thi tập lệnh batch (đến hết, kể cả release/renew)
+                await ExecuteProcessSafelyAsync(batchFile, "");
 
                 // Xóa tệp batch tạm thời
                 File.Delete(batchFile);
@@ -257,9 +259,9 @@ function FindProxyForURL(url, host) {{
                 File.WriteAllText(pacFilePath, pacContent);
 
                 // 9. Đăng ký tệp PAC trong cài đặt hệ thống
-                string pacUrl = $"file://{pacFilePath.Replace("\\", "/")}";
+                string pacUrl = $"file:///{pacFilePath.Replace("\\", "/")}";
                 // The PAC path becomes a file URL by turning backslashes into forward slashes, for
-                // example "C:/ProgramData/proxy.pac".
+                // example "file:///C:/ProgramData/proxy.pac".
                 ExecuteProcessSafely("reg", $"add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v AutoConfigURL /t REG_SZ /d \"{pacUrl}\" /f");
 
                 // Thiết lập proxy cho Firefox (hỗ trợ xác thực)
@@ -276,9 +278,8 @@ function FindProxyForURL(url, host) {{
             }
             catch (Exception ex)
             {
-                // The original exception stays as InnerException. This method is async void, so
-                // the exception cannot be awaited by a caller.
-                throw new Exception($"Không thể thiết lập proxy hệ thống: {ex.Message}", ex);
+                // This method is async void, so the error is shown here; a caller could not catch it.
+                MessageBox.Show($"Không thể thiết lập proxy hệ thống: {ex.Message}", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -366,6 +367,17 @@ function FindProxyForURL(url, host) {{
                     return;
                 }
 
+                // InfoLogin is preferred. Credentials is used only when InfoLogin is null or
+                // empty.
+                string newCredential = result.InfoLogin?.LastOrDefault() ?? result.Credentials?.LastOrDefault();
+                // Checked before anything is removed, so the old credential stays stored when no
+                // new one came.
+                if (string.IsNullOrEmpty(newCredential))
+                {
+                    MessageBox.Show("Không có credential mới.", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
+
                 // Stored files are cleared of the old credential before the new credentials are
                 // saved.
                 await RemoveOldProxyFromStorageFiles(oldFullCredential);
@@ -391,17 +403,6 @@ function FindProxyForURL(url, host) {{
                         _proxy.Credentials = new List<string>();
                     }
                     _proxy.Credentials.AddRange(result.Credentials);
-                }
-
-                // InfoLogin is preferred. Credentials is used only when InfoLogin is null or
-                // empty.
-                string newCredential = result.InfoLogin?.LastOrDefault() ?? result.Credentials?.LastOrDefault();
-                // By this point the old credential has already been removed from storage, so
-                // returning here leaves the row pointing at a credential that is no longer stored.
-                if (string.IsNullOrEmpty(newCredential))
-                {
-                    MessageBox.Show("Không có credential mới.", "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
-                    return;
                 }
 
                 ProxyCredential newProxy = CreateProxyCredential(newCredential);

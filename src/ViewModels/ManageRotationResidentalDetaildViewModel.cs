@@ -626,7 +626,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             string tempBatchFile = Path.Combine(Path.GetTempPath(), "ClearProxyCommands.bat");
             File.WriteAllLines(tempBatchFile, batchCommands);
             
-            // The batch runs to its end before it is deleted.
+            // The batch is cut off only if it is still running after a minute.
             await ExecuteProcessSafelyAsync(tempBatchFile, "");
             
             if (File.Exists(tempBatchFile))
@@ -758,8 +758,8 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     }
 
     /// <summary>
-    /// The blocking wait runs on a pool thread so the UI thread stays responsive; it lasts until
-    /// the process ends (a batch is never cut off half-way), and all errors are ignored.
+    /// The blocking wait runs on a pool thread so the UI thread stays responsive; after a minute
+    /// the process is killed and all errors are ignored.
     /// </summary>
     internal static async Task ExecuteProcessSafelyAsync(string fileName, string arguments)
     {
@@ -776,8 +776,22 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             
             process.Start();
             
-            // Wait asynchronously đến khi xong
-            await Task.Run(() => process.WaitForExit());
+            // Wait asynchronously với timeout: a minute lets release/renew and the DNS restart
+            // finish; only a batch that hangs is killed.
+            await Task.Run(() =>
+            {
+                if (!process.WaitForExit(60000))
+                {
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch
+                    {
+                        // Ignore if process is already ended
+                    }
+                }
+            });
         }
         catch (Exception)
         {

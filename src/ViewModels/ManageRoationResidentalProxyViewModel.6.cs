@@ -46,8 +46,9 @@ namespace ObsaVan.ViewModels
                 if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
                 {
                     commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyUser /t REG_SZ /d \"{username}\" /f");
-                    commands.Add($"reg add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v ProxyPass /t REG_SZ /d \"{password}\" /f");
-                    commands.Add($"cmdkey /add:{host} /user:{username} /pass:{password}");
+                    // The password goes only to the Windows credential store, passed to cmdkey as an
+                    // argument list, so neither the registry nor the batch file below holds it.
+                    using var cmdkey = Process.Start(new ProcessStartInfo("cmdkey") { ArgumentList = { $"/add:{host}", $"/user:{username}", $"/pass:{password}" }, CreateNoWindow = true });
                 }
 
                 // 3. Thiết lập biến môi trường
@@ -57,11 +58,12 @@ namespace ObsaVan.ViewModels
                     proxyUrl = $"{username}:{password}@{proxyServer}";
                 }
 
-                commands.Add($"setx HTTP_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx HTTPS_PROXY \"http://{proxyUrl}\"");
-                commands.Add($"setx http_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx https_proxy \"http://{proxyUrl}\"");
-                commands.Add($"setx ALL_PROXY \"http://{proxyUrl}\"");
+                // Written as setx would (user environment), but not through the batch file.
+                Environment.SetEnvironmentVariable("HTTP_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("HTTPS_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("http_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("https_proxy", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
+                Environment.SetEnvironmentVariable("ALL_PROXY", $"http://{proxyUrl}", EnvironmentVariableTarget.User);
 
                 // 4. Xóa cache DNS và refresh network
                 commands.Add("ipconfig /flushdns");
@@ -74,7 +76,7 @@ namespace ObsaVan.ViewModels
                 // Thực thi tất cả lệnh
                 var batchFile = Path.Combine(Path.GetTempPath(), "SetProxyCommands.bat");
                 File.WriteAllLines(batchFile, commands);
-                ExecuteProcessSafely(batchFile, "");
+                await ExecuteProcessSafelyAsync(batchFile, "");
                 File.Delete(batchFile);
 
                 // 5. Thiết lập biến môi trường cho process hiện tại
@@ -107,7 +109,7 @@ namespace ObsaVan.ViewModels
 
                 var pacFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "proxy.pac");
                 File.WriteAllText(pacFile, pacContent);
-                var pacUrl = "file://" + pacFile.Replace("\\", "/");
+                var pacUrl = "file:///" + pacFile.Replace("\\", "/");
                 ExecuteProcessSafely("reg", $"add \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Internet Settings\" /v AutoConfigURL /t REG_SZ /d \"{pacUrl}\" /f");
 
                 // Thiết lập proxy cho Firefox

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObsaVan.Tests;
 
-// Issue 6: the local HTTP-to-SOCKS5 forwarder (run against microsocks with a user and password, all on
+// The local HTTP-to-SOCKS5 forwarder (run against microsocks with a user and password, all on
 // loopback) and the client of the whole-PC helper (run against stubs/FakePcHelper).
 public sealed class ForwarderTests : IDisposable
 {
@@ -140,7 +140,7 @@ public sealed class ForwarderTests : IDisposable
         finally { forwarder.Stop(); }
     }
 
-    // Issue 16: the proxy list hands the same port to apps and browsers as socks5://.
+    // The proxy list hands the same port to apps and browsers as socks5://.
     [Fact]
     public async Task Forwarder_serves_a_socks5_client_without_authentication()
     {

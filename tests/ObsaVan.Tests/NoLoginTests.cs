@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ObsaVan.Tests
 {
-    // Issue 8: NoLoginViewModel.CheckProxyPing pings a row through ProxyChecker.CheckProxyPingAsync,
+    // NoLoginViewModel.CheckProxyPing pings a row through ProxyChecker.CheckProxyPingAsync,
     // giving the row's port as the HTTP port or as the SOCKS5 port by its protocol; -1 shows "N/A".
     // curl (on PATH) asks a loopback HTTP proxy that answers 200 by itself, so nothing leaves the machine.
     [Collection("curl")]

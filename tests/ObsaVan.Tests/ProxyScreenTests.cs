@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ObsaVan.Tests;
 
-// Issues 5 and 7: the proxy list screen's replies as the program reads them.
+// The proxy list screen's replies as the program reads them.
 public class ProxyScreenTests
 {
     // GET /proxy/{type}/running as the vendor API answers it (API.md).

@@ -13,7 +13,7 @@ namespace ObsaVan.Views
 {
     public partial class ProgressWindow : Window
     {
-        // ✅ Biến thành viên cho text hiển thị trạng thái
+        // Biến thành viên cho text hiển thị trạng thái
         private TextBlock statusText;
 
         // Hằng số và phương thức Win32 để thao tác với menu hệ thống
@@ -60,7 +60,7 @@ namespace ObsaVan.Views
             };
             grid.Children.Add(stackPanel);
 
-            // ✅ Gán vào biến thành viên
+            // Gán vào biến thành viên
             statusText = new TextBlock
             {
                 Text = initialStatus,
@@ -115,7 +115,7 @@ namespace ObsaVan.Views
         /// </summary>
         public void UpdateStatus(string status)
         {
-            // ✅ Dùng statusText
+            // Dùng statusText
             statusText.Text = status;
         }
 

@@ -27,9 +27,9 @@ namespace ObsaVan.Views
 
             // SetCurrentWindow runs only when the freshly assigned DataContext is a
             // MainScreenViewModel, which it always is here.
-            if (DataContext is MainScreenViewModel viewModel1)
+            if (DataContext is MainScreenViewModel viewModel)
             {
-                viewModel1.SetCurrentWindow(this);
+                viewModel.SetCurrentWindow(this);
             }
             
             // Khởi tạo domain mặc định

@@ -136,15 +136,13 @@ namespace ObsaVan.Services
                             command.Parameters.AddWithValue("@Username", proxy.Username ?? "");
                             command.Parameters.AddWithValue("@Password", proxy.Password ?? "");
                             command.Parameters.AddWithValue("@Ping", proxy.Ping ?? "");
-                            // A boolean compared with != false gives 1 for true and 0 for false. A
-                            // nullable property would also give 1 for null.
-                            command.Parameters.AddWithValue("@IsPingChecked", proxy.IsPingChecked != false ? 1 : 0);
+                            command.Parameters.AddWithValue("@IsPingChecked", proxy.IsPingChecked ? 1 : 0);
                             command.Parameters.AddWithValue("@ForwardProxy", proxy.ForwardProxy ?? "");
                             command.Parameters.AddWithValue("@State", proxy.State ?? "");
-                            command.Parameters.AddWithValue("@IsSelected", proxy.IsSelected != false ? 1 : 0);
-                            command.Parameters.AddWithValue("@IsSystemProxyEnabled", proxy.IsSystemProxyEnabled != false ? 1 : 0);
+                            command.Parameters.AddWithValue("@IsSelected", proxy.IsSelected ? 1 : 0);
+                            command.Parameters.AddWithValue("@IsSystemProxyEnabled", proxy.IsSystemProxyEnabled ? 1 : 0);
                             command.Parameters.AddWithValue("@ForwardPort", proxy.ForwardPort ?? "");
-                            command.Parameters.AddWithValue("@IsUsed", proxy.IsUsed != false ? 1 : 0);
+                            command.Parameters.AddWithValue("@IsUsed", proxy.IsUsed ? 1 : 0);
 
                             command.ExecuteNonQuery();
                         }

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.ObjectModel;
-using System.Windows.Controls;
 using Newtonsoft.Json;
 
 namespace ObsaVan.ViewModels

@@ -1,9 +1,6 @@
-using System.Buffers;
 using System.Collections.Generic;
-using System.Text.Json;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
-using Newtonsoft.Json.Linq;
 
 namespace ObsaVan.Views
 {

@@ -1,11 +1,7 @@
-using System.Buffers;
 using System.Collections.Generic;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ObsaVan.Views
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Buffers;
-using System.Text.Json;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
 

@@ -116,7 +116,7 @@ namespace ObsaVan.ViewModels
             SelectedProvider = "random";
 
             // Not awaited, so the constructor returns before the plans arrive. Errors are handled
-            // inside GetDatacenterPlansAsync.
+            // inside GetResidentialPlansAsync.
             LoadDataAsync();
         }
         private void SelectPlan(object parameter)
@@ -203,9 +203,9 @@ namespace ObsaVan.ViewModels
         }
         private async Task LoadDataAsync()
         {
-            await GetDatacenterPlansAsync();
+            await GetResidentialPlansAsync();
         }
-        public async Task GetDatacenterPlansAsync()
+        public async Task GetResidentialPlansAsync()
         {
             try
             {

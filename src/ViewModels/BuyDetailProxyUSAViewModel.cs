@@ -305,11 +305,10 @@ namespace ObsaVan.ViewModels
         /// </summary>
         protected virtual UIElement CreateListView()
         {
-            var buyProxyUSAView = new BuyProxyUSAView
+            return new BuyProxyUSAView
             {
                 DataContext = new BuyProxyUSAViewModel()
             };
-            return buyProxyUSAView;
         }
         /// <summary>
         /// Adds entries in daily, weekly, monthly order, and only those with a value. The first one

@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Collections.ObjectModel;
-using System.Windows.Controls;
 using Newtonsoft.Json;
 
 namespace ObsaVan.ViewModels
@@ -306,11 +305,10 @@ namespace ObsaVan.ViewModels
         /// </summary>
         protected virtual UIElement CreateListView()
         {
-            var buyProxyUSAView = new BuyProxyUSAView
+            return new BuyProxyUSAView
             {
                 DataContext = new BuyProxyUSAViewModel()
             };
-            return buyProxyUSAView;
         }
         /// <summary>
         /// Adds entries in daily, weekly, monthly order, and only those with a value. The first one

@@ -64,7 +64,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             if (oldItem is not null)
             {
                 var viewModel = new NoLoginViewModel();
-                await viewModel.DisableForwardSystemAsynnc();
+                await viewModel.DisableForwardSystemAsync();
 
             }
 

@@ -674,7 +674,7 @@ namespace ObsaVan.ViewModels
                              .ToList();
         }
 
-        public async Task<bool> DisableForwardSystemAsynnc()
+        public async Task<bool> DisableForwardSystemAsync()
         {
             var current = ProxyManager.CurrentSystemProxyItem;
             var currentParts = (current.Proxy ?? string.Empty).Split(':');

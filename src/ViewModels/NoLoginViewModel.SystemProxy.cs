@@ -51,7 +51,7 @@ namespace ObsaVan.ViewModels
                 // forwarding is torn down before the new one starts.
                 if (oldItems != null)
                 {
-                    await DisableForwardSystemAsynnc();
+                    await DisableForwardSystemAsync();
                     // Short pause so the previous helper and network state settle before the next
                     // step runs.
                     await Task.Delay(300);

@@ -646,7 +646,7 @@ namespace ObsaVan.ViewModels
             return availablePorts;
         }
 
-        public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+        public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
         {
             HashSet<int> usedPorts = new HashSet<int>();
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();

@@ -118,8 +118,7 @@ namespace ObsaVan.ViewModels
 
         private async void RandomPort(ProxyNoLogin proxy)
         {
-            string line = "";
-            await RandomPortAsync(proxy, line);
+            await RandomPortAsync(proxy, "");
             var analyticsService = new AnalyticsService();
             var clientId = Guid.NewGuid().ToString();
             try

@@ -137,10 +137,9 @@ namespace ObsaVan.ViewModels
                     proxy.IsUsed = true;
                     proxy.State = "ALL PC";
 
-                    var socksFilter = "SOCKS5";
                     // The same proxy may also appear as a SOCKS5 row, and that row is marked in
                     // use as well so both views agree.
-                    var realSocksProxy = FindProxyInGrid(proxy, socksFilter);
+                    var realSocksProxy = FindProxyInGrid(proxy, "SOCKS5");
                     if (realSocksProxy != null)
                     {
                         realSocksProxy.State = "ALL PC";
@@ -155,8 +154,7 @@ namespace ObsaVan.ViewModels
                 var localIp = Dns.GetHostAddresses(Dns.GetHostName())
                     .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     ?.ToString() ?? "127.0.0.1";
-                var proxyIp = proxy.Ip;
-                await ShowMessageAsync($"Đã bật Fake All PC (TUN).\nIP gốc: {localIp}\nQua proxy: {proxyIp}:{proxy.Port} ({proto.ToUpper()})", "Thông báo", MessageBoxImage.None);
+                await ShowMessageAsync($"Đã bật Fake All PC (TUN).\nIP gốc: {localIp}\nQua proxy: {proxy.Ip}:{proxy.Port} ({proto.ToUpper()})", "Thông báo", MessageBoxImage.None);
                 // Fire-and-forget. Analytics failures are swallowed so they never affect the
                 // enable flow or its messages.
                 _ = Task.Run(async () =>

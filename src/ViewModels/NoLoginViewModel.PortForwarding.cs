@@ -118,8 +118,7 @@ namespace ObsaVan.ViewModels
 
         private async void RandomPort(ProxyNoLogin proxy)
         {
-            string line = "";
-            await RandomPortAsync(proxy, line);
+            await RandomPortAsync(proxy, "");
             var analyticsService = new AnalyticsService();
             var clientId = Guid.NewGuid().ToString();
             try
@@ -646,7 +645,7 @@ namespace ObsaVan.ViewModels
             return availablePorts;
         }
 
-        public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+        public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
         {
             HashSet<int> usedPorts = new HashSet<int>();
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
@@ -674,7 +673,7 @@ namespace ObsaVan.ViewModels
                              .ToList();
         }
 
-        public async Task<bool> DisableForwardSystemAsynnc()
+        public async Task<bool> DisableForwardSystemAsync()
         {
             var current = ProxyManager.CurrentSystemProxyItem;
             var currentParts = (current.Proxy ?? string.Empty).Split(':');

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using ObsaVan.Commands;

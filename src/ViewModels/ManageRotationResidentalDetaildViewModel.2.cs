@@ -14,7 +14,6 @@ using ObsaVan.Models;
 using Microsoft.AppCenter.Analytics;
 using CommunityToolkit.Mvvm.Messaging;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
-using static ObsaVan.ViewModels.ManageRoationResidentalProxyViewModel;
 
 namespace ObsaVan.ViewModels
 {

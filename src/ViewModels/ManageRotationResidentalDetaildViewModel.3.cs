@@ -4,23 +4,13 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using Newtonsoft.Json;
-using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
-using System.Net.Sockets;
-using System.Web;
-using Newtonsoft.Json.Linq;
 
 namespace ObsaVan.ViewModels
 {

@@ -35,7 +35,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             }
 
             // Lưu lại proxy cũ (nếu có) trước khi cập nhật proxy mới
-            var currentProxymain = ProxyManager.CurrentSystemProxy;
+            var currentMainProxy = ProxyManager.CurrentSystemProxy;
             // The trailing letters tell the three slots apart: CurrentSystemProxy,
             // CurrentSystemProxyy and CurrentSystemProxyItem each hold one kind of active proxy,
             // and whichever is set is turned off before the new one starts.
@@ -50,7 +50,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
                 // start runs.
                 await Task.Delay(300); // Đợi reset hoàn tất
             }
-            if (currentProxymain is not null)
+            if (currentMainProxy is not null)
             {
                 var viewModel = new ProxyScreenViewModel(Enum.ProxyType.AllProxy);
                 await viewModel.DisableForwardSystemAsync();
@@ -277,7 +277,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             return;
         }
 
-        string pr_id = "unknown", ip_inf = "unknown";
+        string proxyId = "unknown", proxyInfo = "unknown";
 
         // Only the first filled slot is handled, in the order CurrentSystemProxy,
         // CurrentSystemProxyy, CurrentSystemProxyItem; the UI reset below runs in every case, even
@@ -295,8 +295,8 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             try { stopped = await client.StopAsync(true); }
             finally { pw.Close(); }
 
-            pr_id = proxy.UId;
-            ip_inf = proxy.Ip;
+            proxyId = proxy.UId;
+            proxyInfo = proxy.Ip;
             proxy.State = "Free";
             proxy.IsUsed = false;
             ProxyManager.CurrentSystemProxy = null;
@@ -318,12 +318,12 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             try { stopped = await client.StopAsync(true); }
             finally { pw.Close(); }
 
-            pr_id = proxy.UId;
+            proxyId = proxy.UId;
             // For this slot the full credential is kept so the list entry can be found; only
             // host:port is reported to analytics.
-            ip_inf = proxy.FullCredential;
+            proxyInfo = proxy.FullCredential;
 
-            var currentProxy = CredentialsList.FirstOrDefault(p => p.FullCredential == ip_inf);
+            var currentProxy = CredentialsList.FirstOrDefault(p => p.FullCredential == proxyInfo);
             if (currentProxy != null)
             {
                 // A proxy that still has a port forward keeps "Only Port" rather than becoming
@@ -372,12 +372,12 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
         try
         {
             // Chỉ gửi host:port, không gửi thông tin đăng nhập
-            var safeInfo = ip_inf == null ? null : string.Join(":", ip_inf.Split(':').Take(2));
+            var safeInfo = proxyInfo == null ? null : string.Join(":", proxyInfo.Split(':').Take(2));
             var data = new Dictionary<string, object>
     {
         { "event_category", "Turn Off Fake All PC" },
         { "event_label", "DisableForwardSystem" },
-        { "proxy_id", pr_id },
+        { "proxy_id", proxyId },
         { "proxy_info", safeInfo },
         { "user_id", AnalyticsService.GetUserId() ?? "unknown" }
     };
@@ -387,7 +387,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
     {
         { "event_category","Turn Off Fake All PC" },
         { "event_label","DisableForwardSystem" },
-        { "proxy_id", pr_id },
+        { "proxy_id", proxyId },
         { "proxy_info", safeInfo },
         { "user_id", AnalyticsService.GetUserId() ?? "unknown" }
     });

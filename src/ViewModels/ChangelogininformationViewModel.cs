@@ -215,7 +215,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        public ICommand ChangeCommand { get; }
+        public ICommand BackCommand { get; }
         public ICommand ChangeProxyConfigCommand { get; }
 
         public ChangelogininformationViewModel()
@@ -226,7 +226,7 @@ namespace ObsaVan.ViewModels
             // SelectedDomain.ApiBaseUrl without a null check.
             SelectedDomain = DomainManager.GetDefaultDomain();
 
-            ChangeCommand = new RelayCommand<object>(_ => NavigateBackToManageRotationDetail(), null);
+            BackCommand = new RelayCommand<object>(_ => NavigateBackToManageRotationDetail(), null);
             // The command does not await the task, so exceptions are handled only inside
             // ChangeProxyConfigAsync.
             ChangeProxyConfigCommand = new RelayCommand<object>(_ => ChangeProxyConfigAsync(), null);

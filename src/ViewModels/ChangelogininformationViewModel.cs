@@ -474,9 +474,9 @@ namespace ObsaVan.ViewModels
 
                 if (result.InfoLogin != null && result.InfoLogin.Any())
                 {
-                    var newInfoLoginCredentials = Proxy.InfoLoginCredentials ?? new List<string>();
+                    var existingInfoLogin = Proxy.InfoLoginCredentials ?? new List<string>();
                     var apiCredentials = result.InfoLogin.ToList();
-                    var mergedInfoLogin = newInfoLoginCredentials.Union(apiCredentials).ToList();
+                    var mergedInfoLogin = existingInfoLogin.Union(apiCredentials).ToList();
 
                     Proxy.InfoLoginCredentials = mergedInfoLogin;
                     await SaveInfoLoginCredentialsToFile(Proxy.UId, mergedInfoLogin);
@@ -484,9 +484,9 @@ namespace ObsaVan.ViewModels
 
                 if (result.Credentials != null && result.Credentials.Any())
                 {
-                    var newCredentials = Proxy.Credentials ?? new List<string>();
+                    var existingCredentials = Proxy.Credentials ?? new List<string>();
                     var apiCredentials = result.Credentials.ToList();
-                    var mergedCredentials = newCredentials.Union(apiCredentials).ToList();
+                    var mergedCredentials = existingCredentials.Union(apiCredentials).ToList();
 
                     Proxy.Credentials = mergedCredentials;
                     await SaveCredentialsToFile(Proxy.UId, mergedCredentials);

@@ -475,8 +475,7 @@ namespace ObsaVan.ViewModels
                 if (result.InfoLogin != null && result.InfoLogin.Any())
                 {
                     var existingInfoLogin = Proxy.InfoLoginCredentials ?? new List<string>();
-                    var apiCredentials = result.InfoLogin.ToList();
-                    var mergedInfoLogin = existingInfoLogin.Union(apiCredentials).ToList();
+                    var mergedInfoLogin = existingInfoLogin.Union(result.InfoLogin).ToList();
 
                     Proxy.InfoLoginCredentials = mergedInfoLogin;
                     await SaveInfoLoginCredentialsToFile(Proxy.UId, mergedInfoLogin);
@@ -485,8 +484,7 @@ namespace ObsaVan.ViewModels
                 if (result.Credentials != null && result.Credentials.Any())
                 {
                     var existingCredentials = Proxy.Credentials ?? new List<string>();
-                    var apiCredentials = result.Credentials.ToList();
-                    var mergedCredentials = existingCredentials.Union(apiCredentials).ToList();
+                    var mergedCredentials = existingCredentials.Union(result.Credentials).ToList();
 
                     Proxy.Credentials = mergedCredentials;
                     await SaveCredentialsToFile(Proxy.UId, mergedCredentials);

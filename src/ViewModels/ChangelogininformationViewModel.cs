@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using System.Windows.Threading;
 using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using ObsaVan.Commands;
@@ -216,7 +215,7 @@ namespace ObsaVan.ViewModels
             }
         }
 
-        public ICommand ChangeCommand { get; }
+        public ICommand BackCommand { get; }
         public ICommand ChangeProxyConfigCommand { get; }
 
         public ChangelogininformationViewModel()
@@ -227,7 +226,7 @@ namespace ObsaVan.ViewModels
             // SelectedDomain.ApiBaseUrl without a null check.
             SelectedDomain = DomainManager.GetDefaultDomain();
 
-            ChangeCommand = new RelayCommand<object>(_ => NavigateBackToManageRotationDetail(), null);
+            BackCommand = new RelayCommand<object>(_ => NavigateBackToManageRotationDetail(), null);
             // The command does not await the task, so exceptions are handled only inside
             // ChangeProxyConfigAsync.
             ChangeProxyConfigCommand = new RelayCommand<object>(_ => ChangeProxyConfigAsync(), null);
@@ -475,9 +474,8 @@ namespace ObsaVan.ViewModels
 
                 if (result.InfoLogin != null && result.InfoLogin.Any())
                 {
-                    var newInfoLoginCredentials = Proxy.InfoLoginCredentials ?? new List<string>();
-                    var apiCredentials = result.InfoLogin.ToList();
-                    var mergedInfoLogin = newInfoLoginCredentials.Union(apiCredentials).ToList();
+                    var existingInfoLogin = Proxy.InfoLoginCredentials ?? new List<string>();
+                    var mergedInfoLogin = existingInfoLogin.Union(result.InfoLogin).ToList();
 
                     Proxy.InfoLoginCredentials = mergedInfoLogin;
                     await SaveInfoLoginCredentialsToFile(Proxy.UId, mergedInfoLogin);
@@ -485,9 +483,8 @@ namespace ObsaVan.ViewModels
 
                 if (result.Credentials != null && result.Credentials.Any())
                 {
-                    var newCredentials = Proxy.Credentials ?? new List<string>();
-                    var apiCredentials = result.Credentials.ToList();
-                    var mergedCredentials = newCredentials.Union(apiCredentials).ToList();
+                    var existingCredentials = Proxy.Credentials ?? new List<string>();
+                    var mergedCredentials = existingCredentials.Union(result.Credentials).ToList();
 
                     Proxy.Credentials = mergedCredentials;
                     await SaveCredentialsToFile(Proxy.UId, mergedCredentials);

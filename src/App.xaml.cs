@@ -18,7 +18,7 @@ namespace ObsaVan
             int method = Array.IndexOf(e.Args, "--method");
             if (method >= 0 && method + 1 < e.Args.Length && e.Args[method + 1] == "DisableForwardSystem")
             {
-                await new ManageRoationResidentalProxyViewModel().DisableForwardSystemAsyncc();
+                await new ManageRoationResidentalProxyViewModel().DisableForwardSystemAsync();
             }
         }
     }

@@ -57,7 +57,7 @@ namespace ObsaVan.ViewModels
             AssignToApplicationCommand = new RelayCommand<ProxyCredential>(AssignToApplication);
             AssignToBrowserProfileCommand = new RelayCommand<ProxyCredential>(AssignToBrowserProfile);
             ForwardProxyToLDPlayerCommand = new RelayCommand<ProxyCredential>(ForwardProxyToLDPlayer);
-            DisableForwardSystemCommand = new RelayCommand<object>(async _ => await DisableForwardSystemAsyncc());
+            DisableForwardSystemCommand = new RelayCommand<object>(async _ => await DisableForwardSystemAsync());
             RemoveAppMappingCommand = new RelayCommand<string>(RemoveAppMapping);
             RemoveBrowserMappingCommand = new RelayCommand<string>(RemoveBrowserMapping);
             OpenDetailCommand = new RelayCommand<ProxyItem>(OpenDetail);

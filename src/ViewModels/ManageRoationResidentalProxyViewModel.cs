@@ -828,7 +828,7 @@ namespace ObsaVan.ViewModels
         /// Stops the whole-PC tunnel mode through the client executable named after the selected
         /// domain, then resets the related proxy back to its port-only or free state.
         /// </summary>
-        public async Task<bool> DisableForwardSystemAsyncc()
+        public async Task<bool> DisableForwardSystemAsync()
         {
             // Get current proxy before disabling
             var currentProxy = ProxyManager.CurrentSystemProxyy;

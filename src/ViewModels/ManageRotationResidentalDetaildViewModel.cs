@@ -50,7 +50,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             if (oldProxy != null)
             {
                 var viewModel = GetSharedViewModel();
-                await viewModel.DisableForwardSystemAsyncc();
+                await viewModel.DisableForwardSystemAsync();
                 // The pause gives the previous reset time to settle before the next disable or
                 // start runs.
                 await Task.Delay(300); // Đợi reset hoàn tất

@@ -62,7 +62,7 @@ namespace ObsaVan.ViewModels
                 if (oldSocks5 != null && !string.IsNullOrEmpty(token))
                 {
                     var socks5ViewModel = new ManageRoationResidentalProxyViewModel();
-                    await socks5ViewModel.DisableForwardSystemAsyncc();
+                    await socks5ViewModel.DisableForwardSystemAsync();
                     await Task.Delay(300);
                 }
                 if (oldHttp != null && !string.IsNullOrEmpty(token))

@@ -85,24 +85,24 @@ namespace ObsaVan.ViewModels
                             // Deserializing without a type yields JObject tokens, so missing keys
                             // read as null and account_info[0] may throw if it is not an array;
                             // the surrounding catch then skips this profile.
-                            dynamic prefsions = JsonConvert.DeserializeObject(prefsContent);
+                            dynamic preferences = JsonConvert.DeserializeObject(prefsContent);
 
                             // Add the profile when it has a profile name or a signed-in account name
-                            bool hasProfileName = prefsions != null &&
-                                prefsions.profile != null &&
-                                prefsions.profile.name != null;
-                            bool hasAccountName = prefsions != null &&
-                                prefsions.account_info != null &&
-                                prefsions.account_info.Count > 0 &&
-                                prefsions.account_info[0] != null &&
-                                prefsions.account_info[0].full_name != null;
+                            bool hasProfileName = preferences != null &&
+                                preferences.profile != null &&
+                                preferences.profile.name != null;
+                            bool hasAccountName = preferences != null &&
+                                preferences.account_info != null &&
+                                preferences.account_info.Count > 0 &&
+                                preferences.account_info[0] != null &&
+                                preferences.account_info[0].full_name != null;
 
                             // Non-short-circuit OR; both flags are already computed, so the result
                             // matches ||. A Preferences file with neither a profile name nor an
                             // account name is left out of the list.
                             if (hasProfileName | hasAccountName)
                             {
-                                string displayName = GetProfileDisplayName(prefsions, "Default");
+                                string displayName = GetProfileDisplayName(preferences, "Default");
                                 profiles.Add(new KeyValuePair<string, string>(displayName, "Default"));
                             }
                         }
@@ -129,21 +129,21 @@ namespace ObsaVan.ViewModels
                             try
                             {
                                 string prefsContent = File.ReadAllText(prefsPath);
-                                dynamic prefsions = JsonConvert.DeserializeObject(prefsContent);
+                                dynamic preferences = JsonConvert.DeserializeObject(prefsContent);
 
-                                bool hasProfileName = prefsions != null &&
-                                    prefsions.profile != null &&
-                                    prefsions.profile.name != null;
-                                bool hasAccountName = prefsions != null &&
-                                    prefsions.account_info != null &&
-                                    prefsions.account_info.Count > 0 &&
-                                    prefsions.account_info[0] != null &&
-                                    prefsions.account_info[0].full_name != null;
+                                bool hasProfileName = preferences != null &&
+                                    preferences.profile != null &&
+                                    preferences.profile.name != null;
+                                bool hasAccountName = preferences != null &&
+                                    preferences.account_info != null &&
+                                    preferences.account_info.Count > 0 &&
+                                    preferences.account_info[0] != null &&
+                                    preferences.account_info[0].full_name != null;
 
                                 if (hasProfileName | hasAccountName)
                                 {
                                     // Get display name from profile preferences
-                                    string displayName = GetProfileDisplayName(prefsions, dirName);
+                                    string displayName = GetProfileDisplayName(preferences, dirName);
 
                                     // Display name and folder name are kept apart: the name is
                                     // shown and searched, while the folder goes into Tag and is

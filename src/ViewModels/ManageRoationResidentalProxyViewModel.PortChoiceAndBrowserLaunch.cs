@@ -75,8 +75,8 @@ namespace ObsaVan.ViewModels
             // The third colon-separated field of FullCredential is matched against Username, so a
             // credential with fewer than three fields throws here, before the try block, and the
             // exception reaches the caller instead of a message box.
-            var proxyy = ProxyList.FirstOrDefault(p => p.Username == proxy.FullCredential.Split(':')[2]);
-            if (proxyy != null)
+            var proxyItem = ProxyList.FirstOrDefault(p => p.Username == proxy.FullCredential.Split(':')[2]);
+            if (proxyItem != null)
             {
                 try
                 {
@@ -240,12 +240,12 @@ namespace ObsaVan.ViewModels
                                     {
                                         CredentialsList.Add(proxy);
                                     }
-                                    var existingProxyy = ProxyList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
-                                    if (existingProxyy != null)
+                                    var existingProxyItem = ProxyList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
+                                    if (existingProxyItem != null)
                                     {
-                                        existingProxyy.ForwardPort = proxy.ForwardPort;
-                                        existingProxyy.State = "Only Port";
-                                        existingProxyy.IsUsed = true;
+                                        existingProxyItem.ForwardPort = proxy.ForwardPort;
+                                        existingProxyItem.State = "Only Port";
+                                        existingProxyItem.IsUsed = true;
                                     }
 
                                     OnPropertyChanged(nameof(Proxies));

@@ -16,7 +16,7 @@ namespace ObsaVan.ViewModels
             // The folder name stays the result when both names are empty.
             string profileDisplayName = dirName;
             string profileName = null;
-            string memberName = null;
+            string accountName = null;
 
             // Lấy tên profile nếu có
             if (jsonObject != null && jsonObject.profile != null && jsonObject.profile.name != null)
@@ -31,19 +31,19 @@ namespace ObsaVan.ViewModels
                 // at runtime.
                 if (jsonObject.account_info[0] != null && jsonObject.account_info[0].full_name != null)
                 {
-                    memberName = jsonObject.account_info[0].full_name.ToString();
+                    accountName = jsonObject.account_info[0].full_name.ToString();
                 }
             }
 
             // Tạo tên hiển thị - bỏ qua các giá trị rỗng
-            if (!string.IsNullOrEmpty(memberName) && !string.IsNullOrEmpty(profileName))
+            if (!string.IsNullOrEmpty(accountName) && !string.IsNullOrEmpty(profileName))
             {
                 // For example, full name "An" and profile "Work" give "An (Work)".
-                profileDisplayName = memberName + " (" + profileName + ")";
+                profileDisplayName = accountName + " (" + profileName + ")";
             }
-            else if (!string.IsNullOrEmpty(memberName))
+            else if (!string.IsNullOrEmpty(accountName))
             {
-                profileDisplayName = memberName;
+                profileDisplayName = accountName;
             }
             else if (!string.IsNullOrEmpty(profileName))
             {

@@ -519,7 +519,7 @@ namespace ObsaVan.ViewModels
                 else
                 {
                     // Copy proxy string to clipboard
-                    string proxyString1 = $"127.0.0.1:{localPort}";
+                    string forwardAddress = $"127.0.0.1:{localPort}";
                     proxy.ForwardPort = localPort.ToString();
 
                     // Lưu cấu hình cho proxy tạm thời
@@ -540,7 +540,7 @@ namespace ObsaVan.ViewModels
                     // Copy vào clipboard
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        System.Windows.Clipboard.SetText(proxyString1);
+                        System.Windows.Clipboard.SetText(forwardAddress);
                     });
                 }
 

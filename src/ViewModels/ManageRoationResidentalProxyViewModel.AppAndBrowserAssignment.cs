@@ -39,8 +39,7 @@ namespace ObsaVan.ViewModels
             // below already uses the assigned port.
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string caller = "AssignTo";
-                await RandomPortAsync(proxy, caller);
+                await RandomPortAsync(proxy, TaskType.AssignTo);
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
@@ -262,8 +261,7 @@ namespace ObsaVan.ViewModels
             // Check if proxy is running
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string caller = "AssignTo";
-                await RandomPortAsync(proxy, caller);
+                await RandomPortAsync(proxy, TaskType.AssignTo);
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }

@@ -205,15 +205,13 @@ namespace ObsaVan.ViewModels
                             int selectedPort = (int)listBox.SelectedItem;
                             try
                             {
-                                string status = $"";
-
                                 await Task.Run(async () =>
                                 {
                                     // Forwarding is started before the proxy is marked as used. If
                                     // StartProxyForwardingAsync throws, ForwardPort, State and
                                     // IsUsed stay unchanged, and the outer catch reports the error
                                     // while leaving the window open.
-                                    await StartProxyForwardingAsync(proxy, selectedPort, status, null);
+                                    await StartProxyForwardingAsync(proxy, selectedPort, "", null);
                                     proxy.ForwardPort = selectedPort.ToString();
                                     proxy.State = "Only Port";
                                     proxy.IsUsed = true;

@@ -651,8 +651,7 @@ namespace ObsaVan.ViewModels
                         // whatever part of the request arrived in that single read of up to 8192
                         // bytes.
                         int receivedBytes = await localStream.ReadAsync(buffer, 0, buffer.Length);
-                        int bytesRead1 = receivedBytes;
-                        string originalRequest = Encoding.ASCII.GetString(buffer, 0, bytesRead1);
+                        string originalRequest = Encoding.ASCII.GetString(buffer, 0, receivedBytes);
 
                         // Parse domain and port
                         string domain = "example.com";
@@ -714,7 +713,7 @@ namespace ObsaVan.ViewModels
                         // Send original request if it was HTTP
                         if (!originalRequest.StartsWith("CONNECT"))
                         {
-                            await proxyStream.WriteAsync(buffer, 0, bytesRead1);
+                            await proxyStream.WriteAsync(buffer, 0, receivedBytes);
                         }
                         else
                         {

@@ -218,7 +218,7 @@ namespace ObsaVan.ViewModels
                                     // The stored pair ("Only Port", "Free") is keyed by
                                     // FullCredential, so choosing a port again for the same
                                     // credential overwrites the earlier entry.
-                                    _forwardedProxyStates[proxy.FullCredential] = new ValueTuple<string, string>("Only Port", "Free");
+                                    _forwardedProxyStates[proxy.FullCredential] = ("Only Port", "Free");
                                 });
 
                                 // Both lists are updated on the dispatcher because they back the
@@ -249,7 +249,7 @@ namespace ObsaVan.ViewModels
                                     OnPropertyChanged(nameof(Proxies));
                                     // Other screens learn of the change only through this message,
                                     // so it is sent after both lists hold the new port.
-                                    WeakReferenceMessenger.Default.Send<ProxyScreenViewModel.ProxyUpdatedMessage>(new ProxyScreenViewModel.ProxyUpdatedMessage());
+                                    WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
                                 });
 
                                 var analytics = new AnalyticsService();
@@ -335,7 +335,7 @@ namespace ObsaVan.ViewModels
                     // no port was confirmed.
                     if (Application.Current.Windows.OfType<Window>().Any(w => w.IsActive))
                     {
-                        WeakReferenceMessenger.Default.Send<ProxyScreenViewModel.ProxyUpdatedMessage>(new ProxyScreenViewModel.ProxyUpdatedMessage());
+                        WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
                         portSelectionWindow.Close();
                     }
                 }

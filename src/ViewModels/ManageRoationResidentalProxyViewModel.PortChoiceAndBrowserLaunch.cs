@@ -25,7 +25,7 @@ namespace ObsaVan.ViewModels
         /// UDP listener is using locally. It is a snapshot, so a port can be taken between this
         /// call and its use.
         /// </summary>
-        public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+        public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
         {
             var usedPorts = new HashSet<int>();
             IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();

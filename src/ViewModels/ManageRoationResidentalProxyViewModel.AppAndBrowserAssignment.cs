@@ -1,16 +1,9 @@
-using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
-using System.Net.Http;
-using System;
-using Newtonsoft.Json;
-using System.Linq;
 using ObsaVan.Models;
 using System.Windows;
 using System.Windows.Controls;
-using System.Collections.Generic;
 using Microsoft.Win32;
 
 namespace ObsaVan.ViewModels

@@ -1,20 +1,9 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
 using ObsaVan.Models;
-using ObsaVan.Services;
-using ObsaVan.Views;
-using Microsoft.Win32;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace ObsaVan.ViewModels
 {

@@ -1,33 +1,12 @@
 using System.Net;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Interop;
-using CommunityToolkit.Mvvm.ComponentModel;
 using ObsaVan.Models;
 using System.IO;
 using System.Text;
-using System.Windows.Input;
-using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Security.Cryptography;
-using System.Timers;
 using ObsaVan.Views;
-using ObsaVan.Services;
-using ObsaVan.ViewModels;
-using System.Net.Http.Json;
-using System.Data;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net.Http;
-using System.Threading.Tasks;
-using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 using Microsoft.AppCenter.Analytics;
-using System.Windows.Threading;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq; 
 
 namespace ObsaVan.ViewModels

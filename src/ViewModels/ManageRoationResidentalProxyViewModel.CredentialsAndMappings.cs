@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Net.Sockets;
 using Newtonsoft.Json;
-using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 
 namespace ObsaVan.ViewModels

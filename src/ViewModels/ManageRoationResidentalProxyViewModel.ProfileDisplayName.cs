@@ -1,10 +1,4 @@
-using System;
 using System.ComponentModel;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Windows;
 using ObsaVan.Models;
 
 namespace ObsaVan.ViewModels

@@ -1,18 +1,8 @@
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Text.Json;
-using Newtonsoft.Json;
-using Microsoft.AppCenter.Analytics;
-using Microsoft.AppCenter.Crashes;
 using ObsaVan.Models;
 using System.Windows;
-using Microsoft.Win32;
-using Newtonsoft.Json.Linq;
 using static ObsaVan.ViewModels.ManageRotationResidentalDetaildViewModel;
 
 namespace ObsaVan.ViewModels

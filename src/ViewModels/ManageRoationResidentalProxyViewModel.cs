@@ -1,14 +1,11 @@
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using Newtonsoft.Json;
 using ObsaVan.Models;
 using ObsaVan.Services;
 using System.Text;

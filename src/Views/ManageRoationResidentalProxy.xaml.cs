@@ -1,19 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
 using ObsaVan.Services;
 using ObsaVan.ViewModels;
 using Clipboard = System.Windows.Clipboard;
 using DataGrid = System.Windows.Controls.DataGrid;
-using Selector = System.Windows.Controls.Primitives.Selector;
 using TextBlock = System.Windows.Controls.TextBlock;
-using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
 
 namespace ObsaVan.Views

@@ -375,7 +375,7 @@ namespace ObsaVan.ViewModels
 
                     // Unlike the application path, the mapping is saved before the launch. A
                     // launch failure still leaves the mapping saved on disk.
-                    LaunchChromeWithProxy(browser, profile, proxyType, $"127.0.0.1:{proxy.ForwardPort}");
+                    LaunchBrowserWithProxy(browser, profile, proxyType, $"127.0.0.1:{proxy.ForwardPort}");
                     // IsUsed is set only when launching. Saving a configuration alone does not
                     // mark the proxy as used.
                     proxy.IsUsed = true;

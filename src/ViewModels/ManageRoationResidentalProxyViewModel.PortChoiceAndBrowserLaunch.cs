@@ -345,7 +345,7 @@ namespace ObsaVan.ViewModels
         /// Runs synchronously, so the exception rethrown by the outer catch reaches the caller's
         /// catch.
         /// </summary>
-        public void LaunchChromeWithProxy(string browser, string profile, string proxyType, string proxyAddress)
+        public void LaunchBrowserWithProxy(string browser, string profile, string proxyType, string proxyAddress)
         {
             try
             {

@@ -1,14 +1,11 @@
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using Newtonsoft.Json;
 using ObsaVan.Models;
 using ObsaVan.Services;
 using System.Text;
@@ -519,7 +516,7 @@ namespace ObsaVan.ViewModels
                 else
                 {
                     // Copy proxy string to clipboard
-                    string proxyString1 = $"127.0.0.1:{localPort}";
+                    string forwardAddress = $"127.0.0.1:{localPort}";
                     proxy.ForwardPort = localPort.ToString();
 
                     // Lưu cấu hình cho proxy tạm thời
@@ -540,7 +537,7 @@ namespace ObsaVan.ViewModels
                     // Copy vào clipboard
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        System.Windows.Clipboard.SetText(proxyString1);
+                        System.Windows.Clipboard.SetText(forwardAddress);
                     });
                 }
 
@@ -651,8 +648,7 @@ namespace ObsaVan.ViewModels
                         // whatever part of the request arrived in that single read of up to 8192
                         // bytes.
                         int receivedBytes = await localStream.ReadAsync(buffer, 0, buffer.Length);
-                        int bytesRead1 = receivedBytes;
-                        string originalRequest = Encoding.ASCII.GetString(buffer, 0, bytesRead1);
+                        string originalRequest = Encoding.ASCII.GetString(buffer, 0, receivedBytes);
 
                         // Parse domain and port
                         string domain = "example.com";
@@ -714,7 +710,7 @@ namespace ObsaVan.ViewModels
                         // Send original request if it was HTTP
                         if (!originalRequest.StartsWith("CONNECT"))
                         {
-                            await proxyStream.WriteAsync(buffer, 0, bytesRead1);
+                            await proxyStream.WriteAsync(buffer, 0, receivedBytes);
                         }
                         else
                         {
@@ -828,7 +824,7 @@ namespace ObsaVan.ViewModels
         /// Stops the whole-PC tunnel mode through the client executable named after the selected
         /// domain, then resets the related proxy back to its port-only or free state.
         /// </summary>
-        public async Task<bool> DisableForwardSystemAsyncc()
+        public async Task<bool> DisableForwardSystemAsync()
         {
             // Get current proxy before disabling
             var currentProxy = ProxyManager.CurrentSystemProxyy;

@@ -1,14 +1,9 @@
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using Microsoft.AppCenter.Analytics;
 using ObsaVan.Models;
 using static ObsaVan.Models.ManageRoationResidentalProxyModel;
@@ -25,7 +20,7 @@ namespace ObsaVan.ViewModels
         /// UDP listener is using locally. It is a snapshot, so a port can be taken between this
         /// call and its use.
         /// </summary>
-        public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+        public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
         {
             var usedPorts = new HashSet<int>();
             IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
@@ -75,8 +70,8 @@ namespace ObsaVan.ViewModels
             // The third colon-separated field of FullCredential is matched against Username, so a
             // credential with fewer than three fields throws here, before the try block, and the
             // exception reaches the caller instead of a message box.
-            var proxyy = ProxyList.FirstOrDefault(p => p.Username == proxy.FullCredential.Split(':')[2]);
-            if (proxyy != null)
+            var proxyItem = ProxyList.FirstOrDefault(p => p.Username == proxy.FullCredential.Split(':')[2]);
+            if (proxyItem != null)
             {
                 try
                 {
@@ -205,22 +200,20 @@ namespace ObsaVan.ViewModels
                             int selectedPort = (int)listBox.SelectedItem;
                             try
                             {
-                                string status = $"";
-
                                 await Task.Run(async () =>
                                 {
                                     // Forwarding is started before the proxy is marked as used. If
                                     // StartProxyForwardingAsync throws, ForwardPort, State and
                                     // IsUsed stay unchanged, and the outer catch reports the error
                                     // while leaving the window open.
-                                    await StartProxyForwardingAsync(proxy, selectedPort, status, null);
+                                    await StartProxyForwardingAsync(proxy, selectedPort, "", null);
                                     proxy.ForwardPort = selectedPort.ToString();
                                     proxy.State = "Only Port";
                                     proxy.IsUsed = true;
                                     // The stored pair ("Only Port", "Free") is keyed by
                                     // FullCredential, so choosing a port again for the same
                                     // credential overwrites the earlier entry.
-                                    _forwardedProxyStates[proxy.FullCredential] = new ValueTuple<string, string>("Only Port", "Free");
+                                    _forwardedProxyStates[proxy.FullCredential] = ("Only Port", "Free");
                                 });
 
                                 // Both lists are updated on the dispatcher because they back the
@@ -240,18 +233,18 @@ namespace ObsaVan.ViewModels
                                     {
                                         CredentialsList.Add(proxy);
                                     }
-                                    var existingProxyy = ProxyList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
-                                    if (existingProxyy != null)
+                                    var existingProxyItem = ProxyList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
+                                    if (existingProxyItem != null)
                                     {
-                                        existingProxyy.ForwardPort = proxy.ForwardPort;
-                                        existingProxyy.State = "Only Port";
-                                        existingProxyy.IsUsed = true;
+                                        existingProxyItem.ForwardPort = proxy.ForwardPort;
+                                        existingProxyItem.State = "Only Port";
+                                        existingProxyItem.IsUsed = true;
                                     }
 
                                     OnPropertyChanged(nameof(Proxies));
                                     // Other screens learn of the change only through this message,
                                     // so it is sent after both lists hold the new port.
-                                    WeakReferenceMessenger.Default.Send<ProxyScreenViewModel.ProxyUpdatedMessage>(new ProxyScreenViewModel.ProxyUpdatedMessage());
+                                    WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
                                 });
 
                                 var analytics = new AnalyticsService();
@@ -337,7 +330,7 @@ namespace ObsaVan.ViewModels
                     // no port was confirmed.
                     if (Application.Current.Windows.OfType<Window>().Any(w => w.IsActive))
                     {
-                        WeakReferenceMessenger.Default.Send<ProxyScreenViewModel.ProxyUpdatedMessage>(new ProxyScreenViewModel.ProxyUpdatedMessage());
+                        WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
                         portSelectionWindow.Close();
                     }
                 }
@@ -352,7 +345,7 @@ namespace ObsaVan.ViewModels
         /// Runs synchronously, so the exception rethrown by the outer catch reaches the caller's
         /// catch.
         /// </summary>
-        public void LaunchChromeWithProxy(string browser, string profile, string proxyType, string proxyAddress)
+        public void LaunchBrowserWithProxy(string browser, string profile, string proxyType, string proxyAddress)
         {
             try
             {

@@ -1,16 +1,9 @@
-using CommunityToolkit.Mvvm.Input;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
-using System.Net.Http;
-using System;
-using Newtonsoft.Json;
-using System.Linq;
 using ObsaVan.Models;
 using System.Windows;
 using System.Windows.Controls;
-using System.Collections.Generic;
 using Microsoft.Win32;
 
 namespace ObsaVan.ViewModels
@@ -39,8 +32,7 @@ namespace ObsaVan.ViewModels
             // below already uses the assigned port.
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string caller = "AssignTo";
-                await RandomPortAsync(proxy, caller);
+                await RandomPortAsync(proxy, TaskType.AssignTo);
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
@@ -262,8 +254,7 @@ namespace ObsaVan.ViewModels
             // Check if proxy is running
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string caller = "AssignTo";
-                await RandomPortAsync(proxy, caller);
+                await RandomPortAsync(proxy, TaskType.AssignTo);
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
@@ -384,7 +375,7 @@ namespace ObsaVan.ViewModels
 
                     // Unlike the application path, the mapping is saved before the launch. A
                     // launch failure still leaves the mapping saved on disk.
-                    LaunchChromeWithProxy(browser, profile, proxyType, $"127.0.0.1:{proxy.ForwardPort}");
+                    LaunchBrowserWithProxy(browser, profile, proxyType, $"127.0.0.1:{proxy.ForwardPort}");
                     // IsUsed is set only when launching. Saving a configuration alone does not
                     // mark the proxy as used.
                     proxy.IsUsed = true;

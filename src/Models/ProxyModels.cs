@@ -294,7 +294,7 @@ namespace ObsaVan.Models
     public static class ProxyManager
     {
         public static Proxy CurrentSystemProxy { get; set; }
-        public static ManageRoationResidentalProxyModel.ProxyCredential CurrentSystemProxyy { get; set; }
+        public static ManageRoationResidentalProxyModel.ProxyCredential CurrentSystemProxyCredential { get; set; }
         public static ObsaVan.ViewModels.ProxyNoLogin CurrentSystemProxyItem { get; set; }
     }
 }

@@ -827,7 +827,7 @@ namespace ObsaVan.ViewModels
         public async Task<bool> DisableForwardSystemAsync()
         {
             // Get current proxy before disabling
-            var currentProxy = ProxyManager.CurrentSystemProxyy;
+            var currentProxy = ProxyManager.CurrentSystemProxyCredential;
 
             // Disable system proxy
             var fakePcClient = new ZingFakePcClient(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SelectedDomain.Name + ".exe"));
@@ -858,7 +858,7 @@ namespace ObsaVan.ViewModels
             }
 
             // Clear reference to current proxy
-            ProxyManager.CurrentSystemProxyy = null;
+            ProxyManager.CurrentSystemProxyCredential = null;
             IsSystemProxyEnabled = false;
 
             // Update UI

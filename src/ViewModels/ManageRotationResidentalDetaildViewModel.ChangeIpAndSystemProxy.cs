@@ -310,7 +310,7 @@ function FindProxyForURL(url, host) {{
                 bool hasForwarding = !string.IsNullOrEmpty(forwardPort);
                 // Remembered before any changes, so the system proxy pointer can follow the old
                 // credential to its replacement.
-                bool isCurrentSystemProxy = ProxyManager.CurrentSystemProxyy?.FullCredential == oldFullCredential;
+                bool isCurrentSystemProxy = ProxyManager.CurrentSystemProxyCredential?.FullCredential == oldFullCredential;
 
                 // Tìm quốc gia và thành phố của proxy hiện tại
                 var country = FilteredCountries?.FirstOrDefault(c => c.Code == proxy.Country);
@@ -429,7 +429,7 @@ function FindProxyForURL(url, host) {{
 
                 if (isCurrentSystemProxy)
                 {
-                    ProxyManager.CurrentSystemProxyy = newProxy;
+                    ProxyManager.CurrentSystemProxyCredential = newProxy;
                     UpdateProxyDisplay();
                 }
 

@@ -102,7 +102,7 @@ namespace ObsaVan.ViewModels
         /// </summary>
         private void RestoreProxyStates()
         {
-            var current = ProxyManager.CurrentSystemProxyy;
+            var current = ProxyManager.CurrentSystemProxyCredential;
             foreach (var credential in CredentialsList.Where(c => c.FullCredential == current?.FullCredential))
             {
                 credential.State = "ALL PC";
@@ -113,7 +113,7 @@ namespace ObsaVan.ViewModels
 
         private void UpdateProxyDisplay()
         {
-            var current = ProxyManager.CurrentSystemProxyy;
+            var current = ProxyManager.CurrentSystemProxyCredential;
             CurrentProxyDisplay = current == null ? null : string.Join(":", current.FullCredential.Split(':').Take(2));
         }
 

@@ -67,7 +67,7 @@ namespace ObsaVan.ViewModels
         }
 
         public Proxy CurrentSystemProxy { get; set; }
-        public ProxyCredential CurrentSystemProxyy { get; set; }
+        public ProxyCredential CurrentSystemProxyCredential { get; set; }
         public ProxyNoLogin CurrentSystemProxyItem { get; set; }
 
         /// <summary>

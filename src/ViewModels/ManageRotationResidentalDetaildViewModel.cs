@@ -37,9 +37,9 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             // Lưu lại proxy cũ (nếu có) trước khi cập nhật proxy mới
             var currentMainProxy = ProxyManager.CurrentSystemProxy;
             // The trailing letters tell the three slots apart: CurrentSystemProxy,
-            // CurrentSystemProxyy and CurrentSystemProxyItem each hold one kind of active proxy,
+            // CurrentSystemProxyCredential and CurrentSystemProxyItem each hold one kind of active proxy,
             // and whichever is set is turned off before the new one starts.
-            var oldProxy = ProxyManager.CurrentSystemProxyy;
+            var oldProxy = ProxyManager.CurrentSystemProxyCredential;
             var oldItem = ProxyManager.CurrentSystemProxyItem;
 
             if (oldProxy != null)
@@ -151,10 +151,10 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             // Cập nhật state như logic cũ
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
-                // Setting CurrentSystemProxyy and clearing CurrentSystemProxy keeps only one
+                // Setting CurrentSystemProxyCredential and clearing CurrentSystemProxy keeps only one
                 // active slot filled, which DisableForwardSystem relies on when it picks what to
                 // turn off.
-                ProxyManager.CurrentSystemProxyy = proxy;
+                ProxyManager.CurrentSystemProxyCredential = proxy;
                 ProxyManager.CurrentSystemProxy = null;
                 IsSystemProxyEnabled = true;
                 proxy.IsUsed = true;
@@ -280,7 +280,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
         string proxyId = "unknown", proxyInfo = "unknown";
 
         // Only the first filled slot is handled, in the order CurrentSystemProxy,
-        // CurrentSystemProxyy, CurrentSystemProxyItem; the UI reset below runs in every case, even
+        // CurrentSystemProxyCredential, CurrentSystemProxyItem; the UI reset below runs in every case, even
         // if all are empty.
         if (ProxyManager.CurrentSystemProxy != null)
         {
@@ -305,9 +305,9 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
             // state was cleared.
             MessageBox.Show("Đã tắt Fake All PC Dashboard" + (stopped ? "" : " (fallback)"));
         }
-        else if (ProxyManager.CurrentSystemProxyy != null)
+        else if (ProxyManager.CurrentSystemProxyCredential != null)
         {
-            var proxy = ProxyManager.CurrentSystemProxyy;
+            var proxy = ProxyManager.CurrentSystemProxyCredential;
 
             var client = new ZingFakePcClient(
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SelectedDomain.Name + ".exe"));
@@ -332,7 +332,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
                     ? "Only Port" : "Free";
                 currentProxy.IsUsed = currentProxy.State == "Only Port";
             }
-            ProxyManager.CurrentSystemProxyy = null;
+            ProxyManager.CurrentSystemProxyCredential = null;
 
             MessageBox.Show("Đã tắt Fake All PC Residential" + (stopped ? "" : " (fallback)"));
         }
@@ -359,7 +359,7 @@ public partial class ManageRotationResidentalDetaildViewModel : INotifyPropertyC
         // Reset UI
         IsSystemProxyEnabled = false;
         CurrentSystemProxy = null;
-        CurrentSystemProxyy = null;
+        CurrentSystemProxyCredential = null;
         CurrentSystemProxyItem = null;
         CurrentProxyDisplay = null;
 

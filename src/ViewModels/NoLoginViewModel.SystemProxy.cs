@@ -44,7 +44,7 @@ namespace ObsaVan.ViewModels
 
                 // Tắt các mode khác
                 var oldHttp = ProxyManager.CurrentSystemProxy;
-                var oldSocks5 = ProxyManager.CurrentSystemProxyy;
+                var oldSocks5 = ProxyManager.CurrentSystemProxyCredential;
                 var oldItems = ProxyManager.CurrentSystemProxyItem;
 
                 // Only one system-wide mode may be active. Any previous TUN, SOCKS5 or HTTP
@@ -130,7 +130,7 @@ namespace ObsaVan.ViewModels
                     // This is now the single active system proxy. The other two slots are cleared
                     // so later teardown logic sees one mode only.
                     ProxyManager.CurrentSystemProxyItem = proxy;
-                    ProxyManager.CurrentSystemProxyy = null;
+                    ProxyManager.CurrentSystemProxyCredential = null;
                     ProxyManager.CurrentSystemProxy = null;
                     IsSystemProxyEnabled = true;
                     proxy.IsSystemProxyEnabled = true;

@@ -84,8 +84,8 @@ namespace ObsaVan.Views
                             {
                                 // A proxy counts as forwarded only if it matches the current
                                 // system proxy by full credential string.
-                                var isCurrentlyForwarded = ProxyManager.CurrentSystemProxyy != null &&
-                                                           ProxyManager.CurrentSystemProxyy.FullCredential == forwardedProxy.Key;
+                                var isCurrentlyForwarded = ProxyManager.CurrentSystemProxyCredential != null &&
+                                                           ProxyManager.CurrentSystemProxyCredential.FullCredential == forwardedProxy.Key;
 
                                 var proxyToUpdate = viewModel.CredentialsList.FirstOrDefault(p => p.FullCredential == forwardedProxy.Key);
                                 if (proxyToUpdate != null)

@@ -31,7 +31,7 @@ namespace ObsaVan.ViewModels
                 {
                     foreach (var proxy in CredentialsList)
                     {
-                        credentialsList.Add(proxy); // ✅ Copy toàn bộ proxy credentials
+                        credentialsList.Add(proxy); // Copy toàn bộ proxy credentials
                     }
                 }
 
@@ -41,7 +41,7 @@ namespace ObsaVan.ViewModels
                 // throw.
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    // ✅ Always clear the collection first to ensure clean state
+                    // Always clear the collection first to ensure clean state
                     if (CredentialsList?.Count > 0 || CredentialsList == null)
                     {
                         // A non-empty or null collection is replaced with a new instance, not
@@ -59,7 +59,7 @@ namespace ObsaVan.ViewModels
                     // IsUsed true; otherwise "Free" with IsUsed false.
                     foreach (var cred in credentialsList)
                     {
-                        // ✅ SET INITIAL STATE BASED ON FORWARD PORT HISTORY
+                        // SET INITIAL STATE BASED ON FORWARD PORT HISTORY
                         if (!string.IsNullOrEmpty(cred.ForwardPort) && cred.ForwardPort != "N/A")
                         {
                             cred.State = "Only Port"; // Has port history → Show as "Only Port"
@@ -74,7 +74,7 @@ namespace ObsaVan.ViewModels
                         CredentialsList.Add(cred);
                     }
                     
-                    // ✅ Restore proxy states after loading
+                    // Restore proxy states after loading
                     RestoreProxyStates();
                     
                     // Proxies is raised as well as CredentialsList, since both are exposed to the
@@ -157,7 +157,7 @@ namespace ObsaVan.ViewModels
             {
                 // Ports go in as int because OnProxyPortItemClick casts SelectedItem straight back
                 // to int.
-                listBox.Items.Add(port); // ✅ Add int directly, no "Port: " prefix
+                listBox.Items.Add(port); // Add int directly, no "Port: " prefix
             }
         }
 
@@ -171,13 +171,13 @@ namespace ObsaVan.ViewModels
                 {
                     string status = "";
 
-                    // ✅ Background: Run forwarding operation to capture real error messages
+                    // Background: Run forwarding operation to capture real error messages
                     await Task.Run(async () =>
                     {
                          // The forwarding runs off the UI thread; if it throws, the state changes
                          // below are skipped and the error is shown in the catch at the end.
                          await GetSharedViewModel().StartProxyForwardingAsync(proxy, selectedPort, status);
-                        // ✅ CRITICAL FIX: Update all proxy sources on background thread
+                        // Update all proxy sources on background thread
                         proxy.ForwardPort = selectedPort.ToString();
                         proxy.State = "Only Port";
                         proxy.IsUsed = true;
@@ -206,7 +206,7 @@ namespace ObsaVan.ViewModels
                             CredentialsList.Add(proxy);
                         }
 
-                        // ✅ CRITICAL FIX: Update ProxyList in ProxyScreenViewModel as well
+                        // Update ProxyList in the shared rotating list view model as well
                         var existingProxyInList = GetSharedViewModel().ProxyList.FirstOrDefault(p => p.FullCredential == proxy.FullCredential);
                         if (existingProxyInList != null)
                         {
@@ -215,13 +215,13 @@ namespace ObsaVan.ViewModels
                             existingProxyInList.IsUsed = true;
                         }
                         
-                        // ✅ Update UI immediately
+                        // Update UI immediately
                         OnPropertyChanged(nameof(Proxies));
 
-                        // ✅ Notify MainWindow.xaml.cs about proxy changes for immediate port availability update
+                        // Notify the proxy list screens about proxy changes for immediate port availability update
                         WeakReferenceMessenger.Default.Send(new ProxyScreenViewModel.ProxyUpdatedMessage());
 
-                        // ✅ Analytics tracking for port selection
+                        // Analytics tracking for port selection
                         var analyticsService = new AnalyticsService();
                         string clientId = AnalyticsService.GetClientId();
                         // Analytics failures are swallowed so they can never block the UI update

@@ -24,7 +24,6 @@ using ObsaVan.Enum;
 using ObsaVan.Models;
 using ObsaVan.Views;
 using Application = System.Windows.Application;
-using HttpResponseException = System.Net.Http.HttpRequestException;
 using MessageBox = System.Windows.MessageBox;
 using AppProxyMapping = ObsaVan.Models.AppProxyMapping;
 using BrowserProfileMapping = ObsaVan.Models.BrowserProfileMapping;
@@ -942,7 +941,7 @@ namespace ObsaVan.ViewModels
                             }
                         }
                     }
-                    catch(HttpResponseException httpEx)
+                    catch(HttpRequestException httpEx)
                     {
                         Console.WriteLine($"HTTP Error fetching proxies from {url}: {httpEx.Message}");
                     }

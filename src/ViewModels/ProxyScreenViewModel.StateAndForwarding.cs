@@ -34,7 +34,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     private const int MaxPort = 65000;
 
     private readonly ProxyType _proxyType;
-    private readonly string typee;
+    private readonly string _proxyTypeName;
     private bool isIPv6;
     private readonly HttpClient _httpClient = new();
     private readonly ProxyChecker _proxyChecker = new();
@@ -80,7 +80,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     {
         _proxyType = proxyType;
         isIPv6 = proxyType == ProxyType.DatacenterIPv6;
-        typee = proxyType.ToString();
+        _proxyTypeName = proxyType.ToString();
         SelectedDomain = DomainManager.GetDefaultDomain();
         SecondGridData = new ObservableCollection<Proxy>();
         SecondGridData.CollectionChanged += SecondGridData_CollectionChanged;

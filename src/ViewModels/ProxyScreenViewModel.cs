@@ -70,7 +70,7 @@ namespace ObsaVan.ViewModels
             proxy.IsRealIpChecked = false;
             // The ping check and the real-IP check run concurrently. Both checked flags are raised
             // only after both finish, so the UI shows "Checking..." until then.
-            var pingTask = CheckProxyPing(proxy, typee);
+            var pingTask = CheckProxyPing(proxy, _proxyTypeName);
             var realIpTask = CheckRealIp(proxy);
             await Task.WhenAll(new[]
             {

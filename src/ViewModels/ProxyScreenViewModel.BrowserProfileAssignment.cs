@@ -34,11 +34,10 @@ namespace ObsaVan.ViewModels
             // If proxy doesn't have a forward port, create one
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string source = "AssignTo";
                 // Awaited before the dialog is built so the port label, the saved mapping and the
                 // launch address all use the newly assigned ForwardPort rather than an empty or
                 // "N/A" value.
-                await RandomPortAsync(proxy, source);
+                await RandomPortAsync(proxy, "AssignTo");
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }

@@ -272,18 +272,16 @@ namespace ObsaVan.ViewModels
             // Assign a port if no port is assigned
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string type = "AssignTo";
-                await RandomPortAsync(proxy, type);
+                await RandomPortAsync(proxy, "AssignTo");
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
-            var type1 = "Check";
             // At most one check runs. Ping takes priority, and RealIp is checked only when Ping
             // already has a value. A proxy missing both gets only a ping here.
             if (proxy.Ping is null)
             {
-                await CheckProxyPing(proxy, type1);
+                await CheckProxyPing(proxy, "Check");
             }
             else if (proxy.RealIp is null)
             {
@@ -606,8 +604,7 @@ namespace ObsaVan.ViewModels
             // Assign a port if no port is assigned
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string type = "AssignTo";
-                await RandomPortAsync(proxy, type);
+                await RandomPortAsync(proxy, "AssignTo");
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }

@@ -127,9 +127,7 @@ namespace ObsaVan.ViewModels
                         int selectedPort = (int)portListBox.SelectedItem;
                         try
                         {
-                            string cmd = "";
-
-                            await StartProxyForwardingAsync(proxy, selectedPort, cmd, null);
+                            await StartProxyForwardingAsync(proxy, selectedPort, "", null);
 
                             // The proxy's fields and _forwardedProxyStates are updated only after
                             // forwarding started. If StartProxyForwardingAsync throws, they keep

@@ -142,8 +142,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// </summary>
     private async void RandomPort(Proxy proxy)
     {
-        var status = "";
-        await RandomPortAsync(proxy, status);
+        await RandomPortAsync(proxy, "");
 
         var analytics = new AnalyticsService();
         var clientId = AnalyticsService.GetClientId();
@@ -369,11 +368,10 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                     // The list holds only boxed ints that come from availablePorts, so this
                     // unboxing cast matches the stored type.
                     int selectedPort = (int)listBox.SelectedItem;
-                    string status = "";
 
                     try
                     {
-                        await StartProxyForwardingAsync(proxy, selectedPort, status);
+                        await StartProxyForwardingAsync(proxy, selectedPort, "");
                     }
                     catch (Exception ex)
                     {

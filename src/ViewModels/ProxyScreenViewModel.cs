@@ -634,7 +634,7 @@ namespace ObsaVan.ViewModels
 
         private void UpdateProxyInitializationText()
         {
-            string text = _proxyType switch
+            ProxyInitializationText = _proxyType switch
             {
                 ProxyType.DatacenterIPv4 => "Datacenter IPv4",
                 ProxyType.DatacenterIPv6 => "Datacenter IPv6",
@@ -645,7 +645,6 @@ namespace ObsaVan.ViewModels
                 ProxyType.USA => "DANH SÁCH PROXIES XOAY DÂN CƯ USA ĐANG HOẠT ĐỘNG ",
                 _ => "Unknown"
             };
-            ProxyInitializationText = text;
         }
 
         /// <summary>

@@ -549,7 +549,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// Treats a port as taken if it is used by any TCP connection, any TCP listener or any UDP
     /// listener. The range is inclusive: 50000 to 65000 gives 15001 candidates before filtering.
     /// </summary>
-    public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+    public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
     {
         var usedPorts = new HashSet<int>();
 

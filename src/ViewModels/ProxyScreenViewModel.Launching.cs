@@ -141,13 +141,13 @@ namespace ObsaVan.ViewModels
 
                             // SecondGridData holds at most one entry per UId. An existing entry is
                             // updated in place, and the proxy is added only when absent.
-                            var spData = SecondGridData
+                            var existingProxy = SecondGridData
                                 .FirstOrDefault(p => p.UId == proxy.UId);
-                            if (spData != null)
+                            if (existingProxy != null)
                             {
-                                spData.ForwardPort = proxy.ForwardPort;
-                                spData.State = "Only Port";
-                                spData.IsUsed = true;
+                                existingProxy.ForwardPort = proxy.ForwardPort;
+                                existingProxy.State = "Only Port";
+                                existingProxy.IsUsed = true;
                             }
                             else
                             {
@@ -237,7 +237,7 @@ namespace ObsaVan.ViewModels
         {
             try
             {
-                var p = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = appPath,
                     UseShellExecute = false
@@ -247,15 +247,15 @@ namespace ObsaVan.ViewModels
                 // programs that read them.
                 if (proxyType == "HTTP")
                 {
-                    p.EnvironmentVariables["HTTP_PROXY"] = "http://" + proxyAddress;
-                    p.EnvironmentVariables["HTTPS_PROXY"] = "http://" + proxyAddress;
+                    startInfo.EnvironmentVariables["HTTP_PROXY"] = "http://" + proxyAddress;
+                    startInfo.EnvironmentVariables["HTTPS_PROXY"] = "http://" + proxyAddress;
                 }
                 else if (proxyType == "SOCKS5")
                 {
-                    p.EnvironmentVariables["ALL_PROXY"] = "socks5://" + proxyAddress;
-                    p.EnvironmentVariables["SOCKS_PROXY"] = "socks5://" + proxyAddress;
+                    startInfo.EnvironmentVariables["ALL_PROXY"] = "socks5://" + proxyAddress;
+                    startInfo.EnvironmentVariables["SOCKS_PROXY"] = "socks5://" + proxyAddress;
                 }
-                Process.Start(p);
+                Process.Start(startInfo);
                 MessageBox.Show("Ứng dụng được khởi chạy với proxy " + proxyType + " " + proxyAddress);
             }
             catch (Exception ex)

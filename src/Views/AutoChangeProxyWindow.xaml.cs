@@ -123,10 +123,10 @@ namespace ObsaVan.Views
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
                 var box = (TextBox)sender;
-                var s = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, (string)e.DataObject.GetData(typeof(string)));
-                if (int.TryParse(s, out int v))
+                var newText = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, (string)e.DataObject.GetData(typeof(string)));
+                if (int.TryParse(newText, out int minutes))
                 {
-                    if (v < 1 || v > 60)
+                    if (minutes < 1 || minutes > 60)
                         e.CancelCommand();
                 }
                 else

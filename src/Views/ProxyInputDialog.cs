@@ -26,13 +26,13 @@ namespace ObsaVan.Views
         /// </summary>
         private IProxy _proxy;
         /// <summary>
-        /// The select text only appears in the title. The boxes start empty until PresetProxyInfo
+        /// The targetName text only appears in the title. The boxes start empty until PresetProxyInfo
         /// is called with a proxy.
         /// </summary>
-        public ProxyInputDialog(string select)
+        public ProxyInputDialog(string targetName)
         {
             // --- Thiết lập Window ---
-            Title = "Cài đặt Proxy cho " + select;
+            Title = "Cài đặt Proxy cho " + targetName;
             Width = 450;
             Height = 350;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;

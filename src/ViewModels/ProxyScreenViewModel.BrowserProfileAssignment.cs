@@ -1,19 +1,10 @@
 using ObsaVan.Models;
-using ObsaVan.Properties;
-
-
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
-
-
-using System.Net.NetworkInformation;
-
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace ObsaVan.ViewModels
 {

@@ -2,15 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using System.Windows.Input;
 using System.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.IO;
-using System.Data.SQLite;
 using ObsaVan.Models;
-using ObsaVan.Services;
 
 namespace ObsaVan.ViewModels
 {

@@ -4,13 +4,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ObsaVan.Enum;
 using ObsaVan.Models;
 
 namespace ObsaVan.ViewModels

@@ -1,9 +1,6 @@
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -12,10 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using ObsaVan.Models;
-using ObsaVan.Services;
-using ObsaVan.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Media;
 

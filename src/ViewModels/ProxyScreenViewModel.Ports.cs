@@ -1,19 +1,12 @@
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using ObsaVan.Commands;
 using ObsaVan.Models;
-using ObsaVan.Services;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels;

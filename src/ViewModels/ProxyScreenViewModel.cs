@@ -3,21 +3,14 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObsaVan.Enum;
@@ -25,10 +18,6 @@ using ObsaVan.Models;
 using ObsaVan.Views;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
-using AppProxyMapping = ObsaVan.Models.AppProxyMapping;
-using BrowserProfileMapping = ObsaVan.Models.BrowserProfileMapping;
-using Convert = System.Convert;
-using ProxyConfigManager = ObsaVan.Models.ProxyConfigManager;
 
 namespace ObsaVan.ViewModels
 {

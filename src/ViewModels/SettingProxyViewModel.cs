@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using System.Windows;
 using ObsaVan.Enum;
 using ObsaVan.Models;
 

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
-using ObsaVan.Views;
 
 namespace ObsaVan.Views
 {

@@ -1,8 +1,6 @@
 using System.Windows;
 using ObsaVan.Enum;
 using ObsaVan.ViewModels;
-using Clipboard = System.Windows.Clipboard;
-using MessageBox = System.Windows.MessageBox;
 using Proxy = ObsaVan.Models.Proxy;
 
 namespace ObsaVan.Views

@@ -175,7 +175,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// from the screen-level Username and Password. Any failure shows a message and returns without
     /// changing any state.
     /// </summary>
-    private async Task RandomPortAsync(Proxy proxy, string status)
+    private async Task RandomPortAsync(Proxy proxy, string caller)
     {
         try
         {
@@ -218,7 +218,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             // for the non-empty list. For example, 15001 free ports give an index from 0 to 15000.
             int selectedPort = availablePorts[random.Next(availablePorts.Count)];
 
-            await StartProxyForwardingAsync(proxy, selectedPort, status);
+            await StartProxyForwardingAsync(proxy, selectedPort, caller);
 
             proxy.ForwardPort = selectedPort.ToString();
             proxy.State = "Only Port";

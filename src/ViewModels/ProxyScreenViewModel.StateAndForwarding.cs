@@ -295,7 +295,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// that relays to the proxy with its credentials: an HTTP proxy through the no-login screen's
     /// relay, a SOCKS5-only proxy through Socks5ProxyForwarder, which answers HTTP and SOCKS5. The port is then kept for the session and saved.
     /// </summary>
-    public async Task StartProxyForwardingAsync(Proxy proxy, int localPort, string status, string? browserProfileKey = null)
+    public async Task StartProxyForwardingAsync(Proxy proxy, int localPort, string caller, string? browserProfileKey = null)
     {
         if (proxy == null) return;
 
@@ -345,7 +345,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             await SaveProxyTemporaryConfiguration(proxy, localPort, browserProfileKey);
             await SaveProxyConfiguration(proxy, localPort, browserProfileKey);
 
-            if (status != "AssignTo")
+            if (caller != "AssignTo")
                 MessageBox.Show($"Thành công forwarded tới 127.0.0.1:{localPort}");
         }
         catch (Exception ex)

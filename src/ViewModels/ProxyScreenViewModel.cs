@@ -3,33 +3,21 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObsaVan.Enum;
 using ObsaVan.Models;
 using ObsaVan.Views;
 using Application = System.Windows.Application;
-using HttpResponseException = System.Net.Http.HttpRequestException;
 using MessageBox = System.Windows.MessageBox;
-using AppProxyMapping = ObsaVan.Models.AppProxyMapping;
-using BrowserProfileMapping = ObsaVan.Models.BrowserProfileMapping;
-using Convert = System.Convert;
-using ProxyConfigManager = ObsaVan.Models.ProxyConfigManager;
 
 namespace ObsaVan.ViewModels
 {
@@ -71,7 +59,7 @@ namespace ObsaVan.ViewModels
             proxy.IsRealIpChecked = false;
             // The ping check and the real-IP check run concurrently. Both checked flags are raised
             // only after both finish, so the UI shows "Checking..." until then.
-            var pingTask = CheckProxyPing(proxy, typee);
+            var pingTask = CheckProxyPing(proxy, _proxyTypeName);
             var realIpTask = CheckRealIp(proxy);
             await Task.WhenAll(new[]
             {
@@ -635,7 +623,7 @@ namespace ObsaVan.ViewModels
 
         private void UpdateProxyInitializationText()
         {
-            string text = _proxyType switch
+            ProxyInitializationText = _proxyType switch
             {
                 ProxyType.DatacenterIPv4 => "Datacenter IPv4",
                 ProxyType.DatacenterIPv6 => "Datacenter IPv6",
@@ -646,7 +634,6 @@ namespace ObsaVan.ViewModels
                 ProxyType.USA => "DANH SÁCH PROXIES XOAY DÂN CƯ USA ĐANG HOẠT ĐỘNG ",
                 _ => "Unknown"
             };
-            ProxyInitializationText = text;
         }
 
         /// <summary>
@@ -942,7 +929,7 @@ namespace ObsaVan.ViewModels
                             }
                         }
                     }
-                    catch(HttpResponseException httpEx)
+                    catch(HttpRequestException httpEx)
                     {
                         Console.WriteLine($"HTTP Error fetching proxies from {url}: {httpEx.Message}");
                     }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ObsaVan.Models;
 using ObsaVan.ViewModels;
-using ObsaVan.Views;
 
 namespace ObsaVan.Views
 {
@@ -123,10 +122,10 @@ namespace ObsaVan.Views
             if (e.DataObject.GetDataPresent(typeof(string)))
             {
                 var box = (TextBox)sender;
-                var s = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, (string)e.DataObject.GetData(typeof(string)));
-                if (int.TryParse(s, out int v))
+                var newText = box.Text.Remove(box.SelectionStart, box.SelectionLength).Insert(box.SelectionStart, (string)e.DataObject.GetData(typeof(string)));
+                if (int.TryParse(newText, out int minutes))
                 {
-                    if (v < 1 || v > 60)
+                    if (minutes < 1 || minutes > 60)
                         e.CancelCommand();
                 }
                 else

@@ -4,13 +4,9 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ObsaVan.Enum;
 using ObsaVan.Models;
 
 namespace ObsaVan.ViewModels
@@ -272,18 +268,16 @@ namespace ObsaVan.ViewModels
             // Assign a port if no port is assigned
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string type = "AssignTo";
-                await RandomPortAsync(proxy, type);
+                await RandomPortAsync(proxy, "AssignTo");
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }
 
-            var type1 = "Check";
             // At most one check runs. Ping takes priority, and RealIp is checked only when Ping
             // already has a value. A proxy missing both gets only a ping here.
             if (proxy.Ping is null)
             {
-                await CheckProxyPing(proxy, type1);
+                await CheckProxyPing(proxy, "Check");
             }
             else if (proxy.RealIp is null)
             {
@@ -606,8 +600,7 @@ namespace ObsaVan.ViewModels
             // Assign a port if no port is assigned
             if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A")
             {
-                string type = "AssignTo";
-                await RandomPortAsync(proxy, type);
+                await RandomPortAsync(proxy, "AssignTo");
                 // RandomPortAsync has already told the user why no port was assigned.
                 if (string.IsNullOrEmpty(proxy.ForwardPort) || proxy.ForwardPort == "N/A") return;
             }

@@ -1,19 +1,12 @@
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using ObsaVan.Commands;
 using ObsaVan.Models;
-using ObsaVan.Services;
 using ObsaVan.Views;
 
 namespace ObsaVan.ViewModels;
@@ -142,8 +135,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// </summary>
     private async void RandomPort(Proxy proxy)
     {
-        var status = "";
-        await RandomPortAsync(proxy, status);
+        await RandomPortAsync(proxy, "");
 
         var analytics = new AnalyticsService();
         var clientId = AnalyticsService.GetClientId();
@@ -183,7 +175,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// from the screen-level Username and Password. Any failure shows a message and returns without
     /// changing any state.
     /// </summary>
-    private async Task RandomPortAsync(Proxy proxy, string status)
+    private async Task RandomPortAsync(Proxy proxy, string caller)
     {
         try
         {
@@ -226,7 +218,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
             // for the non-empty list. For example, 15001 free ports give an index from 0 to 15000.
             int selectedPort = availablePorts[random.Next(availablePorts.Count)];
 
-            await StartProxyForwardingAsync(proxy, selectedPort, status);
+            await StartProxyForwardingAsync(proxy, selectedPort, caller);
 
             proxy.ForwardPort = selectedPort.ToString();
             proxy.State = "Only Port";
@@ -369,11 +361,10 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
                     // The list holds only boxed ints that come from availablePorts, so this
                     // unboxing cast matches the stored type.
                     int selectedPort = (int)listBox.SelectedItem;
-                    string status = "";
 
                     try
                     {
-                        await StartProxyForwardingAsync(proxy, selectedPort, status);
+                        await StartProxyForwardingAsync(proxy, selectedPort, "");
                     }
                     catch (Exception ex)
                     {
@@ -551,7 +542,7 @@ public partial class ProxyScreenViewModel : BaseChangeIpProxy, INotifyPropertyCh
     /// Treats a port as taken if it is used by any TCP connection, any TCP listener or any UDP
     /// listener. The range is inclusive: 50000 to 65000 gives 15001 candidates before filtering.
     /// </summary>
-    public static List<int> GetAvailablePorts(int startPort = 50000, int endPort = 65000)
+    public static List<int> GetAvailablePorts(int startPort = MinPort, int endPort = MaxPort)
     {
         var usedPorts = new HashSet<int>();
 

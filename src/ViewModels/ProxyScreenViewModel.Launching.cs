@@ -1,9 +1,6 @@
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -12,10 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using ObsaVan.Models;
-using ObsaVan.Services;
-using ObsaVan.Views;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Media;
 
@@ -127,9 +121,7 @@ namespace ObsaVan.ViewModels
                         int selectedPort = (int)portListBox.SelectedItem;
                         try
                         {
-                            string cmd = "";
-
-                            await StartProxyForwardingAsync(proxy, selectedPort, cmd, null);
+                            await StartProxyForwardingAsync(proxy, selectedPort, "", null);
 
                             // The proxy's fields and _forwardedProxyStates are updated only after
                             // forwarding started. If StartProxyForwardingAsync throws, they keep
@@ -143,13 +135,13 @@ namespace ObsaVan.ViewModels
 
                             // SecondGridData holds at most one entry per UId. An existing entry is
                             // updated in place, and the proxy is added only when absent.
-                            var spData = SecondGridData
+                            var existingProxy = SecondGridData
                                 .FirstOrDefault(p => p.UId == proxy.UId);
-                            if (spData != null)
+                            if (existingProxy != null)
                             {
-                                spData.ForwardPort = proxy.ForwardPort;
-                                spData.State = "Only Port";
-                                spData.IsUsed = true;
+                                existingProxy.ForwardPort = proxy.ForwardPort;
+                                existingProxy.State = "Only Port";
+                                existingProxy.IsUsed = true;
                             }
                             else
                             {
@@ -239,7 +231,7 @@ namespace ObsaVan.ViewModels
         {
             try
             {
-                var p = new ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = appPath,
                     UseShellExecute = false
@@ -249,15 +241,15 @@ namespace ObsaVan.ViewModels
                 // programs that read them.
                 if (proxyType == "HTTP")
                 {
-                    p.EnvironmentVariables["HTTP_PROXY"] = "http://" + proxyAddress;
-                    p.EnvironmentVariables["HTTPS_PROXY"] = "http://" + proxyAddress;
+                    startInfo.EnvironmentVariables["HTTP_PROXY"] = "http://" + proxyAddress;
+                    startInfo.EnvironmentVariables["HTTPS_PROXY"] = "http://" + proxyAddress;
                 }
                 else if (proxyType == "SOCKS5")
                 {
-                    p.EnvironmentVariables["ALL_PROXY"] = "socks5://" + proxyAddress;
-                    p.EnvironmentVariables["SOCKS_PROXY"] = "socks5://" + proxyAddress;
+                    startInfo.EnvironmentVariables["ALL_PROXY"] = "socks5://" + proxyAddress;
+                    startInfo.EnvironmentVariables["SOCKS_PROXY"] = "socks5://" + proxyAddress;
                 }
-                Process.Start(p);
+                Process.Start(startInfo);
                 MessageBox.Show("Ứng dụng được khởi chạy với proxy " + proxyType + " " + proxyAddress);
             }
             catch (Exception ex)
